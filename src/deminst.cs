@@ -1,0 +1,18 @@
+using BLL;
+using Oracle.ManagedDataAccess.Client;
+using System.Data.SqlClient;
+using System.Data.SqlTypes;
+
+namespace dematInstructions
+{
+    public partial class deminst : BLL.BllDisposable
+    {
+        /// <summary>
+        /// Only the BllDisposable base constructor runs; this class sets no state.
+        /// </summary>
+        public deminst()
+        {
+
+        }
+    }
+}
