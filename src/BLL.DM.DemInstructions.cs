@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.IO;
-using initconnect;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using BLL;

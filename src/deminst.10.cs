@@ -3,7 +3,7 @@ using App.Support;
 
 namespace dematInstructions
 {
-    public class deminst : BLL.BllDisposable
+    public partial class deminst : BLL.BllDisposable
     {
         /// <summary>
         /// Writes one export file for the given transfer rows. On success it returns the table

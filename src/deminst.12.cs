@@ -12,7 +12,7 @@ using App.Support;
 
 namespace dematInstructions
 {
-    public class deminst : BllDisposable
+    public partial class deminst : BllDisposable
     {
         /// <summary>
         /// Returns the table filled from the Dolastno query plus one row holding the control file

@@ -6,7 +6,7 @@ namespace dematInstructions
     /// <summary>
     /// Application specific implementation class of BllDisposable
     /// </summary>
-    public class deminst : BLL.BllDisposable
+    public partial class deminst : BLL.BllDisposable
     {
         public System.Data.DataTable StockstoUnpledge(Ldcommon.ldclasslibrary loLdcommon, int tnAngleselection, int tnDatasessionid, string tcBackend,
                 string tcMainstring, string tcSubstring, string tcExchangecode, string tcBooktypecode, int tnStartsettlement,

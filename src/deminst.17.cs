@@ -16,7 +16,7 @@ namespace dematInstructions
         /// disposes and clears loVelmera.moDataadapter and loVelmera.gcConn, so the caller must
         /// reopen the connection before reusing loVelmera.
         /// </summary>
-        public System.Data.DataTable cdslprincipalexport(string tcBackend, System.Data.DataTable tblbentopool, DateTime tdExecutiondate, int tnDirectexport, string tcFilepath, string tcDpcode, Velmera.ldclasslibrary loVelmera, int tnPrefixformat, int tnPhysicaltransfer, int tnEasiformat)
+        public System.Data.DataTable cdslprincipalexport(string tcBackend, System.Data.DataTable tblbentopool, DateTime tdExecutiondate, int tnDirectexport, string tcFilepath, string tcDpcode, Ldcommon.ldclasslibrary loVelmera, int tnPrefixformat, int tnPhysicaltransfer, int tnEasiformat)
         {
             StreamWriter outputStream = null;
             try

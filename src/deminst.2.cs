@@ -14,7 +14,7 @@ namespace dematInstructions
     /// Pulls the pledge slips that are ready for export. It reads through the shared connection
     /// held by the Ldcommon object.
     /// </summary>
-    public class deminst : BllDisposable
+    public partial class deminst : BllDisposable
     {
 		/// <summary>
 		/// Returns null when there is no connection, on a 32-bit process under a 64-bit OS, when no

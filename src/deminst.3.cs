@@ -6,7 +6,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace dematInstructions
 {
-    public  class deminst:BLL.BllDisposable 
+    public partial class deminst:BLL.BllDisposable 
     {
         public DataTable UnPledgeInstruction(Ldcommon.ldclasslibrary loLdcommon, int tnEntireserial, int tnStartserialno, int tnEndserialno,DateTime tdExecutiondate)
         {

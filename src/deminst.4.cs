@@ -6,7 +6,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace dematInstructions
 {
-    public class deminst : BLL.BllDisposable
+    public partial class deminst : BLL.BllDisposable
     {
         /// <summary>
         /// Builds the depository instruction set for one execution date. On any failed check it

@@ -9,7 +9,7 @@ using BLL;
 
 namespace dematInstructions
 {
-    public class deminst: BllDisposable
+    public partial class deminst: BllDisposable
     {
         public System.Data.DataTable PoatoNbfcInstruction(Ldcommon.ldclasslibrary loLdcommon, string tcDpid, string tcDepository, DateTime tdExecutiondate, int tnEntireserialno, int tnStartserial, int tnEndserial, string tcTransfertype, string tcInstructiontype, LdAddon.ldclasslibrary loLdAddon, int tnReinitialize)
         {

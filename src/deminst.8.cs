@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 
 namespace dematInstructions {
-    public class deminst : BLL.BllDisposable {
+    public partial class deminst : BLL.BllDisposable {
         
 public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable tblPoatonbfcben, System.DateTime tdExecutiondate, int tnDirectexport, string tcTransfercriteria, string tcFilepath, string tcDpcode, Ldcommon.ldclasslibrary loLdcommon, int tnPrefixformat, string tcTransferreasoncode, string tcTransferreason, int tnPhysicaltransfer) {
             System.Data.DataTable ltblExportfile = new System.Data.DataTable();
