@@ -38,6 +38,7 @@ namespace dematInstructions
                 int lnTotalrecords = 0;
                 for (int lnCounter = 0; lnCounter <= tblPoatonbfcben.Rows.Count - 1; lnCounter += 1) {
                     lnTotalqty += Convert.ToDouble(tblPoatonbfcben.Rows[lnCounter]["CLIENTQTY"]);
+                    lnTotalrecords += 1;
                 }
 
                 String lcLoc = string.Empty;
@@ -68,6 +69,7 @@ namespace dematInstructions
                     loLdcommon.gcWarningmessage = "File Open/Locked/ReadOnly: " + lcExportfilename;
                 }
 
+                loNsdlsettings.Columns.Add("EXPORT_FILE"); loNsdlsettings.Columns.Add("HEADER_MARKER");
                 var loNewrow = loNsdlsettings.NewRow();
                 loNewrow["EXPORT_FILE"] = lcExportfilename;
                 loNewrow["HEADER_MARKER"] = "";

@@ -6,7 +6,6 @@ using BLL;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using Oracle.ManagedDataAccess.Client;
-using Oracle.ManagedDataAccess.Types;
 
 namespace dematInstructions
 {
@@ -284,9 +283,9 @@ namespace dematInstructions
                 {
                     if (Microsoft.VisualBasic.Conversion.Val(Regex.Match(exc.StackTrace, "line").Index) > 0)
                     {
-                        // Reads the text that starts 6 characters after the first "line", the
+                        // Reads the text that starts 5 characters after the first "line", the
                         // number that follows "line " in the stack trace.
-                        loErrorline = Convert.ToInt32(exc.StackTrace.Substring(exc.StackTrace.IndexOf("line", 0) + 6));
+                        loErrorline = Convert.ToInt32(exc.StackTrace.Substring(exc.StackTrace.IndexOf("line", 0) + 5));
                     }
                 }
 

@@ -19,7 +19,7 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                 // The sort is set on the caller's DefaultView, so the caller's view stays
                 // reordered. ToTable then gives this method its own copy in quantity, sender DP
                 // and customer order.
-                tblPoatonbfcben.DefaultView.Sort = "poatonbfc_shareqty asc, senddpid,custid";
+                tblPoatonbfcben.DefaultView.Sort = "poatonbfc_shareqty asc, poatonbfc_senddpid,poatonbfc_custid";
                 tblPoatonbfcben = tblPoatonbfcben.DefaultView.ToTable();
 
                 double lnTotalshares = 0;
@@ -27,6 +27,7 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
 
                 for (int i = 0; i <= tblPoatonbfcben.Rows.Count - 1; i++) {
                     lnTotalshares = lnTotalshares + Convert.ToDouble(tblPoatonbfcben.Rows[i]["poatonbfc_shareqty"]);
+                    lnTotalrows = lnTotalrows + 1;
                 }
                 
                 System.Data.DataTable ltblfilenumber = new System.Data.DataTable();
@@ -62,6 +63,7 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                 } catch (Exception ex) {
                     loLdcommon.gcWarningmessage = "Warning : Import file not overwritten as it is locked by a process " + lcFilename;
                 }
+                ltblExportfile.Columns.Add("filename"); ltblExportfile.Columns.Add("extnsn");
                 System.Data.DataRow dr = ltblExportfile.NewRow();
                 dr["filename"] = lcFilename;
                 dr["extnsn"] = "Ok";
@@ -200,7 +202,7 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                             sw.WriteLine( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + _31chars + (lctransferreasoncode + lcRenumberedno).Trim() + "XX");
                         }
                         else {
-                            sw.Write( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + _31chars + (lctransferreasoncode + lcRenumberedno).Trim() +  "\r\n");
+                            sw.Write( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + _31chars + (lctransferreasoncode + lcRenumberedno).Trim() + "XX" + "\r\n");
                         }
                     } else {
 

@@ -1,0 +1,60 @@
+using System;
+using System.Data;
+using System.Linq;
+using Xunit;
+
+namespace dematInstructions.Tests
+{
+    public class PledgeInstructionTests
+    {
+        private static readonly DateTime gdPosted = new DateTime(2025, 3, 5, 14, 30, 15);
+
+        private static TestDatabase Slips(params int[] taSlipnos)
+        {
+            TestDatabase loDb = new TestDatabase();
+            foreach (int lnSlipno in taSlipnos)
+            {
+                loDb.Run("insert into fin_intrbslipbook (dbname, rno, cclientname, cintrobranch, crelativecode, cdpid, dadddate, lstop, cclientcode, cslipprefix, ccurbranch) "
+                    + "values ('F1', :rno, 'CLIENT ONE', 'BR1', 'FAM1', '12010900', :dadddate, 0, 'C1', 'PL', 'BR1')", lnSlipno, gdPosted);
+                loDb.Run("insert into fin_intrbslip (dbname, rno, cactiontype, dposteddate, cauthrisedby, cenableedit, lincrstatus, cinternaltype, cslipstatus, cverifiedby, dsignatureid, cmarkettype) "
+                    + "values ('F1', :rno, 'PLG', :dposteddate, 'AUTH', 'C', 0, 'e', '1', 'VER', 'SIG', 'N')", lnSlipno, gdPosted);
+                loDb.Run("insert into fin_intrbdlines (dbname, rno, cslipprefix, nslipno, ntotalqty, cremarks, cnoticeno, lsettled, cstatus, cpldestdpid, cisin, csegid) "
+                    + "values ('F1', :rno, 'PL', :nslipno, 100, :cremarks, 'N1', null, '0', 'DP1', 'INE000A01011', 'S1')", lnSlipno, lnSlipno, "slip " + lnSlipno);
+            }
+            loDb.Run("insert into ft_t_csum (dbname, cclientcode, ssegmentname) values ('F1', 'C1', 'RETAIL')");
+            loDb.Run("insert into ft_t_isin (cisin, cdpcode) values ('INE000A01011', 'NSDL')");
+            loDb.Run("insert into ft_t_seet (csegmentcode, ssegmentvalue) values ('S1', 'CASH')");
+            return loDb;
+        }
+
+        [Fact]
+        public void Returns_the_slips_of_the_serial_range_with_the_columns_its_SQL_computes()
+        {
+            TestDatabase loDb = Slips(5, 9);
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
+
+            DataTable loResult = new deminst().PledgeInstruction(loLdcommon, 0, 1, 6, new DateTime(2025, 3, 1), new DateTime(2025, 3, 1));
+
+            Assert.True(loResult != null, loLdcommon.gcErrormessage);
+            DataRow loRow = Assert.Single(loResult.Rows.Cast<DataRow>());
+            Assert.Equal("slip 5", loRow["Remarks"]);
+            Assert.Equal("05-Mar-2025", loRow["Execution date"]);
+            Assert.Equal("14:30:15", loRow["Execution Time24"]);
+            Assert.Equal("RETAIL", loRow["Clienttype"]);
+            Assert.Equal("0", loRow["Ho"]);
+            Assert.Equal(DBNull.Value, loRow["Dpid"]);
+        }
+
+        [Fact]
+        public void Slips_before_the_execution_date_give_null_with_no_data_found()
+        {
+            TestDatabase loDb = Slips(5);
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
+
+            DataTable loResult = new deminst().PledgeInstruction(loLdcommon, 1, 0, 0, new DateTime(2025, 3, 6), new DateTime(2025, 3, 1));
+
+            Assert.Null(loResult);
+            Assert.Equal("No data found", loLdcommon.gcErrormessage);
+        }
+    }
+}
