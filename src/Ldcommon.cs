@@ -13,7 +13,7 @@ namespace Ldcommon
     public class ldclasslibrary
     {
         public OracleConnection gcConn;
-        public OracleDataAdapter moDataadapter;
+        public OracleDataAdapter moDataadapter = new OracleDataAdapter();
         public string gcErrormessage = string.Empty;
         public string gcWarningmessage = string.Empty;
         public string gcFirmnumber = string.Empty;

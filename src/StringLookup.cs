@@ -1,9 +1,12 @@
 using System;
+using System.Diagnostics;
 
 // The product keeps its own strings out of this source. These lookups are not part of it: each one
-// only throws, naming the id it was asked for.
+// only throws, naming the id it was asked for. Their frames stay out of stack traces, so the error
+// appears at the line that asked for the string.
 namespace App.Support
 {
+    [StackTraceHidden]
     public static class StringLookup
     {
         public static string Get(int tnId)
@@ -25,6 +28,7 @@ namespace App.Support
 
 namespace StringResources
 {
+    [StackTraceHidden]
     public static class StringLookup
     {
         public static string Get(int tnId)

@@ -178,10 +178,10 @@ namespace dematInstructions
                 lcPath = string.Empty;
 
                 loTempholisslipbook = new DataTable();
-                // getsetupparameters signals success through gcErrormessage starting with "S0".
+                // getsetupparameters signals success through gcErrormessage starting with "OK".
                 // Any other prefix is treated as failure, and its message is passed on unchanged.
                 loTempholisslipbook = loLdcommon.getsetupparameters(1, 1);
-                if (!(loLdcommon.gcErrormessage.Substring(0, 2) == "S0"))
+                if (!(loLdcommon.gcErrormessage.Substring(0, 2) == "OK"))
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                         loLdcommon.gcConn.Close();

@@ -160,9 +160,9 @@ namespace dematInstructions
                 }
 
                 loSetuptable = loLdcommon.getsetupparameters(1, 1);
-                // A message starting with "00" marks success here. The Substring call assumes the
+                // A message starting with "OK" marks success here. The Substring call assumes the
                 // message has at least two characters.
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "00")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                     {
