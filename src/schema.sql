@@ -81,3 +81,20 @@ create table userimportfiles (importdate date, filetype varchar2(20), file_name 
   client_id number(10), totalrecords number(10), processedrecords number(10), filesize number(15), filetime date,
   rejectedrecords number(10), duplicaterecords number(10), userid varchar2(20));
 create table cdslaccountlevel (settlemnt_type varchar2(10));
+
+-- Payininstruction (deminst.15.cs)
+create table if_dpinstrdet (firmnumber varchar2(20), instrtype varchar2(5), aud varchar2(5), tdrs varchar2(20), engdpid varchar2(20),
+  dpname varchar2(100), cdsldpid varchar2(20), cdslbenname varchar2(100), cdslbenid varchar2(20), instrno varchar2(20),
+  non_complaince varchar2(5), cdslbenadd varchar2(200), cdslbenadd1 varchar2(200), blank_format varchar2(5), settlementno varchar2(20),
+  settlementtype varchar2(5), isinnumber varchar2(12), executiondate date, checkdigit varchar2(5), cmbeneficiaryid varchar2(20),
+  nationalid varchar2(20), accountcode varchar2(20), accountname varchar2(100), cdslaccountcode varchar2(20), ifidpin number(1),
+  is_cashinsett varchar2(1), default_qty varchar2(1));
+create table if_decldpp (firmnumber varchar2(20), decldpp_tdrs varchar2(30), dpinstr_isinnumber varchar2(12), dpinstr_setno varchar2(20),
+  decldpptransdate date, qty number(15));
+create table if_selection_criteria (firmnumber varchar2(20), settlementno varchar2(20), isinnumber varchar2(12), combeneficiaryid varchar2(20),
+  combeneficiaryacno varchar2(20), instrcount number(15), execcount number(15), executiondate date, dpid varchar2(20),
+  is_cashinsett varchar2(1), ifidpin number(1));
+create table onlinedp_master (dpid varchar2(20), title varchar2(20));
+create table dpshare_ledger (firmnumber varchar2(20), dpid varchar2(20), isinnumber varchar2(12), settlementno varchar2(20), depqty number(15),
+  branchid varchar2(20), accountcode varchar2(20), ledger varchar2(20), pdsno varchar2(20));
+create table security_master (firmnumber varchar2(20), cdslisinnumber varchar2(12), securityname varchar2(100));

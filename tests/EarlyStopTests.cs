@@ -298,7 +298,9 @@ namespace dematInstructions.Tests
             DataSet loResult = new deminst().Payininstruction(loLdcommon, lcSlipbookfile, "12010900", "CDSL", gdExecution, "", "N", "", "A", 0);
 
             Assert.Null(loResult);
+            // Its subquery A has no filename column: the given SQL fails here as on Oracle.
             Assert.StartsWith("M0156 Error In Calling Procedure - ", loLdcommon.gcErrormessage);
+            Assert.Contains("a.filename", loLdcommon.gcErrormessage);
             Assert.Contains(" Error In Method : Payininstruction Line No : ", loLdcommon.gcErrormessage);
             Assert.Null(loLdcommon.gcConn);
         }

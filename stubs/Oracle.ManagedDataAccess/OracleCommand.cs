@@ -1,39 +1,39 @@
-// Stand-in for the Oracle client and server (ODP.NET) over SQLite, for running this project's SQL where
-// no Oracle server exists. This file: OracleCommand. It translates CommandText (SqlTranslator.cs), binds
-// the parameters and runs the statement on the connection's SQLite file, inside the connection's open
-// transaction if there is one.
+// Stand-in for ODP.NET over SQLite (see OracleConnection.cs). This file: OracleCommand, OracleDataAdapter
+// and ResultLoader, which builds the rows of a result.
 //
+// OracleCommand translates CommandText (SqlTranslator.cs), binds the parameters and runs the statement on
+// the connection's SQLite file, inside the connection's open transaction if there is one.
 // Binding: `:name` placeholders are matched to Parameters by position (the order in which the distinct
 // names first appear in the text; surplus parameters are ignored) unless BindByName is true, then by name
-// (with or without ':', case-insensitive). A placeholder left without a value raises ORA-01008.
-// Approximation: Oracle binds a repeated placeholder once per occurrence when binding by position; here
-// a repeated name takes one parameter.
-// Values: '' -> NULL; DateTime -> 'yyyy-MM-dd HH:mm:ss'; decimal -> long or double; bool -> 1/0.
-// ArrayBindCount = n: every array-valued parameter gives its i-th element to the i-th of n executions;
-// ExecuteNonQuery returns the total of rows affected.
-// ExecuteReader returns a reader over the result loaded into a DataTable (typed as Fill types it).
+// (with or without ':', case-insensitive). Approximation: Oracle binds a repeated placeholder once per
+// occurrence when binding by position; here a repeated name takes one parameter. A placeholder left
+// without a value raises "ORA-01008: not all variables bound" (an InvalidOperationException).
+// Values: '' -> NULL; DateTime -> 'yyyy-MM-dd HH:mm:ss'; decimal -> long or double; numbers bound with
+// OracleDbType Char or NChar -> text. ArrayBindCount = n: every array-valued parameter gives its i-th
+// element to the i-th of n executions; ExecuteNonQuery returns the total of rows affected.
+//
+// OracleDataAdapter fills a DataTable (opening a closed connection for the time, as DbDataAdapter does).
+// Column types of a filled table: a column's declared type where SQLite knows it (DATE -> DateTime;
+// NUMBER -> decimal, as Oracle gives; VARCHAR2, CHAR -> string). An expression column takes the storage
+// class of its values (integer or real -> decimal, text all in the stand-in's date form 'yyyy-MM-dd
+// HH:mm:ss' -> DateTime, anything else -> string) and is string when there are no values. A declared
+// column whose values do not fit its type (text in a NUMBER column) falls back to that rule.
+// Column names: unquoted names come back upper-case as in Oracle, quoted aliases as written; a repeated
+// name gets 1, 2... appended as ADO.NET does. Filling an existing table adds rows to it and matches the
+// columns by name, case-insensitively; result columns it lacks are added.
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
+using System.Linq;
 using Microsoft.Data.Sqlite;
 
 namespace Oracle.ManagedDataAccess.Client
 {
-    public class OracleCommand : DbCommand, ICloneable
+    public class OracleCommand : DbCommand
     {
-        string _commandText = "";
-        OracleConnection _connection;
-        OracleTransaction _transaction;
-        readonly OracleParameterCollection _parameters = new OracleParameterCollection();
-
         public OracleCommand() { }
-
-        public OracleCommand(string cmdText)
-        {
-            CommandText = cmdText;
-        }
 
         public OracleCommand(string cmdText, OracleConnection conn)
         {
@@ -45,11 +45,7 @@ namespace Oracle.ManagedDataAccess.Client
 
         public int ArrayBindCount { get; set; }
 
-        public override string CommandText
-        {
-            get => _commandText;
-            set => _commandText = value ?? "";
-        }
+        public override string CommandText { get; set; } = "";
 
         public override int CommandTimeout { get; set; }
 
@@ -59,219 +55,193 @@ namespace Oracle.ManagedDataAccess.Client
 
         public override UpdateRowSource UpdatedRowSource { get; set; } = UpdateRowSource.Both;
 
-        public new OracleConnection Connection
-        {
-            get => _connection;
-            set => _connection = value;
-        }
+        public new OracleConnection Connection { get; set; }
 
-        protected override DbConnection DbConnection
-        {
-            get => _connection;
-            set => _connection = (OracleConnection)value;
-        }
+        protected override DbConnection DbConnection { get => Connection; set => Connection = (OracleConnection)value; }
 
-        public new OracleTransaction Transaction
-        {
-            get => _transaction;
-            set => _transaction = value;
-        }
+        public new OracleTransaction Transaction { get; set; }
 
-        protected override DbTransaction DbTransaction
-        {
-            get => _transaction;
-            set => _transaction = (OracleTransaction)value;
-        }
+        protected override DbTransaction DbTransaction { get => Transaction; set => Transaction = (OracleTransaction)value; }
 
-        public new OracleParameterCollection Parameters => _parameters;
+        public new OracleParameterCollection Parameters { get; } = new OracleParameterCollection();
 
-        protected override DbParameterCollection DbParameterCollection => _parameters;
+        protected override DbParameterCollection DbParameterCollection => Parameters;
 
-        public new OracleParameter CreateParameter() => new OracleParameter();
-
-        protected override DbParameter CreateDbParameter() => CreateParameter();
+        protected override DbParameter CreateDbParameter() => new OracleParameter();
 
         public override void Cancel() { }
 
         public override void Prepare() { }
 
-        public object Clone()
-        {
-            var c = new OracleCommand(_commandText, _connection)
-            {
-                BindByName = BindByName, ArrayBindCount = ArrayBindCount, CommandType = CommandType,
-                CommandTimeout = CommandTimeout, Transaction = _transaction
-            };
-            foreach (var p in _parameters.Items) c.Parameters.Add((OracleParameter)p.Clone());
-            return c;
-        }
-
         public override int ExecuteNonQuery()
         {
-            var tr = Prepared();
-            int iterations = ArrayBindCount > 0 ? ArrayBindCount : 1;
+            var tr = Translated();
             int total = 0;
-            for (int i = 0; i < iterations; i++)
-            {
-                using (var cmd = SqliteCommandFor(tr, ArrayBindCount > 0 ? i : -1))
-                {
-                    try
-                    {
-                        int n = cmd.ExecuteNonQuery();
-                        if (n > 0) total += n;
-                        else if (iterations == 1) total = n;
-                    }
-                    catch (SqliteException ex)
-                    {
-                        throw OracleException.From(ex, tr.Sql);
-                    }
-                }
-            }
-            AfterExecute(tr.Sql);
+            for (int row = ArrayBindCount > 0 ? 0 : -1; row < ArrayBindCount; row++)
+                using (var cmd = SqliteCommandFor(tr, row))
+                    total += cmd.ExecuteNonQuery();
             return total;
         }
 
         public override object ExecuteScalar()
         {
-            using (var table = LoadTable(new DataTable()))
-            {
-                if (table.Columns.Count == 0 || table.Rows.Count == 0) return null;
-                return table.Rows[0][0];
-            }
-        }
-
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
-        {
             var table = LoadTable(new DataTable());
-            if ((behavior & CommandBehavior.CloseConnection) != 0) _connection.Close();
-            return table.CreateDataReader();
+            return table.Rows.Count == 0 ? null : table.Rows[0][0];
         }
 
-        // ------------------------------------------------------------ internals
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => LoadTable(new DataTable()).CreateDataReader();
 
-        /// <summary>Runs the statement and loads its rows into table (see ResultLoader for the typing).</summary>
-        internal DataTable LoadTable(DataTable table, bool acceptChanges = true, int startRecord = 0, int maxRecords = 0)
+        /// <summary>Runs the statement and adds its rows to table (see ResultLoader).</summary>
+        internal DataTable LoadTable(DataTable table)
         {
-            var tr = Prepared();
-            using (var cmd = SqliteCommandFor(tr, ArrayBindCount > 0 ? 0 : -1))
-            {
-                try
-                {
-                    using (var reader = cmd.ExecuteReader())
-                        ResultLoader.Load(reader, table, tr.QuotedNames, acceptChanges, startRecord, maxRecords);
-                }
-                catch (SqliteException ex)
-                {
-                    throw OracleException.From(ex, tr.Sql);
-                }
-            }
-            AfterExecute(tr.Sql);
+            var tr = Translated();
+            using (var cmd = SqliteCommandFor(tr, -1))
+            using (var reader = cmd.ExecuteReader())
+                ResultLoader.Load(reader, table, tr.QuotedNames);
             return table;
         }
 
-        internal int LoadInto(DataTable table, bool acceptChanges, int startRecord, int maxRecords)
+        TranslatedSql Translated()
         {
-            int before = table.Rows.Count;
-            LoadTable(table, acceptChanges, startRecord, maxRecords);
-            return table.Rows.Count - before;
+            if (Connection?.State != ConnectionState.Open) throw new InvalidOperationException("Connection must be open for this operation");
+            return SqlTranslator.Translate(CommandText, Connection.ColumnsOf);
         }
 
-        TranslatedSql Prepared()
+        /// <summary>The SQLite command for the statement, with the values of array row `row` (-1: the values as they are).</summary>
+        SqliteCommand SqliteCommandFor(TranslatedSql tr, int row)
         {
-            if (_connection == null) throw new InvalidOperationException("Connection must be open for this operation");
-            if (_connection.State != ConnectionState.Open) throw new InvalidOperationException("Connection must be open for this operation");
-            if (CommandType != CommandType.Text) throw new NotSupportedException("Only CommandType.Text is supported by the SQLite stand-in");
-            return SqlTranslator.Translate(_commandText, _connection.ColumnsOf);
-        }
-
-        void AfterExecute(string sql)
-        {
-            string head = sql.TrimStart().Split(new[] { ' ', '\t', '\r', '\n', '(' }, 2)[0].ToUpperInvariant();
-            if (head == "CREATE" || head == "ALTER" || head == "DROP") _connection.SchemaChanged();
-        }
-
-        SqliteCommand SqliteCommandFor(TranslatedSql tr, int arrayIndex)
-        {
-            var cmd = _connection.Sqlite.CreateCommand();
+            var cmd = Connection.Sqlite.CreateCommand();
             cmd.CommandText = tr.Sql;
-            cmd.Transaction = _connection.CurrentTransaction?.Sqlite;
-            cmd.CommandTimeout = CommandTimeout > 0 ? CommandTimeout : 30;
-            var items = _parameters.Items;
-            var missing = new List<string>();
+            cmd.Transaction = Connection.CurrentTransaction?.Sqlite;
             for (int i = 0; i < tr.BindNames.Count; i++)
             {
-                OracleParameter p = null;
-                if (BindByName)
-                {
-                    foreach (var candidate in items)
-                        if (string.Equals(OracleParameterCollection.Bare(candidate.ParameterName), tr.BindNames[i], StringComparison.OrdinalIgnoreCase))
-                        { p = candidate; break; }
-                }
-                else if (i < items.Count) p = items[i];
-                if (p == null) { missing.Add(tr.BindNames[i]); continue; }
-                cmd.Parameters.AddWithValue("@p" + i.ToString(CultureInfo.InvariantCulture), BindValue(p, arrayIndex));
-            }
-            if (missing.Count > 0)
-            {
-                cmd.Dispose();
-                throw new OracleException(1008, "ORA-01008: not all variables bound (" + string.Join(", ", missing) + ")", null);
+                int k = BindByName ? Parameters.IndexOf(tr.BindNames[i]) : i;
+                if (k < 0 || k >= Parameters.Count) throw new InvalidOperationException("ORA-01008: not all variables bound (" + tr.BindNames[i] + ")");
+                cmd.Parameters.AddWithValue(":" + tr.BindNames[i], BindValue(Parameters.Items[k], row));
             }
             return cmd;
         }
 
-        static object BindValue(OracleParameter p, int arrayIndex)
+        static object BindValue(OracleParameter p, int row)
         {
             object v = p.Value;
-            if (arrayIndex >= 0 && v is Array arr && !(v is byte[]) && !(v is char[]))
-                v = arrayIndex < arr.Length ? arr.GetValue(arrayIndex) : null;
-            v = Convert(v, p);
-            return v ?? DBNull.Value;
-        }
-
-        static object Convert(object v, OracleParameter p)
-        {
+            if (row >= 0 && v is Array array) v = row < array.Length ? array.GetValue(row) : null;
             switch (v)
             {
-                case null: return null;
-                case DBNull _: return null;
-                case string s:
-                    if (s.Length == 0) return null;
-                    if (p.OracleDbTypeSet && IsNumeric(p.OracleDbType) && double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double d))
-                        return Math.Floor(d) == d && Math.Abs(d) < 9e18 ? (object)(long)d : d;
-                    return s;
-                case char c: return c.ToString();
-                case char[] cs: return cs.Length == 0 ? null : new string(cs);
-                case DateTime dt: return dt.ToString(OracleFunctions.DateForm, CultureInfo.InvariantCulture);
-                case DateTimeOffset dto: return dto.LocalDateTime.ToString(OracleFunctions.DateForm, CultureInfo.InvariantCulture);
-                case bool b: return b ? 1L : 0L;
+                case null:
+                case DBNull _:
+                case string s when s.Length == 0:
+                    return DBNull.Value;
+                case DateTime d:
+                    return OracleFunctions.Text(d);
                 case decimal m:
-                    if (decimal.Truncate(m) == m && m >= long.MinValue && m <= long.MaxValue) return (long)m;
-                    return (double)m;
-                case byte[] bytes: return bytes;
-                case Enum e: return System.Convert.ToInt64(e, CultureInfo.InvariantCulture);
-                case float f: return (double)f;
-                case double _:
-                case long _:
-                case int _:
-                case short _:
-                case byte _:
-                case sbyte _:
-                case ushort _:
-                case uint _:
-                    if (p.OracleDbTypeSet && IsCharacter(p.OracleDbType)) return OracleFunctions.Text(v);
-                    return v;
-                case ulong u: return (double)u;
-                default: return System.Convert.ToString(v, CultureInfo.InvariantCulture);
+                    return decimal.Truncate(m) == m && Math.Abs(m) <= long.MaxValue ? (object)(long)m : (double)m;
+                default:
+                    return !(v is string) && (p.OracleDbType == OracleDbType.Char || p.OracleDbType == OracleDbType.NChar) ? OracleFunctions.Text(v) : v;
+            }
+        }
+    }
+
+    public sealed class OracleDataAdapter : DbDataAdapter
+    {
+        public OracleDataAdapter() { }
+
+        public OracleDataAdapter(OracleCommand selectCommand)
+        {
+            SelectCommand = selectCommand;
+        }
+
+        public OracleDataAdapter(string selectCommandText, OracleConnection selectConnection) : this(new OracleCommand(selectCommandText, selectConnection)) { }
+
+        public new OracleCommand SelectCommand
+        {
+            get => (OracleCommand)base.SelectCommand;
+            set => base.SelectCommand = value;
+        }
+
+        /// <summary>What Fill(DataTable) comes to: the rows are loaded by the command itself.</summary>
+        protected override int Fill(DataTable[] dataTables, int startRecord, int maxRecords, IDbCommand command, CommandBehavior behavior)
+        {
+            var cmd = (OracleCommand)command;
+            bool opened = cmd.Connection.State != ConnectionState.Open;
+            if (opened) cmd.Connection.Open();
+            try
+            {
+                int before = dataTables[0].Rows.Count;
+                return cmd.LoadTable(dataTables[0]).Rows.Count - before;
+            }
+            finally
+            {
+                if (opened) cmd.Connection.Close();
+            }
+        }
+    }
+
+    internal static class ResultLoader
+    {
+        public static void Load(SqliteDataReader reader, DataTable table, ISet<string> quotedNames)
+        {
+            int n = reader.FieldCount;
+            if (n == 0) return;
+            DataTable schema = reader.GetSchemaTable();
+            var rows = new List<object[]>();
+            while (reader.Read())
+            {
+                var values = new object[n];
+                for (int i = 0; i < n; i++) values[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                rows.Add(values);
+            }
+
+            var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var columns = new DataColumn[n];
+            for (int i = 0; i < n; i++)
+            {
+                string name = reader.GetName(i);
+                if (!quotedNames.Contains(name)) name = name.ToUpperInvariant();
+                string given = name;
+                for (int k = 1; !used.Add(name); k++) name = given + k.ToString(CultureInfo.InvariantCulture);
+
+                string declared = schema.Rows[i]["IsExpression"] is true ? "" : (schema.Rows[i]["DataTypeName"] as string ?? "").ToUpperInvariant();
+                Type type = TypeOf(declared, rows.Select(r => r[i]).Where(v => v != null).ToList());
+                foreach (var r in rows) r[i] = r[i] == null ? DBNull.Value : Value(r[i], type);
+                columns[i] = table.Columns.Contains(name) ? table.Columns[name] : table.Columns.Add(name, type);
+            }
+
+            foreach (var r in rows)
+            {
+                var values = new object[table.Columns.Count];
+                for (int i = 0; i < n; i++)
+                {
+                    Type target = columns[i].DataType;
+                    values[columns[i].Ordinal] = r[i] is DBNull || target.IsInstanceOfType(r[i]) ? r[i]
+                        : target == typeof(string) ? OracleFunctions.Text(r[i]) : Convert.ChangeType(r[i], target, CultureInfo.InvariantCulture);
+                }
+                table.LoadDataRow(values, true);
             }
         }
 
-        static bool IsNumeric(OracleDbType t) =>
-            t == OracleDbType.Int16 || t == OracleDbType.Int32 || t == OracleDbType.Int64 || t == OracleDbType.Decimal ||
-            t == OracleDbType.Double || t == OracleDbType.Single || t == OracleDbType.BinaryDouble || t == OracleDbType.BinaryFloat ||
-            t == OracleDbType.Byte;
+        static Type TypeOf(string declared, List<object> values)
+        {
+            bool date = declared.Contains("DATE"), number = declared.Contains("NUM");
+            if (date && values.All(v => OracleFunctions.TryDate(v, out _))) return typeof(DateTime);
+            if (number && values.All(v => Value(v, typeof(decimal)) != null)) return typeof(decimal);
+            if (declared.Length > 0 && !date && !number || values.Count == 0) return typeof(string);
+            if (values.All(v => v is long || v is double)) return typeof(decimal);
+            return values.All(v => OracleFunctions.TryDate(v, out _)) ? typeof(DateTime) : typeof(string);
+        }
 
-        static bool IsCharacter(OracleDbType t) =>
-            t == OracleDbType.Char || t == OracleDbType.NChar || t == OracleDbType.Varchar2 || t == OracleDbType.NVarchar2 ||
-            t == OracleDbType.Clob || t == OracleDbType.NClob || t == OracleDbType.Long;
+        /// <summary>A SQLite value (long, double or string) as a value of type t (string, DateTime or decimal), or null when it is not one.</summary>
+        static object Value(object v, Type t)
+        {
+            if (t == typeof(string)) return OracleFunctions.Text(v);
+            if (t == typeof(DateTime)) return OracleFunctions.TryDate(v, out DateTime d) ? d : (object)null;
+            switch (v)
+            {
+                case long l: return (decimal)l;
+                case double x when Math.Abs(x) < 7.9e28: return (decimal)x;
+                case string s when decimal.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal m): return m;
+                default: return null;
+            }
+        }
     }
 }
