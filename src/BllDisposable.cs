@@ -7,17 +7,15 @@ namespace BLL
     /// </summary>
     public class BllDisposable : IDisposable
     {
-        private bool llDisposed;
-
         public void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>Releases what a business class holds; the base holds nothing.</summary>
         protected virtual void Dispose(bool tlDisposing)
         {
-            llDisposed = true;
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Text.RegularExpressions;
-using Oracle.ManagedDataAccess.Client;
 using Xunit;
 
 namespace dematInstructions.Tests
