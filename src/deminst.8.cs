@@ -88,6 +88,7 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                     // "64", whatever the status.
                     string ccategory = "54";
                     string _31chars = "".PadLeft(13, ' ');
+                    lcRenumberedno = string.Empty;
                     switch (System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_dptype"]).Trim()) {
                         case "CDSL":
                             if (System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_instatus"]).Trim() == "17" || System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_instatus"]).Trim() == "43" || System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_instatus"]).Trim() == "66") {
@@ -118,10 +119,6 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                                         lcRenumberedno = loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lnInstructionId;
                                     }
 
-                                    // lcRenumberedno is declared outside the loop. A value set
-                                    // here stays in place for later rows that do not pass through
-                                    // this branch, and it is appended to their reason code as
-                                    // well.
                                     lctransferreasoncode = ccategory + loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lnInstructionId;
 
                                     break;

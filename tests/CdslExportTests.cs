@@ -78,6 +78,23 @@ namespace dematInstructions.Tests
         }
 
         [Fact]
+        public void Cdslexport_ends_each_record_with_its_own_instruction_number_after_a_renumbered_row()
+        {
+            TestDatabase loDb = new TestDatabase();
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
+            DataTable loRows = Cdslexportrows();
+            loRows.Rows[0]["poatonbfc_intno"] = "12";
+            loRows.Rows.Add(200d, "NSDL", "17", "1003", "1", 346, "IN30012345678901", "IN300123", "45678901", "1201090000012345", "INE002A01018");
+
+            DataTable loResult = new deminst().cdslexport("", loRows, gdExecution, 0, "", loDb.Folder, gcDpcode, loLdcommon, 0, "", "", 0);
+
+            Assert.True(loResult != null, loLdcommon.gcErrormessage);
+            string[] laLines = File.ReadAllLines(Convert.ToString(loResult.Rows[loResult.Rows.Count - 1]["filename"]));
+            Assert.EndsWith("I4001" + "542425012" + "2425012" + "XX", laLines[1]);
+            Assert.EndsWith("I6003" + "1003" + "XX", laLines[2]);
+        }
+
+        [Fact]
         public void Cdslinternaldpexport_writes_the_DREM_header_and_lines_in_account_order()
         {
             TestDatabase loDb = new TestDatabase();
