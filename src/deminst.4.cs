@@ -53,13 +53,13 @@ namespace dematInstructions
                         {
                             lcBranchno = "(";
                             lcSubbranchno = "(";
-                            // Builds a quoted list from gaSubbranchho and stops at the first blank
-                            // entry after the current one. The same list is written for both
-                            // branch and sub-branch.
+                            // Builds a quoted, comma-separated list from gaSubbranchho, closed at
+                            // the first blank entry after the current one or at the last entry.
+                            // The same list is written for both branch and sub-branch.
                             for (int lnTempcount = 0; lnTempcount <= loLdcommon.gaSubbranchho.Length - 1; lnTempcount++)
                             {
-                                lcBranchno = lcBranchno + "'" + Quoteescape(loLdcommon.gaSubbranchho[lnTempcount]) + "',";
-                                lcSubbranchno = lcSubbranchno + "'" + Quoteescape(loLdcommon.gaSubbranchho[lnTempcount]) + "',";
+                                lcBranchno = lcBranchno + "'" + Quoteescape(loLdcommon.gaSubbranchho[lnTempcount]) + "'";
+                                lcSubbranchno = lcSubbranchno + "'" + Quoteescape(loLdcommon.gaSubbranchho[lnTempcount]) + "'";
                                 if (lnTempcount + 1 <= loLdcommon.gaSubbranchho.Length - 1)
                                 {
                                     if (loLdcommon.gaSubbranchho[lnTempcount + 1].Trim() != string.Empty)
@@ -74,6 +74,11 @@ namespace dematInstructions
                                         break;
                                     }
                                 }
+                                else
+                                {
+                                    lcBranchno = lcBranchno + ")";
+                                    lcSubbranchno = lcSubbranchno + ")";
+                                }
                             }
                             // The first filter flag set, in the order tested below, decides which
                             // column the sub-branch codes are matched against.
@@ -85,43 +90,47 @@ namespace dematInstructions
                                 {
                                     if (loLdcommon.gnFamilyfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " branch_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "' or ";
+                                        lcBranchno = lcBranchno + " branch_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnSubFamilyfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " sub_branchor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "' or ";
+                                        lcBranchno = lcBranchno + " sub_branchor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnDealerfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " dealer_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "' or ";
+                                        lcBranchno = lcBranchno + " dealer_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnCurDealerfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " cur_dealercode='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "' or ";
+                                        lcBranchno = lcBranchno + " cur_dealercode='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnTeamleaderfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " team_leadercode='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "' or ";
+                                        lcBranchno = lcBranchno + " team_leadercode='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnIntroducerfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " introducer_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "' or ";
+                                        lcBranchno = lcBranchno + " introducer_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else
                                     {
-                                        lcBranchno = lcBranchno + " relationship_mgror='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "' or ";
+                                        lcBranchno = lcBranchno + " relationship_mgror='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     if (lnTempcount2 + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                     {
                                         if (loLdcommon.gaSubbranchcode[lnTempcount2 + 1].Trim() != string.Empty)
                                         {
-                                            lcBranchno = lcBranchno + ",";
+                                            lcBranchno = lcBranchno + " or";
                                         }
                                         else
                                         {
                                             lcBranchno = lcBranchno + ")";
                                             break;
                                         }
+                                    }
+                                    else
+                                    {
+                                        lcBranchno = lcBranchno + ")";
                                     }
                                 }
                             }
@@ -462,10 +471,10 @@ namespace dematInstructions
                 drlist = loSlipcodelist.Select("client1='" + Quoteescape(tcDepository) + "' and exchangecode='" + Quoteescape(tcExchangecode) + "'");
                 for (int kk = 0; kk <= drlist.Length - 1; kk++)
                 {
-                    // Takes the first matching series whose last slip number plus its execution
-                    // series still fits under upslipnumber. Only one series is advanced, because
-                    // of the break below. If none has room, lnInitial stays 0.
-                    if (Convert.ToInt32(drlist[kk]["lastslipnumber"]) + Convert.ToInt64(drlist[kk]["executionseries"]) <= Convert.ToInt64(drlist[kk]["upslipnumber"]))
+                    // Takes the first matching series whose next number (execution series plus
+                    // last slip number plus one) does not exceed upslipnumber. Only one series is
+                    // advanced, because of the break below. If none has room, lnInitial stays 0.
+                    if (Convert.ToInt32(drlist[kk]["lastslipnumber"]) + Convert.ToInt64(drlist[kk]["executionseries"]) < Convert.ToInt64(drlist[kk]["upslipnumber"]))
                     {
                         loCmd.CommandType = CommandType.Text;
                         loTrans = null;
@@ -477,7 +486,7 @@ namespace dematInstructions
                         loCmd.CommandText = "update upservice set lastslipnumber =:lastslipnumber";
                         loCmd.CommandText = loCmd.CommandText + " where firmnumber =:firmnumber and downloadtype ='SLIPRANGE'";
                         loCmd.CommandText = loCmd.CommandText + " and client1 =:client1 and exchangecode =:exchangecode";
-                        OracleParameter loLastslipnumber = loCmd.Parameters.Add("lastslipnumber", Convert.ToInt32((loSlipcodelist.Rows[kk]["lastslipnumber"])) + 1);
+                        OracleParameter loLastslipnumber = loCmd.Parameters.Add("lastslipnumber", Convert.ToInt32((drlist[kk]["lastslipnumber"])) + 1);
                         loCmd.Parameters.Add("firmnumber", (object)loLdcommon.gcFirmnumber);
                         OracleParameter loClient1 = loCmd.Parameters.Add("client1", drlist[kk]["client1"]);
                         OracleParameter loExchangecode = loCmd.Parameters.Add("exchangecode", drlist[kk]["exchangecode"]);
@@ -488,12 +497,12 @@ namespace dematInstructions
 
                         // Keeps the in-memory row in step with the value just written, so the
                         // value computed next uses the reserved number.
-                        loSlipcodelist.Rows[kk]["lastslipnumber"] = Convert.ToInt32(loSlipcodelist.Rows[kk]["lastslipnumber"]) + 1;
+                        drlist[kk]["lastslipnumber"] = Convert.ToInt32(drlist[kk]["lastslipnumber"]) + 1;
 
                         // The magic number is the series base plus the newly reserved slip number.
                         // For example, executionseries 1000 with lastslipnumber going from 41 to
                         // 42 gives 1042.
-                        lnInitial = Convert.ToInt64(loSlipcodelist.Rows[kk]["executionseries"]) + Convert.ToInt32(loSlipcodelist.Rows[kk]["lastslipnumber"]);
+                        lnInitial = Convert.ToInt64(drlist[kk]["executionseries"]) + Convert.ToInt32(drlist[kk]["lastslipnumber"]);
                         break;
 
                     }
@@ -629,7 +638,7 @@ namespace dematInstructions
             {
                 // Runs after every return, including early ones, and leaves loLdcommon with no
                 // connection or adapter.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

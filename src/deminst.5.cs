@@ -28,7 +28,7 @@ namespace dematInstructions
             DataTable loInstructionxmltable = new DataTable();
             DataTable loSetuptable = new DataTable();
             DataTable loSlipbooktable = new DataTable();
-            OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
+            using OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
             OracleTransaction loTrans = null;
             try
             {
@@ -67,10 +67,10 @@ namespace dematInstructions
                         if (loLdcommon.gnSubho == 1)
                         {
                             lcCondition = " and tbl_02830.f_00200 in (";
-                            lcCondBentoclientquery = " and tbl_02830.f_00200 in (";
+                            lcCondBentoclientquery = " and tbl_03265.f_00200 in (";
                             // Builds an IN list of sub-branch codes. The list stops at the first
-                            // blank entry, which also closes the parenthesis, so blank trailing
-                            // slots in gaSubbranchho are ignored.
+                            // blank entry or at the last entry, either of which closes the
+                            // parenthesis, so blank trailing slots in gaSubbranchho are ignored.
                             for (int lnLevel = 0; lnLevel <= loLdcommon.gaSubbranchho.Length - 1; lnLevel++)
                             {
                                 lcCondition = lcCondition + " '" + EscapeSqlLiteral(loLdcommon.gaSubbranchho[lnLevel]) + "'";
@@ -89,6 +89,11 @@ namespace dematInstructions
                                         lcCondBentoclientquery = lcCondBentoclientquery + ")";
                                         break;
                                     }
+                                }
+                                else
+                                {
+                                    lcCondition = lcCondition + ")";
+                                    lcCondBentoclientquery = lcCondBentoclientquery + ")";
                                 }
                             }
 
@@ -130,8 +135,8 @@ namespace dematInstructions
                                         lcCondition = lcCondition + " '" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnLevel]) + "'";
                                     }
 
-                                    // As with the branch list, the first blank code ends the
-                                    // f_scheme list and closes its parenthesis.
+                                    // As with the branch list, the first blank code or the last
+                                    // code ends the f_scheme list and closes its parenthesis.
                                     if (lnLevel + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                     {
 
@@ -144,6 +149,10 @@ namespace dematInstructions
                                             lcCondition = lcCondition + ")";
                                             break;
                                         }
+                                    }
+                                    else
+                                    {
+                                        lcCondition = lcCondition + ")";
                                     }
                                 }
                             }
@@ -239,6 +248,7 @@ namespace dematInstructions
                 List<Int64> laLast_no = new List<Int64>();
                 List<string> laSlip_no = new List<string>();
                 int lnNoofinstructions = 0;
+                Dictionary<DataRow, int> laNoofinstructions = new Dictionary<DataRow, int>();
                 // These values from the first row are the baseline for detecting a change of
                 // company, DP, or the F_52900/F_52950 pair while walking the rows.
                 string lccompanycode = Convert.ToString(loInstructionxmltable.Rows[0]["F_00200"]);
@@ -275,8 +285,9 @@ namespace dematInstructions
                     laSerial.Add(Convert.ToInt64(loInstructionxmltable.Rows[lnRows]["F_70002"]));
                     laLast_no.Add(Convert.ToInt64(loInstructionxmltable.Rows[lnRows]["SVC_BNK_SLIP"]));
 
-                    // The slip book is looked up by the row's F_00400 and P_00400.
-                    DataRow SlipNo = loSlipbooktable.Rows.Find(new object[] { loInstructionxmltable.Rows[lnRows]["F_00400"], loInstructionxmltable.Rows[lnRows]["P_00400"] });
+                    // The slip book is looked up by the row's P_00400 and F_00400, in the order
+                    // of its primary key.
+                    DataRow SlipNo = loSlipbooktable.Rows.Find(new object[] { loInstructionxmltable.Rows[lnRows]["P_00400"], loInstructionxmltable.Rows[lnRows]["F_00400"] });
                     if (SlipNo != null)
                     {
                         laFolio_no.Add(Convert.ToInt64(SlipNo["F_00425"]));
@@ -289,9 +300,9 @@ namespace dematInstructions
                         loInstructionxmltable.Rows[lnRows]["F_00390"] = SlipNo["F_00390"];
 
 
-                        // The baseline moves only when clubbing. lnNoofinstructions is not reset
-                        // on a group change, so a new group keeps filling the folio that is
-                        // currently open.
+                        // The baseline moves only when clubbing. The count of instructions on a
+                        // folio is kept per slip book, so a group of the same book keeps filling
+                        // that book's open folio.
                         if (lccompanycode != Convert.ToString(loInstructionxmltable.Rows[lnRows]["F_00200"]) ||
                           lcDptype != Convert.ToString(loInstructionxmltable.Rows[lnRows]["F_00400"]) ||
                           lcDpcode != Convert.ToString(loInstructionxmltable.Rows[lnRows]["P_00400"]) ||
@@ -307,10 +318,12 @@ namespace dematInstructions
                                 lccommBen = Convert.ToString(loInstructionxmltable.Rows[lnRows]["F_52950"]);
                             }
                         }
+                        laNoofinstructions.TryGetValue(SlipNo, out lnNoofinstructions);
                         lnNoofinstructions = lnNoofinstructions + 1;
 
-                        // The folio advances once F_00460 instructions have used it. Example:
-                        // F_00460 = 3 and F_00425 = 10 gives rows 1–3 folio 10 and row 4 folio 11.
+                        // The folio advances once F_00460 instructions of its own slip book have
+                        // used it. Example: F_00460 = 3 and F_00425 = 10 gives rows 1–3 folio 10
+                        // and row 4 folio 11.
                         // A value of 0 or 1 advances the folio after every row. The change is made
                         // in loSlipbooktable, which is returned to the caller.
                         if (lnNoofinstructions >= Convert.ToInt32(SlipNo["F_00460"]))
@@ -318,6 +331,7 @@ namespace dematInstructions
                             SlipNo["F_00425"] = Convert.ToInt64(SlipNo["F_00425"]) + 1;
                             lnNoofinstructions = 0;
                         }
+                        laNoofinstructions[SlipNo] = lnNoofinstructions;
                     }
                     else
                     {
@@ -611,14 +625,13 @@ namespace dematInstructions
                 int line = 0;
                 // Tries to recover a line number from the stack trace. It is set only when a "p"
                 // followed by five digits occurs past the start of the trace, and is then taken
-                // from the text after "line". Otherwise 0 is reported.
+                // from the digits after ":line ". Otherwise 0 is reported.
                 if (System.Text.RegularExpressions.Regex.IsMatch(ex.StackTrace, "p[0-9]{5}"))
                 {
                     if (Microsoft.VisualBasic.Conversion.Val(System.Text.RegularExpressions.Regex.Match(ex.StackTrace, "p[0-9]{5}").Index) > 0)
                     {
-                        // The +6 skips the word "line" and the two characters after it before
-                        // parsing.
-                        line = System.Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf("line", 0) + 6));
+                        // The +6 skips ":line " and only the digits after it are parsed.
+                        Int32.TryParse(new string(ex.StackTrace.Substring(ex.StackTrace.IndexOf(":line ", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out line);
                     }
                 }
                 loLdcommon.gcErrormessage = StringLookup.GetString(48896) + ex.Message + Environment.NewLine + "Module -->" + System.Reflection.MethodBase.GetCurrentMethod().Name + "Line -->" + line;

@@ -98,18 +98,23 @@ namespace dematInstructions.Tests
         }
 
         [Fact]
-        public void BentoclientInstruction_with_the_date_outside_the_setup_range_returns_null_with_setup_date_not_defined()
+        public void BentoclientInstruction_with_the_date_outside_the_setup_range_returns_null_with_setup_date_not_defined_also_when_called_again()
         {
             TestDatabase loDb = new TestDatabase();
             Setup(loDb);
             Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
 
-            DataSet loResult = new deminst().BentoclientInstruction(loLdcommon, new Ldmasters.ldclasslibrary(), "IN300001", "NSDL", "NSE", new DateTime(2025, 4, 1),
-                false, "", "", new LdAddon.ldclasslibrary(), 0, 1, 0, 0);
+            // The second call, on a new connection, finds the session's adapter let go by the first.
+            for (int lnCall = 1; lnCall <= 2; lnCall++)
+            {
+                loLdcommon.gcConn ??= loDb.Open();
+                DataSet loResult = new deminst().BentoclientInstruction(loLdcommon, new Ldmasters.ldclasslibrary(), "IN300001", "NSDL", "NSE", new DateTime(2025, 4, 1),
+                    false, "", "", new LdAddon.ldclasslibrary(), 0, 1, 0, 0);
 
-            Assert.Null(loResult);
-            Assert.Equal("Setup date not defined for instruction date given", loLdcommon.gcErrormessage);
-            Assert.Null(loLdcommon.gcConn);
+                Assert.Null(loResult);
+                Assert.Equal("Setup date not defined for instruction date given", loLdcommon.gcErrormessage);
+                Assert.Null(loLdcommon.gcConn);
+            }
         }
 
         [Fact]
@@ -156,16 +161,14 @@ namespace dematInstructions.Tests
             {
                 loInstructions.Columns.Add(lcColumn, typeof(long));
             }
-            // DP type and DP code are given the same value, so the slip book is found whichever
-            // order the lookup puts them in.
-            loInstructions.Rows.Add("C1", "IN300001", "IN300001", "", "", "", 0L, 7L, 0L);
+            loInstructions.Rows.Add("C1", "NSDL", "IN300001", "", "", "", 0L, 7L, 0L);
             DataTable loSlipbooks = new DataTable("slipbooks");
             loSlipbooks.Columns.Add("P_00400", typeof(string));
             loSlipbooks.Columns.Add("F_00400", typeof(string));
             loSlipbooks.Columns.Add("F_00425", typeof(long));
             loSlipbooks.Columns.Add("F_00390", typeof(string));
             loSlipbooks.Columns.Add("F_00460", typeof(int));
-            loSlipbooks.Rows.Add("IN300001", "IN300001", 10L, "A", 3);
+            loSlipbooks.Rows.Add("IN300001", "NSDL", 10L, "A", 3);
             string lcInstructionfile = Xmlfile(loDb, "instructions.xml", loInstructions);
             string lcSlipbookfile = Xmlfile(loDb, "slipbooks.xml", loSlipbooks);
             Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
