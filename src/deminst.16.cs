@@ -289,10 +289,8 @@ namespace dematInstructions
                         lcQty = lcQty.PadLeft(13, '0');
                         lcRefnumber = Convert.ToString(ldtXmlTable.Rows[k]["filler_13"]).Trim().PadRight(16, ' ');
 
-                        // Mode 0 buffers one line per row. The other mode adds
-                        // lcLineForOneDelivery before rebuilding it, so each row also adds the
-                        // line left over from the previous row, starting with an empty string on
-                        // the first row.
+                        // Both modes buffer one line per row; direct export appends the origin
+                        // field.
                         if (tnDirectexport == 0)
                         {
                             lcLineForOneDelivery = StringLookup.Get(183847) +
@@ -308,8 +306,6 @@ namespace dematInstructions
                         {
                             lcOrgdp = StringLookup.Get(183923);
 
-                            lstDel.Add(lcLineForOneDelivery);
-
                             lcLineForOneDelivery = StringLookup.Get(183847) +
                                     (lcTransactioncode == "C" ? StringLookup.Get(183858) : StringLookup.Get(155497)) +
                                     lcTempDelivIdBenfOrg + lcTempDelivId +
@@ -321,19 +317,21 @@ namespace dematInstructions
                         }
                     }
 
-                    // Closes the last group after the loop. It uses the same count-first layout as
-                    // the group-change block but builds the header from different leading fields.
-                    if (tnDirectexport == 1)
-                    { swstreamwriter.WriteLine(tcDpCode.Substring(2, 6) + loLdcommon.gcUserid.Trim().PadLeft(6, ' ') + lstDel.Count.ToString().PadLeft(5, '0')); }
-                    else
-                    { swstreamwriter.WriteLine(tcDpCode.Substring(2, 6) + "DEPPC " + lstDel.Count.ToString().PadLeft(5, '0')); }
-
-                    foreach (string item in lstDel)
-                    {
-                        swstreamwriter.WriteLine(item);
-                    }
+                    // Closes the last group after the loop, with the same header as the
+                    // group-change block. With no rows no file was opened.
                     if (swstreamwriter != null)
+                    {
+                        if (tnDirectexport == 1)
+                        { swstreamwriter.WriteLine(StringLookup.Get(179849) + tcDpCode.Substring(2, 6) + loLdcommon.gcUserid.Trim().PadLeft(6, ' ') + lstDel.Count.ToString().PadLeft(5, '0')); }
+                        else
+                        { swstreamwriter.WriteLine(StringLookup.Get(179849) + tcDpCode.Substring(2, 6) + "DEPPC " + lstDel.Count.ToString().PadLeft(5, '0')); }
+
+                        foreach (string item in lstDel)
+                        {
+                            swstreamwriter.WriteLine(item);
+                        }
                         swstreamwriter.Close();
+                    }
                 }
                 else
                 {
@@ -465,7 +463,7 @@ namespace dematInstructions
                             lnTotalDebit = 0;
                             // This command is created for every row but used only on the first
                             // one.
-                            OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
+                            using OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
                             OracleTransaction loTransaction = null;
                             lnTempHolder = 0;
                             lcSlipbookNumbe = "";
@@ -482,6 +480,7 @@ namespace dematInstructions
                                 {
                                     ldrSlip[bs][StringLookup.Get(1668)] = Convert.ToInt32(ldrSlip[bs][StringLookup.Get(1668)]) + 1;
                                     loCommand.CommandType = CommandType.Text;
+                                    loCommand.Parameters.Clear();
                                     loTransaction = null;
                                     loTransaction = loLdcommon.gcConn.BeginTransaction();
                                     loCommand.Transaction = loTransaction;
@@ -494,8 +493,9 @@ namespace dematInstructions
                                     loCommand.Parameters.Add(StringLookup.Get(2459), ldrSlip[bs][StringLookup.Get(2478)]);
                                     loCommand.Parameters.Add(StringLookup.Get(2501), ldrSlip[bs][StringLookup.Get(2520)]);
                                     loCommand.Parameters.Add(StringLookup.Get(2539), ldrSlip[bs][StringLookup.Get(2558)]);
-                                    loCommand.ExecuteNonQuery();
-                                    loTransaction.Commit();
+                                    try { loCommand.ExecuteNonQuery(); loTransaction.Commit(); }
+                                    catch { loTransaction.Rollback(); throw; }
+                                    finally { loTransaction.Dispose(); }
                                     if (bh == 0)
                                     {
                                         // The transaction number is the slip row's base value plus
@@ -539,19 +539,22 @@ namespace dematInstructions
                             lcLineForOneDelivery = lnTransactionnumber.ToString().PadLeft(7, '0') + StringLookup.Get(183959) + lnTotalQty.ToString().PadLeft(12, '0') + StringLookup.Get(184127) + lnTotalQty.ToString().PadLeft(12, '0') + StringLookup.Get(155490);
                             lstDel.Add(lcLineForOneDelivery);
                         }
-                        swstreamwriter.WriteLine(StringLookup.Get(155428));
-                        DataRow[] ldrExchTotal = null;
-                        // Repeats the exchange parameter lookup for the firm of the last group,
-                        // whose header is written here.
-                        ldrExchTotal = ldtExchparm.Select("ccontrol_code='" + loLdcommon.gcFirmnumber + "' and FIRM_NUMBER='" + lcFirmnumber + "' and CFINYEAR='" + loLdcommon.gcFinancialyear + "'");
-                        swstreamwriter.WriteLine(lnTransactionnumber.ToString().PadLeft(7, '0') + StringLookup.Get(155433) + Convert.ToString(ldrExchTotal[0][StringLookup.Get(183944)]).Trim() + lnCountTotDelivery.ToString().PadLeft(5, '0') + StringLookup.Get(83334));
-                        foreach (string item in lstDel)
-                        {
-                            swstreamwriter.WriteLine(item);
-                        }
-                        swstreamwriter.WriteLine(StringLookup.Get(155428));
+                        // With no rows no file was opened.
                         if (swstreamwriter != null)
+                        {
+                            swstreamwriter.WriteLine(StringLookup.Get(155428));
+                            DataRow[] ldrExchTotal = null;
+                            // Repeats the exchange parameter lookup for the firm of the last group,
+                            // whose header is written here.
+                            ldrExchTotal = ldtExchparm.Select("ccontrol_code='" + loLdcommon.gcFirmnumber + "' and FIRM_NUMBER='" + lcFirmnumber + "' and CFINYEAR='" + loLdcommon.gcFinancialyear + "'");
+                            swstreamwriter.WriteLine(lnTransactionnumber.ToString().PadLeft(7, '0') + StringLookup.Get(155433) + Convert.ToString(ldrExchTotal[0][StringLookup.Get(183944)]).Trim() + lnCountTotDelivery.ToString().PadLeft(5, '0') + StringLookup.Get(83334));
+                            foreach (string item in lstDel)
+                            {
+                                swstreamwriter.WriteLine(item);
+                            }
+                            swstreamwriter.WriteLine(StringLookup.Get(155428));
                             swstreamwriter.Close();
+                        }
                     }
                     else if (tcDpCode == "IN303248" || (tcDpCode == "IN303892") || (tcDpCode == "IN304060") || (tcDpCode == "IN261034") || (tcDpCode == "IN218181") || (tcDpCode == StringLookup.Get(184965)) || (tcDpCode == StringLookup.Get(184982)) || tcDpCode.Contains("CDSL") && tnDirectexport == 1)
                     {
@@ -575,8 +578,9 @@ namespace dematInstructions
                                             ddt.Rows.Add(ldr5);
                                             swstreamwriter = new StreamWriter(lcFilename);
                                             // Unlike the other layouts, the header flag is raised
-                                            // as soon as a file opens, so a header is written even
-                                            // before any detail exists.
+                                            // as soon as a file opens (here and at each group
+                                            // change), so a header is written even before any
+                                            // detail exists.
                                             llHeaderPending = true;
                                             lnTransactionnumber = 1;
                                         }
@@ -611,6 +615,7 @@ namespace dematInstructions
                                 ldr6["CFILENAME"] = lcFilename;
                                 ddt.Rows.Add(ldr6);
                                 swstreamwriter = new StreamWriter(lcFilename);
+                                llHeaderPending = true;
                                 lnTotalQty = 0;
                             }
 
@@ -685,7 +690,7 @@ namespace dematInstructions
                             {
                                 for (int ca = 0; ca <= ldrSlip.Length - 1; ca++)
                                 {
-                                    OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
+                                    using OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
                                     OracleTransaction loTransaction = null;
                                     ldrSlip[ca][StringLookup.Get(1668)] = Convert.ToInt32(ldrSlip[ca][StringLookup.Get(1668)]) + 1;
                                     loCommand.CommandType = CommandType.Text;
@@ -701,8 +706,9 @@ namespace dematInstructions
                                     loCommand.Parameters.Add(StringLookup.Get(2459), ldrSlip[ca][StringLookup.Get(2478)]);
                                     loCommand.Parameters.Add(StringLookup.Get(2501), ldrSlip[ca][StringLookup.Get(2520)]);
                                     loCommand.Parameters.Add(StringLookup.Get(2539), ldrSlip[ca][StringLookup.Get(2558)]);
-                                    loCommand.ExecuteNonQuery();
-                                    loTransaction.Commit();
+                                    try { loCommand.ExecuteNonQuery(); loTransaction.Commit(); }
+                                    catch { loTransaction.Rollback(); throw; }
+                                    finally { loTransaction.Dispose(); }
                                     if (bu == 0)
                                     {
                                         lnTransactionnumber = Convert.ToInt64(ldrSlip[ca][StringLookup.Get(1679)]) + Convert.ToInt32(ldrSlip[ca][StringLookup.Get(1668)]);
@@ -920,11 +926,10 @@ namespace dematInstructions
                                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open) loLdcommon.gcConn.Close();
                                 return null;
                             }
-                            // Unlike the other layouts, this counter is not incremented here.
-                            // Every row uses base plus the stored counter, so each line carries
-                            // the same slip reference until the counter changes elsewhere.
-                            lnTransactionnumber = Convert.ToInt32(ldrSlip[0][StringLookup.Get(1679)]) + Convert.ToInt32(ldrSlip[0][StringLookup.Get(1668)]);
-                            lnSlipNumber = Convert.ToInt32(ldrSlip[0][StringLookup.Get(1668)]);
+                            // The stored counter is advanced for every row, so each line carries
+                            // its own slip reference: base plus the advanced counter.
+                            lnTransactionnumber = Convert.ToInt32(ldrSlip[0][StringLookup.Get(1679)]) + Convert.ToInt32(ldrSlip[0][StringLookup.Get(1668)]) + 1;
+                            lnSlipNumber = Convert.ToInt32(ldrSlip[0][StringLookup.Get(1668)]) + 1;
                             lnBalanceType = 1;
                             llHeaderPending = true;
                             if (lcTransactioncode == "A")
@@ -939,20 +944,20 @@ namespace dematInstructions
                             {
                                 lcSlipReference = StringLookup.Get(185401) + Convert.ToString(ldrExch[0][StringLookup.Get(183759)]).Trim() + lnTransactionnumber.ToString().PadLeft(5, '0');
                             }
-                            // Always uses the firm number from the first exchange parameter row,
-                            // not the row matched for this group.
-                            lcLineForOneDelivery = Convert.ToString(ldtExchparm.Rows[0]["firm_number"]).Trim().PadLeft(8, '0') +
+                            // Uses the firm number of the exchange parameter row matched for this
+                            // group.
+                            lcLineForOneDelivery = Convert.ToString(ldrExch[0]["firm_number"]).Trim().PadLeft(8, '0') +
                                     Convert.ToString(ldtXmlTable.Rows[ce]["filler_0"]).Trim().PadRight(12, ' ') +
                                     Convert.ToString(ldtXmlTable.Rows[ce]["filler_12"]).Trim().PadLeft(12, ' ') + StringLookup.Get(155490) +
                                     Convert.ToString(lnTransactioncode).Trim() + Convert.ToString(lcTempDelivId).Trim() +
                                     tdExecutiondate.ToString(StringLookup.Get(185404)) + lcSlipReference + "";
                             lstDel.Add(lcLineForOneDelivery);
-                            // Writes back the counter value read above unchanged, one committed
-                            // transaction per slip row.
+                            // Writes back the advanced counter, one committed transaction per
+                            // slip row.
                             for (int ck = 0; ck <= ldrSlip.Length - 1; ck++)
                             {
                                 ldrSlip[ck][StringLookup.Get(1668)] = lnSlipNumber;
-                                OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
+                                using OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
                                 OracleTransaction loTransaction = null;
                                 loCommand.CommandType = CommandType.Text;
                                 loTransaction = null;
@@ -967,13 +972,20 @@ namespace dematInstructions
                                 loCommand.Parameters.Add(StringLookup.Get(2459), ldrSlip[ck][StringLookup.Get(2478)]);
                                 loCommand.Parameters.Add(StringLookup.Get(2501), ldrSlip[ck][StringLookup.Get(2520)]);
                                 loCommand.Parameters.Add(StringLookup.Get(2539), ldrSlip[ck][StringLookup.Get(2558)]);
-                                loCommand.ExecuteNonQuery();
-                                loTransaction.Commit();
+                                try { loCommand.ExecuteNonQuery(); loTransaction.Commit(); }
+                                catch { loTransaction.Rollback(); throw; }
+                                finally { loTransaction.Dispose(); }
                             }
-                            // The writer is closed after every row, but the lines stay in lstDel;
-                            // only the key-change block writes them.
-                            if (swstreamwriter != null)
-                                swstreamwriter.Close();
+                        }
+                        // The key-change block writes each finished group; the last group's lines
+                        // are written here.
+                        if (swstreamwriter != null)
+                        {
+                            foreach (string item in lstDel)
+                            {
+                                swstreamwriter.WriteLine(item);
+                            }
+                            swstreamwriter.Close();
                         }
                     }
                     else
@@ -1094,6 +1106,7 @@ namespace dematInstructions
                                     }
                                     lnSerial = 0;
                                     lnCountTotDelivery = 0;
+                                    lnSerialNumber = 0;
                                     lstDel = new List<string>();
                                     // Starts the new group's row count at 1 for the row that
                                     // caused the change.
@@ -1104,6 +1117,7 @@ namespace dematInstructions
                                     lcTransactioncode = Convert.ToString(ldtXmlTable.Rows[i]["filler_7"]).Trim();
                                     lnBatchcount = Convert.ToInt32(ldtXmlTable.Rows[i]["filler_8"]);
                                     lnParts = lnParts + 1;
+                                    ldrExch = ldtExchparm.Select("ccontrol_code='" + loLdcommon.gcFirmnumber + "' and FIRM_NUMBER='" + lcFirmnumber + "' and CFINYEAR='" + loLdcommon.gcFinancialyear + "'");
 
                                     lcFilename = lcFilePath + "\\" + Convert.ToString(ldrExch[0]["firm_number"]).Trim().PadLeft(8, '0') + tdExecutiondate.ToString(StringLookup.Get(83770)) + lnParts.ToString().PadLeft(2, '0') + ".DAT";
 
@@ -1148,14 +1162,18 @@ namespace dematInstructions
                                     swstreamwriter = new StreamWriter(lcFilename);
                                 }
 
-                                // lnSerialNumber is never reset in this branch, so it keeps rising
-                                // across groups. Past 99 it widens its 2-digit field.
+                                // lnSerialNumber restarts at each group change and, as in the txt
+                                // layout, at 1 after 99 so it fits its 2-digit field.
                                 lnSerialNumber++;
                                 lcLineForOneDelivery = StringLookup.Get(83207) + Convert.ToString(ldtXmlTable.Rows[i]["filler_13"]).Trim().PadLeft(12, '0') + Convert.ToString(lnSerialNumber).Trim().PadLeft(2, '0') + "" + lcTempDelivId.Trim() + Convert.ToString(lnTransactioncode).Trim().PadLeft(2, '0') +
                                         (!string.IsNullOrWhiteSpace(lcSlipbookNumbe) ? lcSlipbookNumbe.Trim().PadLeft(8, ' ') : "".PadLeft(8, ' ')) +
                                         Convert.ToString(lnTempHolder).Trim().PadLeft(2, '0') + lcPadDpIdAccTypeISIN.Trim().PadLeft(8, '0') + lcPadDpId.Trim().PadLeft(8, ' ') +
                                         Convert.ToString(ldtXmlTable.Rows[i]["filler_0"]).Trim().PadLeft(12, '0') + Convert.ToString(ldtXmlTable.Rows[i]["filler_12"]).Trim().PadLeft(12, '0') + StringLookup.Get(155490) + lcProcesstime.Trim() + "";
                                 lstDel.Add(lcLineForOneDelivery);
+                                if (lnSerialNumber == 99)
+                                {
+                                    lnSerialNumber = 0;
+                                }
                             }
 
                             // Writes the last group once the loop ends, with the same header rules
@@ -1254,6 +1272,12 @@ namespace dematInstructions
                                 if ((!lcFirmnumber.Equals(Convert.ToString(ldtXmlTable.Rows[i]["filler_5"]).Trim())) || (!lcTransactiontype.Equals(Convert.ToString(ldtXmlTable.Rows[i]["filler_6"]).Trim())) || (!lcTransactioncode.Equals(Convert.ToString(ldtXmlTable.Rows[i]["filler_7"]).Trim())) || (!lnBatchcount.Equals(Convert.ToInt32(ldtXmlTable.Rows[i]["filler_8"]))))
                                 {
                                     ldrExch = ldtExchparm.Select("ccontrol_code='" + loLdcommon.gcFirmnumber + "' and FIRM_NUMBER='" + lcFirmnumber + "' and CFINYEAR='" + loLdcommon.gcFinancialyear + "'");
+                                    // The finished group's details are all in lstDel; the keys,
+                                    // delivery id and code below are the next group's.
+                                    lcFirmnumber = Convert.ToString(ldtXmlTable.Rows[i]["filler_5"]).Trim();
+                                    lcTransactiontype = Convert.ToString(ldtXmlTable.Rows[i]["filler_6"]).Trim();
+                                    lcTransactioncode = Convert.ToString(ldtXmlTable.Rows[i]["filler_7"]).Trim();
+                                    lnBatchcount = Convert.ToInt32(ldtXmlTable.Rows[i]["filler_8"]);
 
                                     if (lcTransactioncode == ("C"))
                                     {
@@ -1291,16 +1315,16 @@ namespace dematInstructions
                                         lnTransactioncode = lcTransactioncode == ("A") ? 14 : 4;
 
                                     // Takes back the increment for the current row, which belongs
-                                    // to the next group, so the count covers only the finished
-                                    // group.
+                                    // to the next group. The count is that of the finished group's
+                                    // buffered details, as rows with no positive quantity were
+                                    // dropped.
                                     lnSerial--;
                                     lncheckInc = 6;
                                     lncheckinc1 = 0;
-                                    lnCountTotDelivery = lnSerial;
-                                    // This loop body runs once. The 400-line split therefore
-                                    // produces at most one file per group change; longer groups
-                                    // write only their first 400 details here.
-                                    for (; lncheckInc <= 6; lncheckInc++)
+                                    lnCountTotDelivery = lstDel.Count;
+                                    // Runs once per chunk of at most 400 details, until every
+                                    // detail of the finished group is written.
+                                    for (; lncheckinc1 < lnCountTotDelivery; lncheckInc++)
                                     {
                                         if (lnCountTotDelivery != 0)
                                         {
@@ -1353,6 +1377,8 @@ namespace dematInstructions
                                             swstreamwriter.Close();
                                         }
                                     }
+                                    // Also closes the file of a group that had no detail to write.
+                                    swstreamwriter.Close();
 
                                     lnSerial = 0;
                                     lnCountTotDelivery = 0;
@@ -1360,10 +1386,7 @@ namespace dematInstructions
                                     lstDel = new List<string>();
                                     lnSerial++;
 
-                                    lcFirmnumber = Convert.ToString(ldtXmlTable.Rows[i]["filler_5"]).Trim();
-                                    lcTransactiontype = Convert.ToString(ldtXmlTable.Rows[i]["filler_6"]).Trim();
-                                    lcTransactioncode = Convert.ToString(ldtXmlTable.Rows[i]["filler_7"]).Trim();
-                                    lnBatchcount = Convert.ToInt32(ldtXmlTable.Rows[i]["filler_8"]);
+                                    ldrExch = ldtExchparm.Select("ccontrol_code='" + loLdcommon.gcFirmnumber + "' and FIRM_NUMBER='" + lcFirmnumber + "' and CFINYEAR='" + loLdcommon.gcFinancialyear + "'");
                                     lnFileCount++;
                                     lcFilename = lcFilePath + "\\" + Convert.ToString(ldrExch[0][StringLookup.Get(29284)]).Trim() + tdExecutiondate.ToString(StringLookup.Get(83770)) + lnFileCount.ToString().Trim().PadLeft(2, '0') + "BS.txt";
                                     DataRow ldr5 = ddt.NewRow();
@@ -1498,10 +1521,8 @@ namespace dematInstructions
                 {
                     if (Regex.Match(ex.StackTrace, StringLookup.Get(48872)).Index > 0)
                     {
-                        // Assumes the line number starts six characters after the matched marker
-                        // and runs to the end of the trace. Any trailing text makes
-                        // Convert.ToInt32 throw from inside the catch block.
-                        lnLineNumber = Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf(StringLookup.Get(48883), 0) + 6));
+                        // Takes the digits that start six characters after the matched marker.
+                        Int32.TryParse(new string(ex.StackTrace.Substring(ex.StackTrace.IndexOf(StringLookup.Get(48883), 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnLineNumber);
                     }
                 }
                 loLdcommon.gcErrormessage = "GATEWAY DLL - " + ex.Message + Environment.NewLine + " Exception From " + MethodBase.GetCurrentMethod().Name + " Exception Occurs At Line Number " + lnLineNumber.ToString();
@@ -1515,8 +1536,10 @@ namespace dematInstructions
             }
             finally
             {
-                // Runs on every exit path, including the early returns. The caller's adapter and
-                // connection are disposed and set to null here.
+                // Runs on every exit path, including the early returns. A writer left open by an
+                // early return is disposed, and the caller's adapter and connection are disposed
+                // and set to null here.
+                swstreamwriter?.Dispose();
                 loLdcommon.moDataadapter.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
