@@ -189,6 +189,7 @@ namespace dematInstructions
                 }
 
                 var loOracleCommand = loLdcommon.gcConn.CreateCommand();
+                loOracleCommand.BindByName = true;
                 OracleTransaction loOracleTransaction = null;
                 DataRow[] lr_slipbook = null;
                 var lnResidenceflag = 0;
@@ -252,7 +253,7 @@ namespace dematInstructions
                             loOracleCommand.CommandText = loOracleCommand.CommandText + " and upper(slipbookname) = :tcSlipbookname and upper(bostatus) = :lcDpid and finalser = :lnFinalser ";
 
                             OracleParameter loOracleParameter = loOracleCommand.Parameters.Add(StringLookup.Get(2389), tnLastserialno - Convert.ToInt64(lr_slipbook[lnR][StringLookup.Get(1679)]));
-                            OracleParameter loOracleParameter1 = loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcFirmnumber);
+                            OracleParameter loOracleParameter1 = loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcUserid);
                             OracleParameter loOracleParameter2 = loOracleCommand.Parameters.Add(StringLookup.Get(2421), lr_slipbook[lnR]["slipbookname"]);
                             OracleParameter loOracleParameter3 = loOracleCommand.Parameters.Add(StringLookup.Get(2459), lr_slipbook[lnR][StringLookup.Get(2478)]);
                             OracleParameter loOracleParameter4 = loOracleCommand.Parameters.Add("lnFinalser", lr_slipbook[lnR][StringLookup.Get(2520)]);
@@ -261,7 +262,7 @@ namespace dematInstructions
 
                             loOracleTransaction.Commit();
                             lnResidenceflag = lnR;
-                            loReadbos.Rows[lnR]["currser"] = tnLastserialno - Convert.ToInt64(lr_slipbook[lnR][StringLookup.Get(1679)]);
+                            lr_slipbook[lnR]["currser"] = tnLastserialno - Convert.ToInt64(lr_slipbook[lnR][StringLookup.Get(1679)]);
                             break;
                         }
                     }
@@ -573,7 +574,7 @@ namespace dematInstructions
 
                                         loOracleCommand.Parameters.Clear();
                                         loOracleCommand.Parameters.Add(StringLookup.Get(2389), lr_slipbook[lnI1]["currser"]);
-                                        loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcFirmnumber);
+                                        loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcUserid);
                                         loOracleCommand.Parameters.Add(StringLookup.Get(2421), lr_slipbook[lnI1]["slipbookname"]);
                                         loOracleCommand.Parameters.Add(StringLookup.Get(2459), lr_slipbook[lnI1][StringLookup.Get(2478)]);
                                         loOracleCommand.Parameters.Add("lnFinalser", lr_slipbook[lnI1][StringLookup.Get(2520)]);
@@ -866,7 +867,7 @@ namespace dematInstructions
 
                                             loOracleCommand.Parameters.Clear();
                                             loOracleCommand.Parameters.Add(StringLookup.Get(2389), lr_slipbook[lnI1]["currser"]);
-                                            loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcFirmnumber);
+                                            loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcUserid);
                                             loOracleCommand.Parameters.Add(StringLookup.Get(2421), lr_slipbook[lnI1]["slipbookname"]);
                                             loOracleCommand.Parameters.Add(StringLookup.Get(2459), lr_slipbook[lnI1][StringLookup.Get(2478)]);
                                             loOracleCommand.Parameters.Add("lnFinalser", lr_slipbook[lnI1][StringLookup.Get(2520)]);
@@ -915,9 +916,10 @@ namespace dematInstructions
                                 loOracleCommand.Parameters.Clear();
                                 var loOracleParameter = loOracleCommand.Parameters.Add(StringLookup.Get(2389), lnRpstser);
                                 var loOracleParameter1 = loOracleCommand.Parameters.Add(StringLookup.Get(8145), lcRpstslpno);
-                                var loOracleParameter2 = loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcFirmnumber);
+                                var loOracleParameter2 = loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcUserid);
                                 var loOracleParameter3 = loOracleCommand.Parameters.Add(StringLookup.Get(2421), Convert.ToDouble(loDatatable1.Rows[lnI]["brmkrname"]));
                                 var loOracleParameter4 = loOracleCommand.Parameters.Add(StringLookup.Get(2459), Convert.ToDouble(loDatatable1.Rows[lnI]["dplevel1"]));
+                                loOracleCommand.Parameters.Add("tcLoginipaddress", loLdcommon.gcLoginipaddress);
                                 var rowAffected = loOracleCommand.ExecuteNonQuery();
                                 loOracleTransaction.Commit();
                                 loDatatable1.Rows[lnI]["hldr1"] = lnRpstser;
@@ -1128,7 +1130,7 @@ namespace dematInstructions
                 if (Regex.IsMatch(exc.StackTrace, StringLookup.Get(48872)))
                 {
                     if (Conversion.Val(Regex.Match(exc.StackTrace, StringLookup.Get(48872)).Index) > 0)
-                        FileNullReferenceException = Convert.ToInt32(exc.StackTrace.Substring(exc.StackTrace.IndexOf(StringLookup.Get(48883), 0) + 6));
+                        Int32.TryParse(new string(exc.StackTrace.Substring(exc.StackTrace.IndexOf(StringLookup.Get(48883), 0) + 6).TakeWhile(char.IsDigit).ToArray()), out FileNullReferenceException);
                 }
 
                 loLdcommon.gcErrormessage = "Error Details: " + exc.Message + Environment.NewLine + "Method Name - " + MethodBase.GetCurrentMethod().Name + "  " + "Line Number - " + FileNullReferenceException;

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
+using System.Linq;
 
 using Oracle.ManagedDataAccess.Client;
 using Microsoft.VisualBasic;
@@ -215,8 +216,8 @@ namespace dematInstructions
 
                 #region Prepare The Command Text For Insert
                 // When tnProductbreakup is 0, the query omits the DPSHARE_LEDGER join. This leaves
-                // the result with no "ledger" column, and the write to "ledger" further down
-                // depends on that column being present.
+                // the result with no "ledger" column, so it is added before the booklet run number
+                // is written to it further down.
                 if (tnProductbreakup == 0)
                 {
                     lcCommandText = lcCommandText + "select a.firmnumber,a.instrtype,decode(a.filename,null,'',nvl(a.filename,'')||'.pdf') as filename,";
@@ -295,9 +296,9 @@ namespace dematInstructions
                 lcCommandText = lcCommandText + " where A.FIRMNUMBER=B.FIRMNUMBER(+) AND A.TDRS=B.DECLDPP_TDRS(+) and ";
                 lcCommandText = lcCommandText + "rtrim(A.ISINNUMBER)=rtrim(B.DPINSTR_ISINNUMBER(+)) AND ";
                 lcCommandText = lcCommandText + "rtrim(A.SETTLEMENTNO)=rtrim(B.DPINSTR_SETNO(+)) AND ";
-                // nvl with the depository name means rows with a null CREDITDPNAME pass whenever
-                // tcDepository is non-blank.
-                lcCommandText = lcCommandText + "nvl(A.CREDITDPNAME,'" + tcDepository.Trim().Replace("'", "''") + "') is not null ";
+                // Only rows of the given depository are kept; a row with a null CREDITDPNAME is
+                // taken as belonging to it.
+                lcCommandText = lcCommandText + "nvl(A.CREDITDPNAME,:depository)=:depository ";
                 lcCommandText = lcCommandText + "and to_char(A.EXECUTIONDATE,'dd/mm/yyyy')=to_char(B.DECLDPPTRANSDATE(+),'dd/mm/yyyy') ";
                 lcCommandText = lcCommandText + "and A.SETTLEMENTNO=C.SETTLEMENTNO and A.ISINNUMBER=C.ISINNUMBER ";
 
@@ -332,6 +333,8 @@ namespace dematInstructions
                 #endregion
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcCommandText, loLdcommon.gcConn);
+                loLdcommon.moDataadapter.SelectCommand.BindByName = true;
+                loLdcommon.moDataadapter.SelectCommand.Parameters.Add("depository", tcDepository.Trim());
                 loPayindetail = new DataTable();
                 lnDummy = loLdcommon.moDataadapter.Fill(loPayindetail);
                 if (loPayindetail.Rows.Count == 0)
@@ -356,6 +359,8 @@ namespace dematInstructions
                 lcCdsldpid = Convert.ToString(loPayindetail.Rows[0]["cdsldpid"]);
                 lnInstrno = Convert.ToInt32(loPayindetail.Rows[0]["instrno"]);
 
+                if (tnProductbreakup == 0)
+                    loPayindetail.Columns.Add("ledger");
                 lnSomeval = 0;
                 lnRemainingqty = 0;
                 lnQty = 0;
@@ -386,10 +391,8 @@ namespace dematInstructions
                             lcPdsno = Convert.ToString(loPayindetail.Rows[lnCntr2]["engdpid"]);
                             lcCdsldpid = Convert.ToString(loPayindetail.Rows[lnCntr2]["cdsldpid"]);
                             lnInstrno = Convert.ToInt32(loPayindetail.Rows[lnCntr2]["instrno"]);
-                            // lcPath is always empty at this point, so this matches only slip-book
-                            // rows whose ENGDPID is empty. The row's engdpid is compared against
-                            // the cdsldpid column.
-                            loDatarow = loHolisslipbook.Select("FIRMNUMBER='" + Convert.ToString(loPayindetail.Rows[lnCntr2]["firmnumber"]) + "' AND ENGDPID='" + lcPath + "' and cdsldpid='" + lcPdsno + "' ");
+                            // The booklet is the slip-book row of the row's firm, engdpid and cdsldpid.
+                            loDatarow = loHolisslipbook.Select("FIRMNUMBER='" + Convert.ToString(loPayindetail.Rows[lnCntr2]["firmnumber"]) + "' AND ENGDPID='" + lcPdsno + "' and cdsldpid='" + lcCdsldpid + "' ");
                             // An empty match aborts the whole run. Booklet updates committed for
                             // earlier groups are not rolled back.
                             if (loDatarow != null && loDatarow.Length == 0)
@@ -414,6 +417,7 @@ namespace dematInstructions
                                     // sheet. The XML buffer file is not rewritten here.
                                     loDatarow[lnCntr1]["noofbooklet"] = Convert.ToInt32(loDatarow[lnCntr1]["noofbooklet"]) + 1;
                                     loCommand.CommandType = CommandType.Text;
+                                    loCommand.BindByName = true;
                                     loSaveTransaction = null;
                                     // Each booklet reservation is committed on its own. If a later
                                     // group fails, reservations already made stay in the table
@@ -506,7 +510,7 @@ namespace dematInstructions
                 {
                     if (Conversion.Val(Convert.ToString(Regex.Match(loError.StackTrace, @":line (\d+)$").Index)) > 0)
                     {
-                        lnlineNumber = Convert.ToInt32(loError.StackTrace.Substring(loError.StackTrace.IndexOf(":line") + 6));
+                        Int32.TryParse(new string(loError.StackTrace.Substring(loError.StackTrace.IndexOf(":line") + 6).TakeWhile(char.IsDigit).ToArray()), out lnlineNumber);
                     }
                 }
                 loLdcommon.gcErrormessage = "M0156 Error In Calling Procedure - " + loError.Message + Environment.NewLine + " Error In Method : " + MethodBase.GetCurrentMethod().Name + " Line No : " + lnlineNumber;
