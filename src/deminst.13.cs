@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using App.Support;
 
 namespace dematInstructions
@@ -519,7 +520,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(116653);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(117032);
@@ -535,7 +536,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(118270);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(118383);
@@ -549,7 +550,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(119494);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(119628);
@@ -565,7 +566,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(119494);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(120175);
@@ -582,7 +583,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(121124);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(121237);
@@ -596,7 +597,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(121124);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(121237);
@@ -630,7 +631,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(118270);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(118383);
@@ -644,7 +645,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(119494);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(119628);
@@ -660,7 +661,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(119494);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(120175);
@@ -677,7 +678,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(121124);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(121237);
@@ -691,7 +692,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(121124);
                 oledbSelectCommand += StringLookup.Get(116752);
                 oledbSelectCommand += StringLookup.Get(116107);
-                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString() + StringLookup.Get(117021);
+                oledbSelectCommand = oledbSelectCommand + StringLookup.Get(116849) + tnShortagebuffer.ToString(System.Globalization.CultureInfo.InvariantCulture) + StringLookup.Get(117021);
                 oledbSelectCommand += StringLookup.Get(116443);
                 oledbSelectCommand += StringLookup.Get(116546);
                 oledbSelectCommand += StringLookup.Get(121237);
@@ -723,7 +724,7 @@ namespace dematInstructions
                 {
                     if (System.Text.RegularExpressions.Regex.Match(lcException.StackTrace, StringLookup.Get(48872)).Index > 0)
                     {
-                        exLineNo = Convert.ToInt32(lcException.StackTrace.Substring((lcException.StackTrace.IndexOf(StringLookup.Get(48883), 0) + 6)));
+                        Int32.TryParse(new string(lcException.StackTrace.Substring((lcException.StackTrace.IndexOf(StringLookup.Get(48883), 0) + 6)).TakeWhile(char.IsDigit).ToArray()), out exLineNo);
                     }
                 }
                 loLdcommon.gcErrormessage = "ERROR MESSAGE : " + lcException.Message + Environment.NewLine + @"FUNCTION : " + System.Reflection.MethodBase.GetCurrentMethod().Name + @" - LINE NO : " + exLineNo.ToString();

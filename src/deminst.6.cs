@@ -45,8 +45,8 @@ namespace dematInstructions
                 string lcSubranchcodes = string.Empty;
 
                 // The branch filter is built only for branch ids that start with H other than HO.
-                // For HO and for any other branch id, lcSubranchcodes stays empty. The Substring
-                // call needs a non-empty branch id.
+                // For HO and for any other branch id, lcSubranchcodes stays empty and the query has
+                // no branch condition. The Substring call needs a non-empty branch id.
                 if (loLdcommon.gcBranchid.Substring(0, 1) == "H")
                 {
                     if (loLdcommon.gcBranchid != "HO")
@@ -79,45 +79,45 @@ namespace dematInstructions
                             || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1))
                             {
                                 int ix = 0;
-                                lcSubranchcodes += "','";
+                                lcSubranchcodes += " and (";
 
                                 for (ix = 0; ix <= loLdcommon.gaSubbranchcode.Length - 1; ix++)
                                 {
                                     if (loLdcommon.gnFamilyfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "or sh.custflashflag1=" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag1='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     else if (loLdcommon.gnSubFamilyfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "or sh.custflashflag2=" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag2='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     else if (loLdcommon.gnDealerfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "or sh.custflashflag3=" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag3='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     else if (loLdcommon.gnCurDealerfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "or ch.shasflashflag8=" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "ch.shasflashflag8='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     else if (loLdcommon.gnTeamleaderfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "or sh.custflashflag4=" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag4='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
 
                                     }
                                     else if (loLdcommon.gnIntroducerfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "or sh.custflashflag5=" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag5='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
 
                                     }
                                     else
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "or sh.shasflashflag10=" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.shasflashflag10='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     if (ix + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                     {
                                         if (loLdcommon.gaSubbranchcode[ix + 1].Trim() != String.Empty)
                                         {
-                                            lcSubranchcodes += ",";
+                                            lcSubranchcodes += " or ";
                                         }
                                         else
                                         {
@@ -139,8 +139,8 @@ namespace dematInstructions
                 }
 
                 // One command object is reused for both UPDATE statements. Its parameters are
-                // cleared before each use.
-                OracleCommand cmdDataprocess = loLdcommon.gcConn.CreateCommand();
+                // cleared before each use. It is disposed when the method leaves this block.
+                using OracleCommand cmdDataprocess = loLdcommon.gcConn.CreateCommand();
                 OracleTransaction loTra = null;
       
                 DataTable ltSlipnumber = new DataTable();
@@ -302,9 +302,9 @@ namespace dematInstructions
         + "     and slipbook.depository = :depository"
         + "     and nvl(status.bomstampdebitcredit, 'B') like '" + lctcInstructiontype + "%'" + lcCriteria
         + "     and nvl(status.bomitrtype, 0) <> " + lnItrtype.ToString() + ""
-        + "     and acc.boabranchcode " + lcSubranchcodes
+        + (lcSubranchcodes == string.Empty ? "" : "     and acc.boabranchcode " + lcSubranchcodes)
         + "	    and acc.boaadrchangeflag = 'N'" +
-          "     and (status.bomstampdebitcredit = 'B' or (status.bomstampdebitcredit <> 'B' and (status.bomstampdebitcredit <> 'Z' or status.bomstampdebitcredit <> 'Y')))" +
+          "     and (status.bomstampdebitcredit = 'B' or (status.bomstampdebitcredit <> 'B' and (status.bomstampdebitcredit <> 'Z' and status.bomstampdebitcredit <> 'Y')))" +
           "     and tbi.sctscounter = (select max(sctscounter) from TBISTATUSDUP@lnkldml where SCTSSANARIOCODE = tbi.SCTSSANARIOCODE and sctsscripcode = tbi.sctsscripcode  and sctsaddistatus = tbi.sctsaddistatus and SCTSBOID = tbi.sctsboid and SCTSACCNO = tbi.sctsaccno and SCTRDPID = tbi.SCTRDPID and upper(SCTSFILTREFNO2) not like '%REV%')" +
           "     and bal.balquantity<>0) " +
        "     Order By status.bomsegid";
@@ -411,6 +411,7 @@ namespace dematInstructions
                                     OracleParameter p6 = cmdDataprocess.Parameters.Add("p6", gldr[ix]["BRANCHCODE"]);
                                     int j = cmdDataprocess.ExecuteNonQuery();
                                     loTra.Commit();
+                                    loTra.Dispose();
                                     llfalse = true;
                                     // lnSlipIndex remembers which book supplied the serial. The
                                     // rows that follow on the same slip reuse gldr and this index
@@ -461,6 +462,7 @@ namespace dematInstructions
 
                         cmdDataprocess.ExecuteNonQuery();
                         loTra.Commit();
+                        loTra.Dispose();
 
                         // The returned table is changed to match what was written, so the caller
                         // sees the assigned slip serial and remarks without querying again.

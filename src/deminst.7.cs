@@ -28,7 +28,7 @@ namespace dematInstructions
             int tnPhysicaltransfer, string tcDepository, string tcTransfercriteria, string tcInstructiontype, int tnFreezerecords)
         {
             DataTable loDt = new DataTable();   // Holds XML data from Bentopool
-            var loOraCon = loLdcommon.gcConn.CreateCommand();
+            using var loOraCon = loLdcommon.gcConn.CreateCommand();
             OracleTransaction loOratra = null;
 
             try
@@ -278,10 +278,9 @@ namespace dematInstructions
                 {
                     if (Regex.Match(loEx.StackTrace, StringLookup.GetString(48872)).Index > 0)
                     {
-                        // Takes everything after the marker plus six characters and parses it as
-                        // an int. If further text follows the number, Convert.ToInt32 throws
-                        // inside this catch block, and that exception leaves the method.
-                        lnLineno = Convert.ToInt32(loEx.StackTrace.Substring((loEx.StackTrace.IndexOf(StringLookup.GetString(48883), 0) + 6)));
+                        // Takes the digits that follow the marker plus six characters; it stays 0
+                        // when none follow.
+                        Int32.TryParse(new string(loEx.StackTrace.Substring((loEx.StackTrace.IndexOf(StringLookup.GetString(48883), 0) + 6)).TakeWhile(char.IsDigit).ToArray()), out lnLineno);
                     }
                 }
 

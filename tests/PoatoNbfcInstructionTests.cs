@@ -34,9 +34,10 @@ namespace dematInstructions.Tests
             return loDb;
         }
 
-        private static DataTable Run(TestDatabase toDb, DateTime tdExecutiondate, int tnReinitialize, out string tcMessage)
+        private static DataTable Run(TestDatabase toDb, DateTime tdExecutiondate, int tnReinitialize, out string tcMessage,
+            Ldcommon.ldclasslibrary loLdcommon = null)
         {
-            Ldcommon.ldclasslibrary loLdcommon = toDb.Session("H01");
+            loLdcommon = loLdcommon ?? toDb.Session("H01");
             DataTable loResult = new deminst().PoatoNbfcInstruction(loLdcommon, "IN300001", "NSDL", tdExecutiondate, 1, 0, 0, "market", "Debit",
                 new LdAddon.ldclasslibrary(), tnReinitialize);
             tcMessage = loLdcommon.gcErrormessage;
@@ -100,6 +101,36 @@ namespace dematInstructions.Tests
             DataTable loRenumbered = Run(loDb, gdExecution, 1, out _);
             Assert.Equal(1003L, Convert.ToInt64(loRenumbered.Rows[1]["Processed_flag"]));
             Assert.Equal("4:1002,1003", Saved(loDb));
+        }
+
+        [Fact]
+        public void A_head_office_user_numbers_the_holdings_but_not_those_flagged_Z()
+        {
+            TestDatabase loDb = Holdings(0);
+            loDb.Run("update dptrnscripbomtable set bomstampdebitcredit = 'Z' where segid = 2");
+
+            DataTable loResult = Run(loDb, gdExecution, 0, out string lcMessage, loDb.Session("HO"));
+
+            Assert.True(loResult != null, lcMessage);
+            Assert.Single(loResult.Rows);
+            Assert.Equal("1:1000,", Saved(loDb));
+        }
+
+        [Fact]
+        public void A_sub_ho_user_with_the_current_dealer_filter_numbers_the_holdings_of_those_dealers()
+        {
+            TestDatabase loDb = Holdings(0);
+            loDb.Run("update holdinghdr set shasflashflag8 = 'D'");
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session("H01");
+            loLdcommon.gnSubho = 1;
+            loLdcommon.gnCurDealerfilter = 1;
+            loLdcommon.gaSubbranchho = new[] { "BR1", "" };
+            loLdcommon.gaSubbranchcode = new[] { "C", "D", "" };
+
+            DataTable loResult = Run(loDb, gdExecution, 0, out string lcMessage, loLdcommon);
+
+            Assert.True(loResult != null, lcMessage);
+            Assert.Equal("2:1000,1001", Saved(loDb));
         }
     }
 }
