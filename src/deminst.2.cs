@@ -60,10 +60,10 @@ namespace dematInstructions
                     {
                         if (loLdcommon.gnSubho == 1)
                         {
-                            // Builds a placeholder list from gaSubbranchho that stops at the first
-                            // blank entry after index 0. For example, {"A","B",""} gives
-                            // "(:subho0,:subho1)".
-                            pcSubHostring = "(";
+                            // Limits the first branch to a placeholder list from gaSubbranchho that
+                            // stops at the first blank entry after index 0 or at the array's end. For
+                            // example, {"A","B",""} gives " and a.cfirstbranch in (:subho0,:subho1)".
+                            pcSubHostring = " and a.cfirstbranch in (";
                             for (int j = 0; j <= loLdcommon.gaSubbranchho.Length - 1; j++)
                             {
                                 // Each index gets its own parameter name (subho0, subho1, ...), so
@@ -81,6 +81,10 @@ namespace dematInstructions
                                         break;
                                     }
                                 }
+                                else
+                                {
+                                    pcSubHostring = pcSubHostring + ")";
+                                }
                             }
 
                             // When any of the family, dealer, team leader, introducer,
@@ -95,7 +99,7 @@ namespace dematInstructions
                                 pcSubHostring = pcSubHostring + " and a.cfirstbranch in (";
                                 // Every filter branch below binds the same gaSubbranchcode entry,
                                 // so which flag is set does not change the value bound. As above,
-                                // the first blank entry ends the list.
+                                // the first blank entry or the array's end ends the list.
                                 for (i = 0; i <= loLdcommon.gaSubbranchcode.Length - 1; i++)
                                 {
                                     if (loLdcommon.gnFamilyfilter == 1)
@@ -138,6 +142,10 @@ namespace dematInstructions
                                             pcSubHostring = pcSubHostring + ")";
                                             break;
                                         }
+                                    }
+                                    else
+                                    {
+                                        pcSubHostring = pcSubHostring + ")";
                                     }
                                 }
                             }
@@ -192,7 +200,7 @@ namespace dematInstructions
                 lcSqlstring = lcSqlstring + " AND upper(b.CINTERNALTYPE)='E' ";
                 lcSqlstring = lcSqlstring + "" + pcExesrno + " ";
                 lcSqlstring = lcSqlstring + " and a.lstop=0 ";
-                lcSqlstring = lcSqlstring + "and b.cenableedit<>'D' ";
+                lcSqlstring = lcSqlstring + "and nvl(b.cenableedit,'C')<>'D' ";
                 // Posted date must be on or after the market date, using the same yyyymmdd
                 // comparison.
                 lcSqlstring = lcSqlstring + "and to_char(b.dposteddate,'yyyymmdd') >= '" + tdMarketdate.ToString("yyyyMMdd") + "' ";
@@ -201,9 +209,10 @@ namespace dematInstructions
                 lcSqlstring = lcSqlstring + "and nvl(d.lsettled,0)=0 ";
                 // Keeps slips whose edit status is blank or 'C' and that are either both
                 // authorised and verified or carry a signature id. Also keeps slips with status
-                // 'R' that lack an authoriser or a verifier.
-                lcSqlstring = lcSqlstring + "and ((nvl(b.cenableedit,'') in ('','C') and ((nvl(b.cauthrisedby,'')<>'' and nvl(b.cverifiedby,'')<>'') or length(ltrim(rtrim(nvl(b.DSIGNATUREID,''))))>0))  ";
-                lcSqlstring = lcSqlstring + "or (nvl(b.cenableedit,'') in ('R') and (nvl(b.cauthrisedby,'')='' or nvl(b.cverifiedby,'')=''))) ";
+                // 'R' that lack an authoriser or a verifier. Oracle stores '' as NULL, so blank
+                // values are tested with nvl and IS NULL.
+                lcSqlstring = lcSqlstring + "and ((nvl(b.cenableedit,'C') in ('C') and ((b.cauthrisedby is not null and b.cverifiedby is not null) or length(ltrim(rtrim(nvl(b.DSIGNATUREID,''))))>0))  ";
+                lcSqlstring = lcSqlstring + "or (nvl(b.cenableedit,'') in ('R') and (b.cauthrisedby is null or b.cverifiedby is null))) ";
                 lcSqlstring = lcSqlstring + "and d.ntotalqty>0 ";
                 lcSqlstring = lcSqlstring + "" + pcSubHostring;
                 lcSqlstring = lcSqlstring + " and a.dbname=b.dbname ";
@@ -236,7 +245,7 @@ namespace dematInstructions
 
                 // The command text mixes bound parameters with the literal date and slip-number
                 // values already built into the string.
-                OracleCommand loCommand = new OracleCommand(lcSqlstring, loLdcommon.gcConn);
+                using OracleCommand loCommand = new OracleCommand(lcSqlstring, loLdcommon.gcConn);
                 // Parameters are matched by name, not by position. This is why AddBindValue can
                 // add them in any order as the SQL text is built.
                 loCommand.BindByName = true;
@@ -283,9 +292,9 @@ namespace dematInstructions
                 {
                     if (Microsoft.VisualBasic.Conversion.Val(Regex.Match(exc.StackTrace, "line").Index) > 0)
                     {
-                        // Reads the text that starts 5 characters after the first "line", the
+                        // Reads the digits that start 5 characters after the first "line", the
                         // number that follows "line " in the stack trace.
-                        loErrorline = Convert.ToInt32(exc.StackTrace.Substring(exc.StackTrace.IndexOf("line", 0) + 5));
+                        Int32.TryParse(new string(exc.StackTrace.Substring(exc.StackTrace.IndexOf("line", 0) + 5).TakeWhile(char.IsDigit).ToArray()), out loErrorline);
                     }
                 }
 

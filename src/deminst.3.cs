@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using Microsoft.VisualBasic;
 using Oracle.ManagedDataAccess.Client;
 
@@ -45,8 +46,8 @@ namespace dematInstructions
                         {
                             lcSubbranchCond = " AND ( ";
 
-                            // Entries are appended until the first blank entry after the current
-                            // one. That blank entry stops the loop and closes the parenthesis.
+                            // Entries are ORed until the first blank entry after the current one or
+                            // the array's end, which stops the loop and closes the parenthesis.
                             for (int lnI = 0; lnI <= loLdcommon.gaSubbranchho.Length - 1; lnI++)
                             {
                                 lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACBRANCH AND B4.BOCODE='" + QuoteSafe(loLdcommon.gaSubbranchho[lnI]) + "' ) ";
@@ -56,7 +57,7 @@ namespace dematInstructions
                                 {
                                     if (loLdcommon.gaSubbranchho[lnI + 1].Trim() != string.Empty)
                                     {
-                                        lcSubbranchCond = lcSubbranchCond + "  AND   ";
+                                        lcSubbranchCond = lcSubbranchCond + "  OR   ";
                                     }
                                     else
                                     {
@@ -64,6 +65,10 @@ namespace dematInstructions
                                         break;
                                     }
 
+                                }
+                                else
+                                {
+                                    lcSubbranchCond = lcSubbranchCond + " ) ";
                                 }
                             }
 
@@ -108,13 +113,14 @@ namespace dematInstructions
                                     {
                                         lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACRELATION and F4.FACODE='" + QuoteSafe(loLdcommon.gaSubbranchcode[lnI]) + "')";
                                     }
-                                    // This uses the same look-ahead rule as the sub-branch loop: a
-                                    // blank next code ends the list and closes the parenthesis.
+                                    // This uses the same look-ahead rule as the sub-branch loop: the
+                                    // codes are ORed, and a blank next code or the array's end ends
+                                    // the list and closes the parenthesis.
                                     if (lnI + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                     {
                                         if (loLdcommon.gaSubbranchcode[lnI + 1].Trim() != string.Empty)
                                         {
-                                            lcSubbranchCond = lcSubbranchCond + "  AND   ";
+                                            lcSubbranchCond = lcSubbranchCond + "  OR   ";
                                         }
                                         else
                                         {
@@ -123,6 +129,10 @@ namespace dematInstructions
 
                                         }
 
+                                    }
+                                    else
+                                    {
+                                        lcSubbranchCond = lcSubbranchCond + " ) ";
                                     }
 
 
@@ -186,9 +196,9 @@ namespace dematInstructions
                 lcSql +=" FROM lcinst ";
                 lcSql +=" INNER JOIN cldetail ON cldetail.clientid=lcinst.cldetailid";
                 lcSql +=" INNER JOIN bemaster ON cldetail.bemasterid =bemaster.bemasterid ";
-                // lcSubbranchCond either is empty or begins with " AND", so it can be appended
-                // directly after the WHERE condition.
-                lcSql = lcSql + " WHERE  obserial='9999999' " + lcSubbranchCond;
+                // lcSerialno and lcSubbranchCond each either are empty or begin with " AND", so
+                // they can be appended directly after the WHERE condition.
+                lcSql = lcSql + " WHERE  obserial='9999999' " + lcSerialno + lcSubbranchCond;
                 lcSql = lcSql + " ORDER BY financialserial ";
 
                 // The adapter is stored on loLdcommon rather than a local so that the finally
@@ -230,7 +240,7 @@ namespace dematInstructions
                 {
                     if (Conversion.Val(System.Text.RegularExpressions.Regex.Match(ex.StackTrace, @":line\s\d+$").Index) > 0)
                     {
-                        lnlinenumber = Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf(":line", 0) + 6));
+                        Int32.TryParse(new string(ex.StackTrace.Substring(ex.StackTrace.IndexOf(":line", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnlinenumber);
 
                     }
                 }

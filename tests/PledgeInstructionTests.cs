@@ -46,6 +46,38 @@ namespace dematInstructions.Tests
         }
 
         [Fact]
+        public void Sub_HO_user_gets_the_slips_of_the_listed_first_branches_when_the_arrays_have_no_blank_end()
+        {
+            TestDatabase loDb = Slips(5, 9);
+            loDb.Run("update fin_intrbslipbook set cfirstbranch = case rno when 5 then 'BR1' else 'BR3' end");
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session("D0001");
+            loLdcommon.gnSubho = 1;
+            loLdcommon.gaSubbranchho = new[] { "BR1", "BR2" };
+            loLdcommon.gnFamilyfilter = 1;
+            loLdcommon.gaSubbranchcode = new[] { "BR1" };
+
+            DataTable loResult = new deminst().PledgeInstruction(loLdcommon, 1, 0, 0, new DateTime(2025, 3, 1), new DateTime(2025, 3, 1));
+
+            Assert.True(loResult != null, loLdcommon.gcErrormessage);
+            Assert.Equal("slip 5", Assert.Single(loResult.Rows.Cast<DataRow>())["Remarks"]);
+        }
+
+        [Fact]
+        public void Slips_with_blank_edit_status_or_R_lacking_a_verifier_are_kept_and_unauthorised_C_slips_are_not()
+        {
+            TestDatabase loDb = Slips(5, 7, 9);
+            loDb.Run("update fin_intrbslip set cenableedit = null, dsignatureid = null where rno = 5");
+            loDb.Run("update fin_intrbslip set cauthrisedby = null, dsignatureid = null where rno = 7");
+            loDb.Run("update fin_intrbslip set cenableedit = 'R', cverifiedby = null where rno = 9");
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
+
+            DataTable loResult = new deminst().PledgeInstruction(loLdcommon, 1, 0, 0, new DateTime(2025, 3, 1), new DateTime(2025, 3, 1));
+
+            Assert.True(loResult != null, loLdcommon.gcErrormessage);
+            Assert.Equal(new[] { "slip 5", "slip 9" }, loResult.Rows.Cast<DataRow>().Select(r => (string)r["Remarks"]).OrderBy(c => c));
+        }
+
+        [Fact]
         public void Slips_before_the_execution_date_give_null_with_no_data_found()
         {
             TestDatabase loDb = Slips(5);

@@ -7,7 +7,7 @@ namespace dematInstructions.Tests
     public class UnPledgeInstructionTests
     {
         [Fact]
-        public void Returns_the_pending_instructions_in_serial_order_with_the_range_count()
+        public void Returns_the_pending_instructions_of_the_serial_range_with_the_range_count()
         {
             TestDatabase loDb = new TestDatabase();
             loDb.Run("insert into bemaster (bemasterid) values (1)");
@@ -20,10 +20,9 @@ namespace dematInstructions.Tests
             DataTable loResult = new deminst().UnPledgeInstruction(loLdcommon, 0, 10, 20, new DateTime(2025, 1, 15));
 
             Assert.True(loResult != null, loLdcommon.gcErrormessage);
-            Assert.Equal(2, loResult.Rows.Count);
-            Assert.Equal("PI123", loResult.Rows[0]["INSTID"]);
-            Assert.Equal("PI124", loResult.Rows[1]["INSTID"]);
-            Assert.Equal("INE000B01011", loResult.Rows[0]["ISIN"]);
+            Assert.Equal(1, loResult.Rows.Count);
+            Assert.Equal("PI124", loResult.Rows[0]["INSTID"]);
+            Assert.Equal("INE000A01011", loResult.Rows[0]["ISIN"]);
             Assert.Equal("IN300001", loResult.Rows[0]["REQUESTORMBRID"]);
             Assert.Equal("F1", loResult.Rows[0]["FIRMNO"]);
             Assert.Equal("15-Jan-2025", loResult.Rows[0]["FINALREQUESTVALUEDATE"]);
