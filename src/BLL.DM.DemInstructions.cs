@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using BLL;
@@ -69,6 +70,7 @@ namespace dematInstructions
                OracleTransaction objTransaction = null;
                objTransaction = loLdcommon.gcConn.BeginTransaction();
                objOleDbCommand.Transaction = objTransaction;
+               objOleDbCommand.BindByName = true;
                objOleDbCommand.CommandText = @"update slipbook set iseriesno=:iseriesno ";
                objOleDbCommand.CommandText = objOleDbCommand.CommandText + @"where iStacur=1";
                objOleDbCommand.CommandText = objOleDbCommand.CommandText + @"and bcnty2+bdesc2=:bcnty2";
@@ -93,7 +95,7 @@ namespace dematInstructions
 
                string lcSqlcommand = "";
 
-               lcSqlcommand = "select getdate()";
+               lcSqlcommand = "select sysdate from dual";
                loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlcommand, loLdcommon.gcConn);
                int lnDate = loLdcommon.moDataadapter.Fill(tblResult);
 
@@ -140,6 +142,7 @@ namespace dematInstructions
 
                // The file name is recorded before writing starts, but the table is only returned
                // once the trailer has been written.
+               tblResult.Columns.Add("filename"); tblResult.Columns.Add("messageout");
                DataRow dr = tblResult.NewRow();
                dr["filename"] = vDumpFile;
                dr["messageout"] = "";
@@ -165,7 +168,7 @@ namespace dematInstructions
                    string vQtyprim = string.Empty;
                    // Quantity is scaled by 1000 and zero-padded. For example, 12.5 becomes
                    // "12500", padded to 18 digits for version 1 and 15 otherwise.
-                   vQtyprim = ((Convert.ToDouble(tblPoatonbfcben.Rows[tVar]["qty"]) * 1000).ToString().Trim());
+                   vQtyprim = (Math.Round(Convert.ToDouble(tblPoatonbfcben.Rows[tVar]["qty"]) * 1000).ToString().Trim());
                    vQtyprim = (tnEdpmversion == 1 ? vQtyprim.PadLeft(18, '0') : vQtyprim.PadLeft(15, '0'));
 
                    // The unscaled quantities are summed here. The trailer scales the total by 1000
@@ -204,7 +207,7 @@ namespace dematInstructions
                {
                    // For example, quantities 12.5 and 3 sum to 15.5, which is written as 15500
                    // padded to 18 or 15 digits.
-                   vQty = vQty * 1000;
+                   vQty = Math.Round(vQty * 1000);
                    if ((tnEdpmversion == 1))
                    {
                        filetowrite.WriteLine(tnNextfilenumber.ToString().Trim().PadLeft(8, '0') + lcFillerseries_9to13 + "".PadLeft(51, '0') + vQty.ToString().Trim().PadLeft(18, '0') + "".PadLeft(180, '0') + "".PadLeft(180, '0') + "".PadLeft(30, ' ') + vQty.ToString().Trim().PadLeft(18, '0'));
@@ -232,7 +235,7 @@ namespace dematInstructions
                    // The two lines of code handdle the error that happens and determines the Line Number of the error in the code and displays that as well.
                    if ((System.Text.RegularExpressions.Regex.Match(loErr.StackTrace, @":line").Index > 0))
                    {
-                       lnLinenumber = System.Convert.ToInt32(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf(":line", 0) + 6));
+                       Int32.TryParse(new string(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf(":line", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnLinenumber);
                    }
                }
                loLdcommon.gcErrormessage = "E T " + loErr.Message + Environment.NewLine + "Method=" + Convert.ToString(System.Reflection.MethodBase.GetCurrentMethod().Name) + ":linenumber=" + lnLinenumber.ToString();

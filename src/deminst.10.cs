@@ -1,5 +1,6 @@
 using System;
 using App.Support;
+using System.Linq;
 
 namespace dematInstructions
 {
@@ -145,12 +146,13 @@ namespace dematInstructions
                         }
 
                         lcTotalcount = string.Empty;
-                        // When the value has seven digits, the three characters from index 4 are
-                        // kept, so 1234567 gives "567". Shorter values are zero-padded to three
-                        // digits instead, so 7 gives "007".
+                        // When the value has six or more digits, its last three digits are kept,
+                        // so 1234567 gives "567". Shorter values are zero-padded to three digits
+                        // instead, so 7 gives "007".
                         if (Convert.ToInt32(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(83961)]).ToString().Trim().Length >= 6)
                         {
-                            lcTotalcount = Convert.ToInt32(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(83961)]).ToString().Trim().Substring(4, 3);
+                            lcTotalcount = Convert.ToInt32(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(83961)]).ToString().Trim();
+                            lcTotalcount = lcTotalcount.Substring(lcTotalcount.Length - 3);
                             // gcFinancialyear must have at least 9 characters. Characters 2-3 and
                             // 7-8 are joined in front of the three-digit part.
                             lcFolioNumber = loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lcTotalcount;
@@ -292,9 +294,8 @@ namespace dematInstructions
                 {
                     if (System.Text.RegularExpressions.Regex.Match(loEx.StackTrace, StringResources.StringLookup.Get(48872)).Index > 0)
                     {
-                        // The substring after the marker plus 6 characters must be all digits.
-                        // Otherwise, Convert.ToInt32 throws inside the catch block.
-                        lnLineNumber = Convert.ToInt32(loEx.StackTrace.Substring(loEx.StackTrace.IndexOf(StringResources.StringLookup.Get(48883), 0) + 6));
+                        // Only the digits right after the marker plus 6 characters are taken.
+                        Int32.TryParse(new string(loEx.StackTrace.Substring(loEx.StackTrace.IndexOf(StringResources.StringLookup.Get(48883), 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnLineNumber);
                     }
                 }
                 loLdcommon.gcErrormessage = StringResources.StringLookup.Get(48896) + loEx.Message + Environment.NewLine + StringResources.StringLookup.Get(48943) + System.Reflection.MethodBase.GetCurrentMethod().Name + StringResources.StringLookup.Get(48962) + lnLineNumber.ToString();

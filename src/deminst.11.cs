@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using Oracle.ManagedDataAccess.Client;
 
 namespace dematInstructions
@@ -80,7 +81,7 @@ namespace dematInstructions
                 String lcRecordc1 = Convert.ToString(lnTotalrecords).PadLeft(6, '0');
                 // Quantity is written in thousandths. For example, a total of 12.5 becomes 12500
                 // and is padded to "0000000000012500".
-                String lcTotqty = Convert.ToString(lnTotalqty * 1000).Trim();
+                String lcTotqty = Convert.ToString(Math.Round(lnTotalqty * 1000)).Trim();
                 lcTotqty = lcTotqty.PadLeft(16, '0');
 
                 // Both branches give the same bytes, since WriteLine ends with the writer's
@@ -132,11 +133,12 @@ namespace dematInstructions
                     }
 
                     var lcInty = string.Empty;
-                    // For numbers of six or more digits, three characters starting at index 4 are
-                    // taken. For example, 1234567 gives "567".
+                    // For numbers of six or more digits, the last three digits are taken. For
+                    // example, 1234567 gives "567".
                     if (System.Convert.ToInt32(tblPoatonbfcben.Rows[lnCounter]["POSEC_NO"]).ToString().Trim().Length >= 6)
                     {
-                        lcInty = System.Convert.ToInt32(tblPoatonbfcben.Rows[lnCounter]["POSEC_NO"]).ToString().Trim().Substring(4, 3);
+                        lcInty = System.Convert.ToInt32(tblPoatonbfcben.Rows[lnCounter]["POSEC_NO"]).ToString().Trim();
+                        lcInty = lcInty.Substring(lcInty.Length - 3);
                         // gcFinancialyear needs at least 9 characters. For example, "2023-2024"
                         // gives "23" + "24", so the field becomes "2324567".
                         lcExecordunitsc2 = loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lcInty;
@@ -233,11 +235,11 @@ namespace dematInstructions
                     string lotempexecuteunits = string.Empty;
                     // Per-line quantity uses the same thousandths scaling as the header total, and
                     // is padded to 15 digits in the line.
-                    lotempexecuteunits = Convert.ToString(System.Convert.ToDouble(tblPoatonbfcben.Rows[lnCounter]["CLIENTQTY"]) * 1000);
+                    lotempexecuteunits = Convert.ToString(Math.Round(System.Convert.ToDouble(tblPoatonbfcben.Rows[lnCounter]["CLIENTQTY"]) * 1000));
 
-                    // BENDPID must convert to Int32, and it is left-aligned in a 16-character
+                    // BENDPID must convert to Int64, and it is left-aligned in a 16-character
                     // space-padded field.
-                    String lcClqty = System.Convert.ToString(System.Convert.ToInt32(tblPoatonbfcben.Rows[lnCounter]["BENDPID"])).PadRight(16, ' ');
+                    String lcClqty = System.Convert.ToString(System.Convert.ToInt64(tblPoatonbfcben.Rows[lnCounter]["BENDPID"])).PadRight(16, ' ');
                     // The serial is zero-padded on the left to 7 characters. For example, 42
                     // becomes "0000042".
                     String lcClientserial = System.Convert.ToString(System.Convert.ToInt32(tblPoatonbfcben.Rows[lnCounter]["POSEC_NO"])).PadLeft(7, '0');
@@ -272,7 +274,7 @@ namespace dematInstructions
                 if (System.Text.RegularExpressions.Regex.IsMatch(loEx.StackTrace, @":line \d+")) {
                     var lnresult = System.Text.RegularExpressions.Regex.Match(loEx.StackTrace, @":line \d+").Index;
                     if ((lnresult > 0)) {
-                        lnlinenumber = Convert.ToInt32(loEx.StackTrace.Substring(loEx.StackTrace.IndexOf(@":line ", 0) + 6));
+                        Int32.TryParse(new string(loEx.StackTrace.Substring(loEx.StackTrace.IndexOf(@":line ", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnlinenumber);
                     }
                 }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Data;
 using System.Reflection;
+using System.Linq;
 using Oracle.ManagedDataAccess.Client;
 using BLL;
 
@@ -209,13 +210,13 @@ namespace dematInstructions
                         case "P":
                             string regnid = Convert.ToString(tblbentopool.Rows[j]["cltregnid1"]) + Convert.ToString(tblbentopool.Rows[j]["cltregnid2"]) + Convert.ToString(tblbentopool.Rows[j]["cltregnid3"]);
                             string RunningNo = string.Empty;
-                            // For refno values of 7 digits or more, characters 4 to 6 are taken,
-                            // so 1234567 gives "567". A refno of exactly 6 digits makes
-                            // Substring(4, 3) throw. Shorter values are zero-padded to 3 digits,
+                            // For refno values of 6 digits or more, the last 3 digits are taken,
+                            // so 1234567 gives "567". Shorter values are zero-padded to 3 digits,
                             // so 7 gives "007".
                             if (Convert.ToInt32(tblbentopool.Rows[j]["refno"]).ToString().Trim().Length >= 6)
                             {
-                                RunningNo = Convert.ToInt32(tblbentopool.Rows[j]["refno"]).ToString().Trim().Substring(4, 3); //get last 3 digits of running no
+                                RunningNo = Convert.ToInt32(tblbentopool.Rows[j]["refno"]).ToString().Trim();
+                                RunningNo = RunningNo.Substring(RunningNo.Length - 3); //get last 3 digits of running no
                             }
                             else
                             {
@@ -235,9 +236,9 @@ namespace dematInstructions
 
                     string SqtyNsdl = string.Empty;
                     string SattQty = string.Empty;
-                    // This check does not trim, unlike the switch above, so "P " with a trailing
-                    // space is written as the plain quantity.
-                    if (Convert.ToString(tblbentopool.Rows[j]["tranqty/pct"]) != "P")
+                    // Trimmed like the switch above, so "P " with a trailing space also takes the
+                    // allotment multiplier.
+                    if (Convert.ToString(tblbentopool.Rows[j]["tranqty/pct"]).Trim() != "P")
                     {
                         SqtyNsdl = Convert.ToString(Convert.ToDouble(tblbentopool.Rows[j]["asettqty"]));
                     }
@@ -280,9 +281,8 @@ namespace dematInstructions
                     {
                         // This longer record carries everything in the shorter form plus trailing
                         // fields. gcUserid is cut to at most 12 characters. SattQty is always
-                        // empty here. tnPrefixformat, not tnDirectexport, decides the line ending:
-                        // Write adds none, so consecutive records run together on one line.
-                        outputStream.Write("2" + Convert.ToString(MyDt1.Rows[0]["settlemnt_type"]).Trim() + "IN" + Convert.ToString(tblbentopool.Rows[j]["user_defino"]) + "1301"
+                        // empty here. Like the shorter form, each record ends its own line.
+                        outputStream.WriteLine("2" + Convert.ToString(MyDt1.Rows[0]["settlemnt_type"]).Trim() + "IN" + Convert.ToString(tblbentopool.Rows[j]["user_defino"]) + "1301"
                              + Convert.ToString(tblbentopool.Rows[j]["scheme_no"]) + "O" + trans_date.Trim() + NameFlag + "AC" + Convert.ToString(tblbentopool.Rows[j]["trn_typecode"]).Trim() + "CDSL"
                              + Convert.ToString(tblbentopool.Rows[j]["dpmstrcode"]) + "2301" + "       CDSL" + SqtyNsdl + "INF" + Convert.ToString(tblbentopool.Rows[j]["isin"]) + "IND"
                              + trans_ref.Trim() + tdExecutiondate.ToString("yyyyMMdd") + "  LD" + trans_ref.Trim() + (loVelmera.gcUserid.Trim().Length >= 12 ? loVelmera.gcUserid.Trim().Substring(0, 12) : loVelmera.gcUserid.Trim()) + "IN" + SattQty + Convert.ToString(tblbentopool.Rows[j]["userfield4"]).Trim() + Convert.ToString(tblbentopool.Rows[j]["transdate"]).Trim() + Convert.ToString(tblbentopool.Rows[j]["user_defcltname"]).Trim() + Convert.ToString(tblbentopool.Rows[j]["user_defpan"]).Trim());
@@ -312,12 +312,12 @@ namespace dematInstructions
             catch (Exception lex)
             {
                 int linenum = 0;
-                // Tries to pull a line number from the stack trace. It takes the text at the first
-                // ':' plus 6 characters, and that conversion can itself throw inside this catch.
+                // Tries to pull a line number from the stack trace: the digits after the first
+                // ":line " marker.
                 if (System.Text.RegularExpressions.Regex.IsMatch(lex.StackTrace, @":\w*\s\d+"))
                 {
                     if (System.Text.RegularExpressions.Regex.Match(lex.StackTrace, @":\w*\s\d+").Index > 0)
-                        linenum = Convert.ToInt32(lex.StackTrace.Substring(lex.StackTrace.IndexOf(@":", 0) + 6));
+                        Int32.TryParse(new string(lex.StackTrace.Substring(lex.StackTrace.IndexOf(@":line ", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out linenum);
                 }
                 loVelmera.gcErrormessage = "Error No." + "  -  " + lex.Message + Environment.NewLine +
                     "Error in Method - " + MethodBase.GetCurrentMethod().Name + " - Line No: " + linenum.ToString();

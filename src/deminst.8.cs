@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Linq;
 
 namespace dematInstructions {
     public partial class deminst : BLL.BllDisposable {
@@ -119,7 +120,8 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                                         lcRenumberedno = loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lnInstructionId;
                                     }
 
-                                    lctransferreasoncode = ccategory + loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lnInstructionId;
+                                    // The year and id follow in lcRenumberedno, which is written after it.
+                                    lctransferreasoncode = ccategory;
 
                                     break;
                                 default:
@@ -203,10 +205,10 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                         }
                     } else {
 
-                        // The prefixed format always uses an explicit "\r\n"-free Write with
-                        // trailing blanks and ignores tnDirectexport. The user id is cut to at
-                        // most 12 characters.
-                        sw.Write( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + "  " + "".PadLeft(38, ' ') + "0092" + tcTransferreasoncode + "".PadLeft(58, ' ') + lshares + "004006" + "XX     " + (tnPhysicaltransfer == 1 ? "17" : "  ") + "0000000" + lshares + (loLdcommon.gcUserid.Trim().Length >=  12 ? loLdcommon.gcUserid.Trim().Substring(0,12) : loLdcommon.gcUserid.Trim()) + "                    ");
+                        // The prefixed format ends each record with trailing blanks and the same
+                        // line terminator as the header. The user id is cut to at most 12
+                        // characters.
+                        sw.Write( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + "  " + "".PadLeft(38, ' ') + "0092" + tcTransferreasoncode + "".PadLeft(58, ' ') + lshares + "004006" + "XX     " + (tnPhysicaltransfer == 1 ? "17" : "  ") + "0000000" + lshares + (loLdcommon.gcUserid.Trim().Length >=  12 ? loLdcommon.gcUserid.Trim().Substring(0,12) : loLdcommon.gcUserid.Trim()) + "                    " + (tnDirectexport == 0 ? Environment.NewLine : "\r\n"));
                     }
                     lnCounter++;
                 }
@@ -224,8 +226,8 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                 int errLineno = 0;
                 if (System.Text.RegularExpressions.Regex.IsMatch(ex.StackTrace, "line [0-9]")) {
                     if (System.Text.RegularExpressions.Regex.Match(ex.StackTrace, "line [0-9]").Index > 0) {
-                        // Everything after the first "line " is handed to Convert.ToInt32.
-                        errLineno = Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf("line ", 0) + 5));
+                        // Only the digits right after the first "line " are taken.
+                        Int32.TryParse(new string(ex.StackTrace.Substring(ex.StackTrace.IndexOf("line ", 0) + 5).TakeWhile(char.IsDigit).ToArray()), out errLineno);
                     }
                 }
                 loLdcommon.gcErrormessage = "Export : Demat Instructions : " + ex.Message + Environment.NewLine + "Method :" + MethodBase.GetCurrentMethod().Name + "(); at line " + errLineno.ToString();

@@ -7,6 +7,7 @@ using System.Diagnostics;
 using Chilkat;
 using System.Net.Mail;
 using System.Text.RegularExpressions;
+using System.Linq;
 
 
 namespace dematInstructions
@@ -94,10 +95,9 @@ namespace dematInstructions
                 // gives "000003".
                 string tctncount = (Convert.ToString(tncount)).PadLeft(6, '0');
                 // The quantity is scaled to thousandths and left-padded to 16 characters. For
-                // example, a total of 12.5 becomes "12500" and then "0000000000012500". Because
-                // the scaled value is a double converted with Convert.ToString, any fraction left
-                // after scaling or an exponent form would be written out as text.
-                string tctotquntity = Convert.ToString(tnTotalQty * 1000).Trim();
+                // example, a total of 12.5 becomes "12500" and then "0000000000012500". The scaled
+                // value is rounded, so floating-point error in the sum leaves no fraction.
+                string tctotquntity = Convert.ToString(Math.Round(tnTotalQty * 1000)).Trim();
                 tctotquntity = tctotquntity.PadLeft(16, '0');
                 if (tnDirectexport == 0)
                 {
@@ -120,7 +120,7 @@ namespace dematInstructions
 
                     // The per-record quantity uses the same thousandths scaling but is padded to
                     // only 15 characters.
-                    quantity = Convert.ToString(Convert.ToDouble(tblPoatonbfcben.Rows[i]["PODTIN_QTY"]) * 1000);
+                    quantity = Convert.ToString(Math.Round(Convert.ToDouble(tblPoatonbfcben.Rows[i]["PODTIN_QTY"]) * 1000));
                     quantity = quantity.PadLeft(15, '0');
 
                     // The service charge is converted to an integer, which throws when it is not
@@ -164,10 +164,9 @@ namespace dematInstructions
                 {
                     if (System.Text.RegularExpressions.Regex.Match(ex.StackTrace, @":line\s+?(\d+)").Index > 0)
                     {
-                        // The line number is taken from the first ":line" marker in the stack
-                        // trace. Convert.ToInt32 on the rest of the trace text can itself throw
-                        // inside this handler.
-                        lnline = Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf(":line", 0) + 6));
+                        // The line number is the digits after the first ":line" marker in the
+                        // stack trace.
+                        Int32.TryParse(new string(ex.StackTrace.Substring(ex.StackTrace.IndexOf(":line", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnline);
                     }
                 }
 

@@ -90,8 +90,25 @@ namespace dematInstructions.Tests
 
             Assert.True(loResult != null, loLdcommon.gcErrormessage);
             string[] laLines = File.ReadAllLines(Convert.ToString(loResult.Rows[loResult.Rows.Count - 1]["filename"]));
-            Assert.EndsWith("I4001" + "542425012" + "2425012" + "XX", laLines[1]);
+            Assert.EndsWith("I4001" + "542425012" + "XX", laLines[1]);
             Assert.EndsWith("I6003" + "1003" + "XX", laLines[2]);
+        }
+
+        [Fact]
+        public void Cdslexport_in_prefix_format_writes_each_record_on_its_own_line()
+        {
+            TestDatabase loDb = new TestDatabase();
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
+            DataTable loRows = Cdslexportrows();
+            loRows.Columns.Add("poatonbfc_refdpid");
+            loRows.ImportRow(loRows.Rows[0]);
+
+            DataTable loResult = new deminst().cdslexport("", loRows, gdExecution, 1, "", loDb.Folder, gcDpcode, loLdcommon, 1, "01", "", 0);
+
+            Assert.True(loResult != null, loLdcommon.gcErrormessage);
+            string[] laLines = File.ReadAllLines(Convert.ToString(loResult.Rows[loResult.Rows.Count - 1]["filename"]));
+            Assert.Equal(3, laLines.Length);
+            Assert.StartsWith("10" + "1201090000099999", laLines[2]);
         }
 
         [Fact]
@@ -131,6 +148,24 @@ namespace dematInstructions.Tests
         }
 
         [Fact]
+        public void CdslInterinternaldpexport_takes_the_last_three_serial_digits_and_a_16_digit_beneficiary_id()
+        {
+            TestDatabase loDb = new TestDatabase();
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
+            DataTable loRows = Interinternaldprows();
+            loRows.Rows[0]["POSEC_NO"] = 123456;
+            loRows.Rows[0]["BENDPID"] = "1201090000011111";
+            loRows.Rows.Add(12345678, 1d, "PLEDGE", "CDSL", "12010900", "1201090000011111", "REF2", "D", "B", "IN");
+
+            DataTable loResult = new deminst().cdslInterinternaldpexport("", loRows, gdExecution, 0, "", loDb.Folder, gcDpcode, loLdcommon);
+
+            Assert.True(loResult != null, loLdcommon.gcErrormessage);
+            string[] laLines = File.ReadAllLines(Convert.ToString(loResult.Rows[loResult.Rows.Count - 1]["EXPORT_FILE"]));
+            Assert.EndsWith("C7" + "2425" + "456" + "1201090000011111" + "0123456", laLines[1]);
+            Assert.EndsWith("C7" + "2425" + "678" + "12010900".PadRight(16) + "12345678", laLines[2]);
+        }
+
+        [Fact]
         public void Cdslprincipalexport_writes_one_file_per_bdp_id_with_the_next_file_number()
         {
             TestDatabase loDb = new TestDatabase();
@@ -149,6 +184,28 @@ namespace dematInstructions.Tests
             string[] laSecond = File.ReadAllLines(laFilenames[1]);
             Assert.Equal("123456" + "010" + "000001" + "00002" + "20250305", laSecond[0]);
             Assert.StartsWith("2T1IN120109001301" + "77" + "O" + "20250304" + "R1R2R3" + "8", laSecond[1]);
+        }
+
+        [Fact]
+        public void Cdslprincipalexport_in_prefix_format_writes_a_padded_P_row_with_a_six_digit_refno_on_its_own_line()
+        {
+            TestDatabase loDb = new TestDatabase();
+            loDb.Run("insert into cdslaccountlevel (settlemnt_type) values ('T1')");
+            Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
+            DataTable loRows = Principalrows();
+            foreach (string lcColumn in new[] { "trnscallot", "prefix", "userfield4", "user_defcltname", "user_defpan" })
+            {
+                loRows.Columns.Add(lcColumn);
+            }
+            loRows.Rows[1].ItemArray = new object[] { "B2", 123456, "P ", 50d, "R1", "R2", "R3", "12010900", 77, "TT", "DPM1", "E002A01018", 345, "20250304", "2" };
+
+            DataTable loResult = new deminst().cdslprincipalexport("", loRows, gdExecution, 0, loDb.Folder, gcDpcode, loLdcommon, 1, 0, 0);
+
+            Assert.True(loResult != null, loLdcommon.gcErrormessage);
+            string[] laLines = File.ReadAllLines(Convert.ToString(Assert.Single(loResult.Rows.Cast<DataRow>())["file_name"]));
+            Assert.Equal(3, laLines.Length);
+            Assert.Contains("R1R2R3" + "2425" + "456" + "AC", laLines[2]);
+            Assert.Contains("       CDSL" + "100" + "INF", laLines[2]);
         }
 
         [Theory]
