@@ -297,8 +297,8 @@ namespace dematInstructions
                 lcCommandText = lcCommandText + "rtrim(A.ISINNUMBER)=rtrim(B.DPINSTR_ISINNUMBER(+)) AND ";
                 lcCommandText = lcCommandText + "rtrim(A.SETTLEMENTNO)=rtrim(B.DPINSTR_SETNO(+)) AND ";
                 // Only rows of the given depository are kept; a row with a null CREDITDPNAME is
-                // taken as belonging to it.
-                lcCommandText = lcCommandText + "nvl(A.CREDITDPNAME,:depository)=:depository ";
+                // taken as belonging to it. A blank depository keeps the rows that name one.
+                lcCommandText = lcCommandText + "nvl(A.CREDITDPNAME,:depository)=nvl(:depository,A.CREDITDPNAME) ";
                 lcCommandText = lcCommandText + "and to_char(A.EXECUTIONDATE,'dd/mm/yyyy')=to_char(B.DECLDPPTRANSDATE(+),'dd/mm/yyyy') ";
                 lcCommandText = lcCommandText + "and A.SETTLEMENTNO=C.SETTLEMENTNO and A.ISINNUMBER=C.ISINNUMBER ";
 

@@ -1540,7 +1540,7 @@ namespace dematInstructions
                 // early return is disposed, and the caller's adapter and connection are disposed
                 // and set to null here.
                 swstreamwriter?.Dispose();
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

@@ -54,9 +54,8 @@ namespace dematInstructions
                         if (loLdcommon.gnSubho == 1)
                         {
                             lcSubranchcodes = "in(";
-                            // The list stops at the first blank entry after the current one, which
-                            // closes the parenthesis. Trailing blanks in the array are therefore
-                            // expected.
+                            // The list stops at the first blank entry after the current one or at
+                            // the array's end, either of which closes the parenthesis.
                             for (int ix = 0; ix <= loLdcommon.gaSubbranchho.Length - 1; ix++)
                             {
                                 lcSubranchcodes = lcSubranchcodes + "'" + QuoteLiteral(loLdcommon.gaSubbranchho[ix]) + "'";
@@ -71,6 +70,10 @@ namespace dematInstructions
                                         lcSubranchcodes += ")";
                                         break;
                                     }
+                                }
+                                else
+                                {
+                                    lcSubranchcodes += ")";
                                 }
                             }
 
@@ -124,6 +127,10 @@ namespace dematInstructions
                                             lcSubranchcodes += ")";
                                             break;
                                         }
+                                    }
+                                    else
+                                    {
+                                        lcSubranchcodes += ")";
                                     }
                                 }
                             }

@@ -258,17 +258,22 @@ namespace dematInstructions.Tests
         }
 
         [Fact]
-        public void ExportDeliveryPosition_stops_at_hidden_string_154609()
+        public void ExportDeliveryPosition_stops_at_hidden_string_154609_also_when_called_again()
         {
             TestDatabase loDb = new TestDatabase();
             Ldcommon.ldclasslibrary loLdcommon = loDb.Session();
 
-            List<int> laIds = Hiddenids(() => new deminst().ExportDeliveryPosition(loLdcommon, new LdAddon.ldclasslibrary(), loDb.Folder, "delpos.xml", "IN300001",
-                0, 0, gdExecution, 1, "NSDL", 0), out Exception loEscaped);
+            // The second call, on a new connection, finds the session's adapter let go by the first.
+            for (int lnCall = 1; lnCall <= 2; lnCall++)
+            {
+                loLdcommon.gcConn ??= loDb.Open();
+                List<int> laIds = Hiddenids(() => new deminst().ExportDeliveryPosition(loLdcommon, new LdAddon.ldclasslibrary(), loDb.Folder, "delpos.xml", "IN300001",
+                    0, 0, gdExecution, 1, "NSDL", 0), out Exception loEscaped);
 
-            Assert.Equal(new[] { 154609, 48872 }, laIds);
-            Assert.Equal("Hidden string 48872 is not part of this source", loEscaped.Message);
-            Assert.Null(loLdcommon.gcConn);
+                Assert.Equal(new[] { 154609, 48872 }, laIds);
+                Assert.Equal("Hidden string 48872 is not part of this source", loEscaped.Message);
+                Assert.Null(loLdcommon.gcConn);
+            }
         }
 
         [Fact]

@@ -124,8 +124,8 @@ namespace dematInstructions.Tests
             Ldcommon.ldclasslibrary loLdcommon = loDb.Session("H01");
             loLdcommon.gnSubho = 1;
             loLdcommon.gnCurDealerfilter = 1;
-            loLdcommon.gaSubbranchho = new[] { "BR1", "" };
-            loLdcommon.gaSubbranchcode = new[] { "C", "D", "" };
+            loLdcommon.gaSubbranchho = new[] { "BR1" };
+            loLdcommon.gaSubbranchcode = new[] { "C", "D" };
 
             DataTable loResult = Run(loDb, gdExecution, 0, out string lcMessage, loLdcommon);
 
