@@ -58,8 +58,8 @@ namespace dematInstructions
                             // The same list is written for both branch and sub-branch.
                             for (int lnTempcount = 0; lnTempcount <= loLdcommon.gaSubbranchho.Length - 1; lnTempcount++)
                             {
-                                lcBranchno = lcBranchno + "'" + Quoteescape(loLdcommon.gaSubbranchho[lnTempcount]) + "'";
-                                lcSubbranchno = lcSubbranchno + "'" + Quoteescape(loLdcommon.gaSubbranchho[lnTempcount]) + "'";
+                                lcBranchno = lcBranchno + "'" + EscapeSqlLiteral(loLdcommon.gaSubbranchho[lnTempcount]) + "'";
+                                lcSubbranchno = lcSubbranchno + "'" + EscapeSqlLiteral(loLdcommon.gaSubbranchho[lnTempcount]) + "'";
                                 if (lnTempcount + 1 <= loLdcommon.gaSubbranchho.Length - 1)
                                 {
                                     if (loLdcommon.gaSubbranchho[lnTempcount + 1].Trim() != string.Empty)
@@ -90,31 +90,31 @@ namespace dematInstructions
                                 {
                                     if (loLdcommon.gnFamilyfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " branch_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
+                                        lcBranchno = lcBranchno + " branch_codeor='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnSubFamilyfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " sub_branchor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
+                                        lcBranchno = lcBranchno + " sub_branchor='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnDealerfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " dealer_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
+                                        lcBranchno = lcBranchno + " dealer_codeor='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnCurDealerfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " cur_dealercode='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
+                                        lcBranchno = lcBranchno + " cur_dealercode='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnTeamleaderfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " team_leadercode='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
+                                        lcBranchno = lcBranchno + " team_leadercode='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else if (loLdcommon.gnIntroducerfilter == 1)
                                     {
-                                        lcBranchno = lcBranchno + " introducer_codeor='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
+                                        lcBranchno = lcBranchno + " introducer_codeor='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     else
                                     {
-                                        lcBranchno = lcBranchno + " relationship_mgror='" + Quoteescape(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
+                                        lcBranchno = lcBranchno + " relationship_mgror='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnTempcount2]) + "'";
                                     }
                                     if (lnTempcount2 + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                     {
@@ -139,8 +139,8 @@ namespace dematInstructions
                         {
                             // A single branch is matched by its own code, both as branch_code and
                             // as subho.
-                            lcBranchno = " and branch_code='" + Quoteescape(loLdcommon.gcBranchcode) + "' ";
-                            lcSubbranchno = " and subho='" + Quoteescape(loLdcommon.gcBranchcode) + "' ";
+                            lcBranchno = " and branch_code='" + EscapeSqlLiteral(loLdcommon.gcBranchcode) + "' ";
+                            lcSubbranchno = " and subho='" + EscapeSqlLiteral(loLdcommon.gcBranchcode) + "' ";
                         }
                     }
                 }
@@ -182,7 +182,7 @@ namespace dematInstructions
                 }
 
                 //Depository master
-                var loDepmaster = loLdmasters.getdpmaster(1, 1, "dpdepmaster", " and dpid='" + Quoteescape(tcDpid) + "'", "", tcBackend, loLdcommon);
+                var loDepmaster = loLdmasters.getdpmaster(1, 1, "dpdepmaster", " and dpid='" + EscapeSqlLiteral(tcDpid) + "'", "", tcBackend, loLdcommon);
 
                 // Same "OK" prefix convention, here as set by getdpmaster.
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
@@ -222,7 +222,7 @@ namespace dematInstructions
                 var loTemptable = new DataTable();
                 lcSqlStatement = Lookuptext(2577);
                 lcSqlStatement = lcSqlStatement + Lookuptext(2688, 2811, 2914, 3046, 3091);
-                lcSqlStatement = lcSqlStatement + Lookuptext(3174) + Quoteescape(loLdcommon.gcFirmnumber) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(3174) + EscapeSqlLiteral(loLdcommon.gcFirmnumber) + Lookuptext(388);
                 lcSqlStatement = lcSqlStatement + Lookuptext(3251) + loLdcommon.gcFinancialyear + Lookuptext(388);
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlStatement, loLdcommon.gcConn);
@@ -249,8 +249,8 @@ namespace dematInstructions
                 string lcFiltervalue = Lookuptext(3479);
                 lcSqlStatement = string.Empty;
                 lcSqlStatement = lcSqlStatement + Lookuptext(57692, 57735, 57875, 57966, 58049, 58158);
-                lcSqlStatement = lcSqlStatement + Lookuptext(58215) + Quoteescape(loLdcommon.gcFirmnumber) + Lookuptext(388);
-                lcSqlStatement = lcSqlStatement + Lookuptext(58296) + Quoteescape(tcExchangecode) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(58215) + EscapeSqlLiteral(loLdcommon.gcFirmnumber) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(58296) + EscapeSqlLiteral(tcExchangecode) + Lookuptext(388);
                 lcSqlStatement = lcSqlStatement + Lookuptext(58373, 58458);
                 lcSqlStatement = lcSqlStatement + Lookuptext(58537) + lcFiltervalue + Lookuptext(388);
                 lcSqlStatement = lcSqlStatement + Lookuptext(58610, 58772, 58819, 58898, 58985, 59060, 59135, 59210, 59293, 59360, 59427);
@@ -268,16 +268,16 @@ namespace dematInstructions
                 lcSqlStatement = lcSqlStatement + Lookuptext(61916, 61873, 62425, 62482, 62605, 62737, 62848, 62967, 63046, 63135);
                 lcSqlStatement = lcSqlStatement + Lookuptext(63216, 63317, 63451, 63492, 63541, 63586, 63683, 63784, 63849, 63890);
                 lcSqlStatement = lcSqlStatement + Lookuptext(63943, 64008, 64125, 64234, 64345);
-                lcSqlStatement = lcSqlStatement + Lookuptext(64410) + Quoteescape(loLdcommon.gcFirmnumber) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(64410) + EscapeSqlLiteral(loLdcommon.gcFirmnumber) + Lookuptext(388);
                 lcSqlStatement = lcSqlStatement + Lookuptext(64489, 64008, 64125, 64234, 64345);
-                lcSqlStatement = lcSqlStatement + Lookuptext(64410) + Quoteescape(loLdcommon.gcFirmnumber) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(64410) + EscapeSqlLiteral(loLdcommon.gcFirmnumber) + Lookuptext(388);
                 lcSqlStatement = lcSqlStatement + Lookuptext(64612);
-                lcSqlStatement = lcSqlStatement + Lookuptext(64750) + Quoteescape(loLdcommon.gcFirmnumber) + Lookuptext(388);
-                lcSqlStatement = lcSqlStatement + Lookuptext(64815) + Quoteescape(tcExchangecode) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(64750) + EscapeSqlLiteral(loLdcommon.gcFirmnumber) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(64815) + EscapeSqlLiteral(tcExchangecode) + Lookuptext(388);
                 // The date literal uses the current culture's abbreviated month names.
                 lcSqlStatement = lcSqlStatement + Lookuptext(64876) + tdExecutiondate.ToString("dd/MMM/yy") + Lookuptext(22716);
                 lcSqlStatement = lcSqlStatement + Lookuptext(64961, 65036, 65101, 65184);
-                lcSqlStatement = lcSqlStatement + Lookuptext(65247) + Quoteescape(tcDepository) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(65247) + EscapeSqlLiteral(tcDepository) + Lookuptext(388);
                 lcSqlStatement = lcSqlStatement + Lookuptext(65318) + lcFiltervalue + Lookuptext(388);
                 lcSqlStatement = lcSqlStatement + Lookuptext(65375);
                 if (tlInterdepository)
@@ -313,8 +313,8 @@ namespace dematInstructions
                 lcSqlStatement = string.Empty;
                 lcSqlStatement = Lookuptext(37614);
                 lcSqlStatement = lcSqlStatement + Lookuptext(37711, 37812);
-                lcSqlStatement = lcSqlStatement + Lookuptext(37893) + Quoteescape(loLdcommon.gcFirmnumber) + Lookuptext(388);
-                lcSqlStatement = lcSqlStatement + Lookuptext(37978) + Quoteescape(tcDepository) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(37893) + EscapeSqlLiteral(loLdcommon.gcFirmnumber) + Lookuptext(388);
+                lcSqlStatement = lcSqlStatement + Lookuptext(37978) + EscapeSqlLiteral(tcDepository) + Lookuptext(388);
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlStatement, loLdcommon.gcConn);
                 loLdcommon.moDataadapter.Fill(loSlipbook);
                 // The two-column key is what allows the Rows.Find call on the slip book with a
@@ -402,7 +402,7 @@ namespace dematInstructions
 
                 DataRow[] drlist;
                 var loSlipcodelist = new DataTable();
-                loSlipcodelist = loLdAddon.getslipbook(1, 1, "", "client1='" + Quoteescape(tcDepository) + "'", "exchangecode='" + Quoteescape(tcExchangecode) + "'", loLdcommon);
+                loSlipcodelist = loLdAddon.getslipbook(1, 1, "", "client1='" + EscapeSqlLiteral(tcDepository) + "'", "exchangecode='" + EscapeSqlLiteral(tcExchangecode) + "'", loLdcommon);
 
                 // Same "OK" prefix convention, here as set by getslipbook. It is checked before
                 // any slip number is reserved.
@@ -468,7 +468,7 @@ namespace dematInstructions
                 // also what the reservation update binds through drlist.
                 tcExchangecode = tcExchangecode.PadRight(4, ' ');
 
-                drlist = loSlipcodelist.Select("client1='" + Quoteescape(tcDepository) + "' and exchangecode='" + Quoteescape(tcExchangecode) + "'");
+                drlist = loSlipcodelist.Select("client1='" + EscapeSqlLiteral(tcDepository) + "' and exchangecode='" + EscapeSqlLiteral(tcExchangecode) + "'");
                 for (int kk = 0; kk <= drlist.Length - 1; kk++)
                 {
                     // Takes the first matching series whose next number (execution series plus
@@ -658,14 +658,6 @@ namespace dematInstructions
             return lcText;
         }
 
-        /// <summary>
-        /// Doubles single quotes for use inside SQL string literals. A null value is returned
-        /// unchanged.
-        /// </summary>
-        private static string Quoteescape(string tcValue)
-        {
-            return tcValue == null ? tcValue : tcValue.Replace("'", "''");
-        }
 
         /// <summary>
         /// The three replacements are applied in order, so each sees the output of the one before.

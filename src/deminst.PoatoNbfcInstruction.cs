@@ -58,7 +58,7 @@ namespace dematInstructions
                             // the array's end, either of which closes the parenthesis.
                             for (int ix = 0; ix <= loLdcommon.gaSubbranchho.Length - 1; ix++)
                             {
-                                lcSubranchcodes = lcSubranchcodes + "'" + QuoteLiteral(loLdcommon.gaSubbranchho[ix]) + "'";
+                                lcSubranchcodes = lcSubranchcodes + "'" + EscapeSqlLiteral(loLdcommon.gaSubbranchho[ix]) + "'";
                                 if (ix + 1 <= loLdcommon.gaSubbranchho.Length - 1)
                                 {
                                     if (loLdcommon.gaSubbranchho[ix + 1].Trim() != String.Empty)
@@ -88,33 +88,33 @@ namespace dematInstructions
                                 {
                                     if (loLdcommon.gnFamilyfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag1='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag1='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     else if (loLdcommon.gnSubFamilyfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag2='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag2='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     else if (loLdcommon.gnDealerfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag3='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag3='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     else if (loLdcommon.gnCurDealerfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "ch.shasflashflag8='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "ch.shasflashflag8='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     else if (loLdcommon.gnTeamleaderfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag4='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag4='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
 
                                     }
                                     else if (loLdcommon.gnIntroducerfilter == 1)
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag5='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.custflashflag5='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
 
                                     }
                                     else
                                     {
-                                        lcSubranchcodes = lcSubranchcodes + "sh.shasflashflag10='" + QuoteLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
+                                        lcSubranchcodes = lcSubranchcodes + "sh.shasflashflag10='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[ix]) + "'";
                                     }
                                     if (ix + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
                                     {
@@ -140,7 +140,7 @@ namespace dematInstructions
                         {
                             // Without sub-HO mode, the filter is a single equality on the user's
                             // own branch code.
-                            lcSubranchcodes = "='" + QuoteLiteral(loLdcommon.gcBranchcode) + "'";
+                            lcSubranchcodes = "='" + EscapeSqlLiteral(loLdcommon.gcBranchcode) + "'";
                         }
                     }
                 }
@@ -151,7 +151,7 @@ namespace dematInstructions
                 OracleTransaction loTra = null;
       
                 DataTable ltSlipnumber = new DataTable();
-                ltSlipnumber = loLdAddon.getslipbook(1, 1, "", "upper(slipbookprefix)=upper('" + QuoteLiteral(tcDepository) + "')", "", loLdcommon);
+                ltSlipnumber = loLdAddon.getslipbook(1, 1, "", "upper(slipbookprefix)=upper('" + EscapeSqlLiteral(tcDepository) + "')", "", loLdcommon);
                 // Library calls report success through gcErrormessage, which must start with "OK".
                 // The check reads the first two characters, so the message must be at least two
                 // characters long.
@@ -374,7 +374,7 @@ namespace dematInstructions
                             // This selects the cached slip-book rows for the requested depository.
                             // Those rows hold the running Serialtaken counts for the rest of the
                             // loop.
-                            gldr = ltSlipnumber.Select("Depository ='" + QuoteLiteral(tcDepository) + "'");
+                            gldr = ltSlipnumber.Select("Depository ='" + EscapeSqlLiteral(tcDepository) + "'");
                             if (gldr.Length == 0)
                             {
                                 loLdcommon.gcErrormessage = "2007437: Depository Slip Numbers Finished for '" + tcDepository + "' so instructions cannot be generated";
@@ -514,15 +514,5 @@ namespace dematInstructions
                 return null;
             }
         }
-
-        /// <summary>
-        /// This doubles single quotes so a value can sit inside an SQL string literal. A null value
-        /// becomes an empty string.
-        /// </summary>
-        private static string QuoteLiteral(string tcValue)
-        {
-            return (tcValue ?? string.Empty).Replace("'", "''");
-        }
-
     }
 }

@@ -734,11 +734,5 @@ namespace dematInstructions
                 return null;
             }
         }
-
-        private static string EscapeSqlLiteral(object value)
-        {
-            return Convert.ToString(value).Replace("'", "''");
-        }
-
     }
 }

@@ -50,7 +50,7 @@ namespace dematInstructions
                             // the array's end, which stops the loop and closes the parenthesis.
                             for (int lnI = 0; lnI <= loLdcommon.gaSubbranchho.Length - 1; lnI++)
                             {
-                                lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACBRANCH AND B4.BOCODE='" + QuoteSafe(loLdcommon.gaSubbranchho[lnI]) + "' ) ";
+                                lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACBRANCH AND B4.BOCODE='" + EscapeSqlLiteral(loLdcommon.gaSubbranchho[lnI]) + "' ) ";
                                 // This guard keeps the look-ahead at lnI + 1 inside the array
                                 // bounds.
                                 if (lnI + 1 <= loLdcommon.gaSubbranchho.Length - 1)
@@ -85,33 +85,33 @@ namespace dematInstructions
                                 {
                                     if (loLdcommon.gnFamilyfilter == 1)
                                     {
-                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACFAMILY and F4.FACODE='" + QuoteSafe(loLdcommon.gaSubbranchcode[lnI]) + "')";
+                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACFAMILY and F4.FACODE='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnI]) + "')";
                                     }
                                     else if (loLdcommon.gnSubFamilyfilter == 1)
                                     {
-                                        lcSubbranchCond = lcSubbranchCond + "(CL.B4=D.ACSUBFAMILY and F4.FACODE='" + QuoteSafe(loLdcommon.gaSubbranchcode[lnI]) + "')";
+                                        lcSubbranchCond = lcSubbranchCond + "(CL.B4=D.ACSUBFAMILY and F4.FACODE='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnI]) + "')";
                                     }
                                     else if (loLdcommon.gnDealerfilter == 1)
                                     {
-                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.CLDEALER and F4.FACODE='" + QuoteSafe(loLdcommon.gaSubbranchcode[lnI]) + "')";
+                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.CLDEALER and F4.FACODE='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnI]) + "')";
                                     }
                                     else if (loLdcommon.gnCurDealerfilter == 1)
                                     {
-                                        lcSubbranchCond = lcSubbranchCond + "(CL.B4=D.ACCLDEALER and F4.FACODE='" + QuoteSafe(loLdcommon.gaSubbranchcode[lnI]) + "')";
+                                        lcSubbranchCond = lcSubbranchCond + "(CL.B4=D.ACCLDEALER and F4.FACODE='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnI]) + "')";
                                     }
 
                                     else if (loLdcommon.gnTeamleaderfilter == 1)
                                     {
-                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACTEAM and F4.FACODE='" + QuoteSafe(loLdcommon.gaSubbranchcode[lnI]) + "')";
+                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACTEAM and F4.FACODE='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnI]) + "')";
                                     }
                                     else if (loLdcommon.gnIntroducerfilter == 1)
                                     {
-                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACINTRODUCE and F4.FACODE='" + QuoteSafe(loLdcommon.gaSubbranchcode[lnI]) + "')";
+                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACINTRODUCE and F4.FACODE='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnI]) + "')";
                                     }
 
                                     else
                                     {
-                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACRELATION and F4.FACODE='" + QuoteSafe(loLdcommon.gaSubbranchcode[lnI]) + "')";
+                                        lcSubbranchCond = lcSubbranchCond + " (CL.B4=D.ACRELATION and F4.FACODE='" + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[lnI]) + "')";
                                     }
                                     // This uses the same look-ahead rule as the sub-branch loop: the
                                     // codes are ORed, and a blank next code or the array's end ends
@@ -145,7 +145,7 @@ namespace dematInstructions
                         {
 
                             // Without sub-HO rights, the user is limited to their own branch code.
-                            lcSubbranchCond = " AND CL.B4='" + QuoteSafe(loLdcommon.gcBranchcode) + "'";
+                            lcSubbranchCond = " AND CL.B4='" + EscapeSqlLiteral(loLdcommon.gcBranchcode) + "'";
 
                         }
                     }
@@ -175,7 +175,7 @@ namespace dematInstructions
                 lcSql +=" 'IGNORE' AS MTGORPLDGTXNDTLSDDI,'XX' AS PLDGCOMMITFLAG,";
                 lcSql +=" 'GCPOU' AS MTGORPLDGORUNPLDGRLSN,";
                 lcSql +=" clisin AS  ISIN,";
-                lcSql +=" '" + QuoteSafe(loLdcommon.gcFirmnumber) + "' AS FIRMNO,'BCARA'  AS BROKERSCHEMA,";
+                lcSql +=" '" + EscapeSqlLiteral(loLdcommon.gcFirmnumber) + "' AS FIRMNO,'BCARA'  AS BROKERSCHEMA,";
                 // Oracle's || concatenation prefixes the serial, so financialserial 123 becomes
                 // INSTID "PI123".
                 lcSql += " 'PI' || financialserial AS  INSTID,";
@@ -189,7 +189,7 @@ namespace dematInstructions
                 lcSql += " (SELECT COUNT(*) FROM lcinst WHERE obserial='9999999'" + lcSerialno + ")  AS	EXCHANGEDOCCOUNT,";
                 lcSql +=" 'XX'   AS	EXCHANGEDOCQTY,";
                 lcSql +=" 'BCARC'       AS	EXCHANGEDOCQTYREASONCODE ,";
-                lcSql +=" '" + QuoteSafe(loLdcommon.gcFirmnumber) + "' AS	EXCHANGEMBRID,";
+                lcSql +=" '" + EscapeSqlLiteral(loLdcommon.gcFirmnumber) + "' AS	EXCHANGEMBRID,";
                 lcSql +=" 'SAMPLEBANK'                     AS	EXCHANGEREQUESTORACCTNAME,";
                 lcSql += " 'XX' AS	FINTOTAL,";
                 lcSql +=" 'XX' AS         MTGORPLDGORUNPLDGQTY ";
@@ -272,16 +272,5 @@ namespace dematInstructions
 
 
         }
-
-        /// <summary>
-        /// Single quotes are doubled so that values can sit inside SQL string literals, so O'Neil
-        /// becomes O''Neil. A null input returns null, which string concatenation turns into an
-        /// empty literal.
-        /// </summary>
-        private static string QuoteSafe(string tcValue)
-        {
-            return tcValue?.Replace("'", "''");
-        }
-     
     }
 }
