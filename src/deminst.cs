@@ -1,7 +1,5 @@
 using BLL;
 using Oracle.ManagedDataAccess.Client;
-using System.Data.SqlClient;
-using System.Data.SqlTypes;
 
 namespace dematInstructions
 {
