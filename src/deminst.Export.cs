@@ -33,7 +33,7 @@ namespace dematInstructions
 
             try
             {
-                // ========== STEP 1: Certificate Validation (if signing required) ==========
+                // Certificate validation (if signing required)
                 if (!String.IsNullOrEmpty(tcCertificatesubject))
                 {
                     #region Validate the certificates 
@@ -73,10 +73,10 @@ namespace dematInstructions
                     #endregion
                 }
 
-                // ========== STEP 2: Create Export Directory ==========
+                // Create the export directory
                 loLdcommon.Createdirectory(tcFilepath);
 
-                // ========== STEP 3: Determine Export Directory ==========
+                // Determine the export directory
                 string lcDirectory = String.Empty;
                 // An empty or whitespace-only path falls back to the temp directory. The
                 // directory-creation step before this check still receives the untrimmed path.
@@ -90,8 +90,8 @@ namespace dematInstructions
                     lcDirectory = tcFilepath.Trim();
                 }
 
-                // ========== STEP 4: Load XML Data from Bentopool ==========
-                System.Data.XmlReadMode lcXmlreadmode = loDt.ReadXml(lcDirectory + tcBentopoolXmlfile);
+                // Load XML data from Bentopool
+                loDt.ReadXml(lcDirectory + tcBentopoolXmlfile);
 
                 // Validate XML has data
                 if (loDt.Rows.Count == 0)
@@ -114,10 +114,9 @@ namespace dematInstructions
                     }
                 }
 
-                // ========== STEP 5: Depository-Specific Export Generation ==========
+                // Depository-specific export generation
                 // Route to the correct export method based on depository and parameters
                 DataTable loDtNative = null;
-                string lcResponsepossibility = String.Empty;
 
                 // This is always true at this point, because an empty table already returned null.
                 if (loDt.Rows.Count > 0)
@@ -178,7 +177,7 @@ namespace dematInstructions
                     #endregion
                 }
 
-                // ========== STEP 6: Lock Records to Prevent Duplicate Processing ==========
+                // Lock records to prevent duplicate processing
                 if (tnFreezerecords == 1)
                 {
                     loOraCon.CommandType = CommandType.Text;
@@ -212,7 +211,7 @@ namespace dematInstructions
                         // Array binding runs the one statement once per element. The count must
                         // equal the length of both bound arrays, and the two lists are filled
                         // together, one entry per XML row.
-                        loOraCon.ArrayBindCount = Convert.ToInt32(Enumerable.Count(laColumn));
+                        loOraCon.ArrayBindCount = Enumerable.Count(laColumn);
 
                         // Bind array parameters
                         OracleParameter loOracleParameter = new OracleParameter(StringLookup.GetString(82343), OracleDbType.Int64);
@@ -222,7 +221,7 @@ namespace dematInstructions
                         loOraCon.Parameters.Add(loOracleParameter);
                         loOraCon.Parameters.Add(loOracleParameter2);
 
-                        var ln_Result = loOraCon.ExecuteNonQuery();
+                        loOraCon.ExecuteNonQuery();
                         // Commit happens only when at least one identifier was collected. Because
                         // the earlier empty check returns first, loDt always has rows here, so the
                         // commit is reached whenever freezing is requested.
@@ -230,7 +229,7 @@ namespace dematInstructions
                     }
                 }
 
-                // ========== STEP 7: Digital Signature Application ==========
+                // Digital signature application
                 if (loDtNative != null)
                 {
                     Chilkat.Crypt2 loCrypt = new Chilkat.Crypt2();
