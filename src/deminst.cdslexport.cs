@@ -14,7 +14,7 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                 string lcRenumberedno = string.Empty;
                 string lctransferreasoncode = string.Empty;
                 string lcstr = "Select Max(mdematinst_fileno) As mdematinst_fileno From mdematinst_BO";
-                loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcstr, (Oracle.ManagedDataAccess.Client.OracleConnection)loLdcommon.gcConn);
+                loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcstr, loLdcommon.gcConn);
                 loLdcommon.moDataadapter.Fill(ltblExportfile);
 
                 // The sort is set on the caller's DefaultView, so the caller's view stays
@@ -34,8 +34,8 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                 System.Data.DataTable ltblfilenumber = new System.Data.DataTable();
                 lcstr = "select NVL(max(senderfileno),0) as filenumber from  dpmaster where companyno = '9999' and dptype = 'NSDL'";
 
-                loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcstr, (Oracle.ManagedDataAccess.Client.OracleConnection)loLdcommon.gcConn);
-                int lnNorow = loLdcommon.moDataadapter.Fill(ltblfilenumber);
+                loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcstr, loLdcommon.gcConn);
+                loLdcommon.moDataadapter.Fill(ltblfilenumber);
                 // NVL gives 0 when dpmaster has no matching row. The number is padded to five
                 // digits, so 42 becomes "00042". Both the file name and the header use this value.
                 string lcFilenumber = Convert.ToString(Convert.ToInt32(ltblfilenumber.Rows[0]["filenumber"])).PadLeft(5, '0');
@@ -83,41 +83,40 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                     sw.Write(tcDpcode.Substring(2, 6) + "CTR" + lcRunno + lcFilenumber + tdExecutiondate.ToString("yyyyMMdd") + "\r\n");
                 }
                 int i2;
-                int lnCounter = 1;
                 for (i2 = 0; i2 <= tblPoatonbfcben.Rows.Count - 1; i2++) {
                     // "54" is the category for CDSL rows. The NSDL branch always replaces it with
                     // "64", whatever the status.
                     string ccategory = "54";
-                    string _31chars = "".PadLeft(13, ' ');
+                    string lcInstructiontype = "".PadLeft(13, ' ');
                     lcRenumberedno = string.Empty;
                     switch (System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_dptype"]).Trim()) {
                         case "CDSL":
                             if (System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_instatus"]).Trim() == "17" || System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_instatus"]).Trim() == "43" || System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_instatus"]).Trim() == "66") {
-                                _31chars = "I4001";
+                                lcInstructiontype = "I4001";
                             } else {
-                                _31chars = "I4006";
+                                lcInstructiontype = "I4006";
                             }
                 
                             // The financial year is trimmed before its fixed-position substrings
                             // are taken, because leading spaces would shift them.
                             loLdcommon.gcFinancialyear = loLdcommon.gcFinancialyear.Trim();
 
-                            string lnInstructionId = System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_intno"]);
-                            switch (lnInstructionId) {
+                            string lcInstructionid = System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_intno"]);
+                            switch (lcInstructionid) {
                                 case "12":
                                 case "13":
                                     if (System.Convert.ToInt32(tblPoatonbfcben.Rows[i2]["poatonbfc_intno"]).ToString().Trim().Length >= 6) {
-                                        lnInstructionId = System.Convert.ToInt32(tblPoatonbfcben.Rows[i2]["poatonbfc_intno"]).ToString().Trim().Substring(4, 3);
+                                        lcInstructionid = System.Convert.ToInt32(tblPoatonbfcben.Rows[i2]["poatonbfc_intno"]).ToString().Trim().Substring(4, 3);
                                         // gcFinancialyear needs at least 9 characters here. A
                                         // value like "2023-2024" yields "23" + "24" = "2324",
                                         // which is followed by the three-digit instruction id.
-                                        lcRenumberedno = loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lnInstructionId;
+                                        lcRenumberedno = loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lcInstructionid;
                                     } else {
-                                        lnInstructionId = System.Convert.ToInt32(tblPoatonbfcben.Rows[i2]["poatonbfc_intno"]).ToString().Trim();
+                                        lcInstructionid = System.Convert.ToInt32(tblPoatonbfcben.Rows[i2]["poatonbfc_intno"]).ToString().Trim();
                                         // A short id is zero-padded to three digits, so "12"
                                         // becomes "012".
-                                        lnInstructionId = lnInstructionId.PadLeft(3, '0');
-                                        lcRenumberedno = loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lnInstructionId;
+                                        lcInstructionid = lcInstructionid.PadLeft(3, '0');
+                                        lcRenumberedno = loLdcommon.gcFinancialyear.Substring(2, 2) + loLdcommon.gcFinancialyear.Substring(7, 2) + lcInstructionid;
                                     }
 
                                     // The year and id follow in lcRenumberedno, which is written after it.
@@ -140,10 +139,10 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                                 case "43":
                                 case "66":
                                 case "18":
-                                    _31chars = "I6001";
+                                    lcInstructiontype = "I6001";
                                     break;
                                 case "17":
-                                    _31chars = "I6003";
+                                    lcInstructiontype = "I6003";
 
                                     break;
                             }
@@ -179,9 +178,9 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                             // value. For example, 10 shares at face value 5 gives
                             // "0000000000050.000".
                             if (Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_tsharesindep"]) != "2") {
-                                lshares = String.Format("{0:0000000000000.000}", Convert.ToDouble(Convert.ToDouble(tblPoatonbfcben.Rows[i2]["poatonbfc_shareqty"])));
+                                lshares = String.Format("{0:0000000000000.000}", Convert.ToDouble(tblPoatonbfcben.Rows[i2]["poatonbfc_shareqty"]));
                             } else {
-                                lshares = String.Format("{0:0000000000000.000}", Convert.ToDouble(Convert.ToDouble(tblPoatonbfcben.Rows[i2]["poatonbfc_shareqty"]) * Convert.ToDouble(tblPoatonbfcben.Rows[i2]["poatonbfc_faceval"])));
+                                lshares = String.Format("{0:0000000000000.000}", Convert.ToDouble(tblPoatonbfcben.Rows[i2]["poatonbfc_shareqty"]) * Convert.ToDouble(tblPoatonbfcben.Rows[i2]["poatonbfc_faceval"]));
                             }
                             break;
                     }
@@ -198,10 +197,10 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                         if (tnDirectexport == 0) {
                             // The transaction number is trimmed when written, so the right padding
                             // added above does not reach the file.
-                            sw.WriteLine( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + _31chars + (lctransferreasoncode + lcRenumberedno).Trim() + "XX");
+                            sw.WriteLine( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + lcInstructiontype + (lctransferreasoncode + lcRenumberedno).Trim() + "XX");
                         }
                         else {
-                            sw.Write( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + _31chars + (lctransferreasoncode + lcRenumberedno).Trim() + "XX" + "\r\n");
+                            sw.Write( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + lcInstructiontype + (lctransferreasoncode + lcRenumberedno).Trim() + "XX" + "\r\n");
                         }
                     } else {
 
@@ -210,7 +209,6 @@ public System.Data.DataTable cdslexport(string tcBackend, System.Data.DataTable 
                         // characters.
                         sw.Write( "10" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_exportutyacct"]).Trim() + "11" + tdExecutiondate.ToString("yyyyMMdd") + ccategory + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_senddpid"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_custid"]) + "16" + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_cltacctno"]) + System.Convert.ToString(tblPoatonbfcben.Rows[i2]["poatonbfc_isinno"]) + lshares + lctransactionno.Trim() + "  " + "".PadLeft(38, ' ') + "0092" + tcTransferreasoncode + "".PadLeft(58, ' ') + lshares + "004006" + "XX     " + (tnPhysicaltransfer == 1 ? "17" : "  ") + "0000000" + lshares + (loLdcommon.gcUserid.Trim().Length >=  12 ? loLdcommon.gcUserid.Trim().Substring(0,12) : loLdcommon.gcUserid.Trim()) + "                    " + (tnDirectexport == 0 ? Environment.NewLine : "\r\n"));
                     }
-                    lnCounter++;
                 }
                 if (sw != null) {
                     sw.Close();
