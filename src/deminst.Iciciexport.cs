@@ -80,7 +80,7 @@ namespace dematInstructions
                objOleDbCommand.Parameters.Add(StringLookup.Get(2459), tblSlipbook.Rows[0][StringLookup.Get(2478)]);
                objOleDbCommand.Parameters.Add(StringLookup.Get(2501), tblSlipbook.Rows[0][StringLookup.Get(2520)]);
                objOleDbCommand.Parameters.Add(StringLookup.Get(2539), tblSlipbook.Rows[0][StringLookup.Get(2558)]);
-               int lnRetval = objOleDbCommand.ExecuteNonQuery();
+               objOleDbCommand.ExecuteNonQuery();
                // The new serial is committed before any file is written. A later failure still
                // uses up that number, so the next run takes the one after it.
                objTransaction.Commit();
@@ -91,13 +91,11 @@ namespace dematInstructions
 
                string lcFillerseries_9to13 = " ".PadLeft(7, ' ');
 
-               string lcPrefixfldname = string.Empty;
-
                string lcSqlcommand = "";
 
                lcSqlcommand = "select sysdate from dual";
                loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlcommand, loLdcommon.gcConn);
-               int lnDate = loLdcommon.moDataadapter.Fill(tblResult);
+               loLdcommon.moDataadapter.Fill(tblResult);
 
                // Sorting by client reference keeps each client's rows together. The subrecord
                // counter and the per-client count below depend on this order.
@@ -109,7 +107,7 @@ namespace dematInstructions
                int xSubrecord = 1;
                int tmpcltref = -1;
                string mPath = string.Empty;
-               bool xx = loLdcommon.Createdirectory(tcFilepath);
+               loLdcommon.Createdirectory(tcFilepath);
 
                // A blank path falls back to the user's temp folder.
                if ((tcFilepath.Trim() == ""))
@@ -238,7 +236,7 @@ namespace dematInstructions
                        Int32.TryParse(new string(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf(":line", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnLinenumber);
                    }
                }
-               loLdcommon.gcErrormessage = "E T " + loErr.Message + Environment.NewLine + "Method=" + Convert.ToString(System.Reflection.MethodBase.GetCurrentMethod().Name) + ":linenumber=" + lnLinenumber.ToString();
+               loLdcommon.gcErrormessage = "E T " + loErr.Message + Environment.NewLine + "Method=" + System.Reflection.MethodBase.GetCurrentMethod().Name + ":linenumber=" + lnLinenumber.ToString();
                loLdcommon.WriteToErrorLog("DM-02", loErr.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, "");
 
                // The writer is closed so the handle is released, but the partial file is left on

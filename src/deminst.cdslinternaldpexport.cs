@@ -29,7 +29,7 @@ namespace dematInstructions
                 var sqlstr = sqldef.gfGetSqlSqlEntityInstructionstatus(Convert.ToInt32(loLdcommon.IN_end_trnf));
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(sqlstr, loLdcommon.gcConn);
-                var recCount = loLdcommon.moDataadapter.Fill(dt);
+                loLdcommon.moDataadapter.Fill(dt);
 
                 // The instructions are sorted by CDSL_CPIDNOACCTNO so that records are written in
                 // that order. ToTable materialises the sorted view, and the loops below index into
@@ -48,7 +48,7 @@ namespace dematInstructions
                 }
 
                 string filepath = string.Empty;
-                var mydir = loLdcommon.Createdirectory(tcFilepath);
+                loLdcommon.Createdirectory(tcFilepath);
 
                 if (tcFilepath.Trim() == "")
                 {
@@ -111,7 +111,6 @@ namespace dematInstructions
                 }
 
 
-                int y = 1;
 
                 for (int i = 0; i <= tblPoatonbfcben.Rows.Count - 1; i++)
                 {
@@ -144,7 +143,6 @@ namespace dematInstructions
                         loFilewrite.Write(tdExecutiondate.ToString("ddMMyyyy") + Convert.ToString(tblPoatonbfcben.Rows[i]["PODTIN_traccountid"]).Trim() + Convert.ToString(tblPoatonbfcben.Rows[i]["PODTIN_ISIN"]).Trim() + Convert.ToString(tblPoatonbfcben.Rows[i]["PODTIN_EXECUTIONREF"]).Trim() + Convert.ToString(tblPoatonbfcben.Rows[i]["CDSL_ACTYPE"]).Trim() + Convert.ToString(tblPoatonbfcben.Rows[i]["PODTIN_ACCNO"]) + quantity + "208" + svccharge1 + tcBenfwoffice.PadLeft(6, ' ') + tcBenfcbank.PadLeft(7, ' ') + (Convert.ToString(tblPoatonbfcben.Rows[i]["PODTIN_TRANTYPEFLG"]) == "011" ? (Convert.ToString(tblPoatonbfcben.Rows[i]["PODTIN_LINKID"]) == "082" ? "".PadLeft(4, ' ') : (Convert.ToString(tblPoatonbfcben.Rows[i]["PODTIN_LINKID"]) == "156" ? "".PadLeft(4, ' ') : (Convert.ToString(tblPoatonbfcben.Rows[i]["PODTIN_LINKID"]) == "521" ? "".PadLeft(4, ' ') : "".PadLeft(5, ' ')))) : "") + "\r");
                     }
 
-                    y = y + 1;
                 }
 
                 if (loFilewrite != null)
