@@ -22,13 +22,12 @@ namespace dematInstructions
             StreamWriter outputStream = null;
             try
             {
-                string cWhere = string.Empty;
                 string lcSql = string.Empty;
                 lcSql = DataNavigations.gcCDSLPOOLEXPORT_QRY;
 
                 loVelmera.moDataadapter = new OracleDataAdapter(lcSql, loVelmera.gcConn);
-                System.Data.DataTable SetUsertsDt = new DataTable();
-                loVelmera.moDataadapter.Fill(SetUsertsDt);
+                System.Data.DataTable ltblExportfiles = new DataTable();
+                loVelmera.moDataadapter.Fill(ltblExportfiles);
 
                 // Sorting by bdp_id first is what makes each pool's rows contiguous, which the
                 // group-break checks below rely on. An empty tblbentopool throws at Rows[0] and
@@ -62,35 +61,35 @@ namespace dematInstructions
                 System.Data.DataTable MyDt = new DataTable();
                 string FileName = string.Empty;
                 string NextfileNo = string.Empty;
-                string SavedFinalFilename = string.Empty;
+                string lcFolder = string.Empty;
                 System.Data.DataRow loNewRow = null;
 
                 MyDt = new DataTable();
                 lcSql = DataNavigations.gcCDSLPOOL_GET_NEXTFILE_NO_QRY;
 
                 loVelmera.moDataadapter = new OracleDataAdapter(lcSql, loVelmera.gcConn);
-                int reccount = loVelmera.moDataadapter.Fill(MyDt);
+                loVelmera.moDataadapter.Fill(MyDt);
                 // The file number is zero-padded to 5 digits, so 42 becomes "00042". The same
                 // value appears in both the file name and the header line.
                 NextfileNo = Convert.ToString(Convert.ToInt32(MyDt.Rows[0]["nextfile_no"])).PadLeft(5, '0');
                 //Prepare filepath and filename
-                SavedFinalFilename = string.Empty;
+                lcFolder = string.Empty;
                 loVelmera.Createdirectory(tcFilepath);
                 // Createdirectory runs before this blank check, so it is called with the untrimmed
                 // path even when the temp folder ends up being used.
                 if (tcFilepath.Trim() == "")
                 {
-                    SavedFinalFilename = System.IO.Path.GetTempPath();
+                    lcFolder = System.IO.Path.GetTempPath();
                 }
                 else
                 {
-                    SavedFinalFilename = tcFilepath.Trim();
+                    lcFolder = tcFilepath.Trim();
                 }
                 FileName = string.Empty;
                 // The name takes 6 characters of tcDpcode starting at index 2, so tcDpcode must be
                 // at least 8 characters long. The date is day-first here ("ddMMyy"), while the
                 // header uses "yyyyMMdd".
-                FileName = SavedFinalFilename + @"\" + tcDpcode.Substring(2, 6) + @"_" + tdExecutiondate.ToString("ddMMyy") + @"_" + NextfileNo;
+                FileName = lcFolder + @"\" + tcDpcode.Substring(2, 6) + @"_" + tdExecutiondate.ToString("ddMMyy") + @"_" + NextfileNo;
                 try
                 {
                     if (File.Exists(FileName))
@@ -104,10 +103,10 @@ namespace dematInstructions
                     // StreamWriter below then overwrites the file or throws into the outer catch.
                     loVelmera.gcWarningmessage = "\nCannot Overwrite " + FileName + " might be in Use";
                 }
-                loNewRow = SetUsertsDt.NewRow();
+                loNewRow = ltblExportfiles.NewRow();
                 loNewRow["file_name"] = FileName;
                 loNewRow["medcrt_name"] = ".txt";
-                SetUsertsDt.Rows.Add(loNewRow);
+                ltblExportfiles.Rows.Add(loNewRow);
 
                 outputStream = new StreamWriter(FileName);
                 String SlipsTotalinFile = Convert.ToString(SlipsInFile).PadLeft(6, '0');
@@ -125,7 +124,6 @@ namespace dematInstructions
                     outputStream.Write(tcDpcode.Substring(2, 6) + "010" + SlipsTotalinFile + NextfileNo + tdExecutiondate.ToString("yyyyMMdd") + "\r\n");
                 }
 
-                int introwcount = 1;
                 string DPID = Convert.ToString(tblbentopool.Rows[0]["user_defino"]);
                 int CLTID = Convert.ToInt32(tblbentopool.Rows[0]["scheme_no"]);
 
@@ -140,7 +138,7 @@ namespace dematInstructions
                         outputStream?.Close();
                         // rowCount is the whole table's row count, while intrwcount is the number
                         // of detail rows written to this file only.
-                        string retval1 = loVelmera.setUserImportFilesstat(tdExecutiondate, "DEMAT_ISSUE", FileName, tempBdpid, DPID, CLTID, rowCount, intrwcount, new FileInfo(FileName).Length, File.GetLastWriteTime(FileName));
+                        loVelmera.setUserImportFilesstat(tdExecutiondate, "DEMAT_ISSUE", FileName, tempBdpid, DPID, CLTID, rowCount, intrwcount, new FileInfo(FileName).Length, File.GetLastWriteTime(FileName));
                         intrwcount = 0;
                         totQty = 0;
                         SlipsInFile = 0;
@@ -170,7 +168,7 @@ namespace dematInstructions
                         loVelmera.moDataadapter.Fill(MyDt);
                         NextfileNo = Convert.ToString(Convert.ToInt32(MyDt.Rows[0]["nextfile_no"])).PadLeft(5, '0');
                         FileName = string.Empty;
-                        FileName = SavedFinalFilename + @"\" + tcDpcode.Substring(2, 6) + @"_" + tdExecutiondate.ToString("ddMMyy") + @"_" + NextfileNo;
+                        FileName = lcFolder + @"\" + tcDpcode.Substring(2, 6) + @"_" + tdExecutiondate.ToString("ddMMyy") + @"_" + NextfileNo;
                         try
                         {
                             if (File.Exists(FileName))
@@ -183,10 +181,10 @@ namespace dematInstructions
                             loVelmera.gcWarningmessage = "\nCannot Overwrite " + FileName + " might be in Use";
                         }
 
-                        loNewRow = SetUsertsDt.NewRow();
+                        loNewRow = ltblExportfiles.NewRow();
                         loNewRow["file_name"] = FileName;
                         loNewRow["medcrt_name"] = ".txt";
-                        SetUsertsDt.Rows.Add(loNewRow);
+                        ltblExportfiles.Rows.Add(loNewRow);
 
                         outputStream = new StreamWriter(FileName);
                         SlipsTotalinFile = Convert.ToString(SlipsInFile).PadLeft(6, '0');
@@ -204,8 +202,8 @@ namespace dematInstructions
                     // NameFlag stays 13 spaces when the tranqty/pct value is anything other than
                     // P, C or S.
                     NameFlag = NameFlag.PadLeft(13, ' ');
-                    string refno1 = Convert.ToString(tblbentopool.Rows[j]["tranqty/pct"]).Trim();
-                    switch (refno1)
+                    string lcTranqtypct = Convert.ToString(tblbentopool.Rows[j]["tranqty/pct"]).Trim();
+                    switch (lcTranqtypct)
                     {
                         case "P":
                             string regnid = Convert.ToString(tblbentopool.Rows[j]["cltregnid1"]) + Convert.ToString(tblbentopool.Rows[j]["cltregnid2"]) + Convert.ToString(tblbentopool.Rows[j]["cltregnid3"]);
@@ -229,8 +227,8 @@ namespace dematInstructions
                             break;
                         case "C":
                         case "S":
-                            string okl = Convert.ToString(tblbentopool.Rows[j]["cltregnid1"]) + Convert.ToString(tblbentopool.Rows[j]["cltregnid2"]) + Convert.ToString(tblbentopool.Rows[j]["cltregnid3"]);
-                            NameFlag = okl + Convert.ToString(Convert.ToInt32(tblbentopool.Rows[j]["refno"])).Trim();
+                            string lcCltregnid = Convert.ToString(tblbentopool.Rows[j]["cltregnid1"]) + Convert.ToString(tblbentopool.Rows[j]["cltregnid2"]) + Convert.ToString(tblbentopool.Rows[j]["cltregnid3"]);
+                            NameFlag = lcCltregnid + Convert.ToString(Convert.ToInt32(tblbentopool.Rows[j]["refno"])).Trim();
                             break;
                     }
 
@@ -269,7 +267,7 @@ namespace dematInstructions
                     lcSql = DataNavigations.gcCDSLACCOUNTLEVEL_GET_DETAILS;
 
                     loVelmera.moDataadapter = new OracleDataAdapter(lcSql, loVelmera.gcConn);
-                    reccount = loVelmera.moDataadapter.Fill(MyDt1);
+                    loVelmera.moDataadapter.Fill(MyDt1);
                     if (tnPrefixformat == 0)
                     {
                         outputStream.WriteLine("2" + Convert.ToString(MyDt1.Rows[0]["settlemnt_type"]).Trim() + "IN" + Convert.ToString(tblbentopool.Rows[j]["user_defino"]) + "1301"
@@ -289,7 +287,6 @@ namespace dematInstructions
                     }
                     MyDt1?.Dispose();
                     MyDt1 = null;
-                    introwcount = introwcount + 1;
                     intrwcount = intrwcount + 1;
                 }
 
@@ -307,7 +304,7 @@ namespace dematInstructions
                 MyDt?.Dispose();
                 MyDt = null;
 
-                return SetUsertsDt;
+                return ltblExportfiles;
             }
             catch (Exception lex)
             {
