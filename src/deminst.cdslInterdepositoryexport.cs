@@ -23,7 +23,7 @@ namespace dematInstructions
                 string lcFolioNumber = string.Empty;
                 lcQuery = StringResources.StringLookup.Get(82772);
                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcQuery, loLdcommon.gcConn);
-                int lnIResult = loLdcommon.moDataadapter.Fill(loCdsldataexported);
+                loLdcommon.moDataadapter.Fill(loCdsldataexported);
                 // Sorting through DefaultView and then copying with ToTable makes the detail lines
                 // come out in sorted order. Only the local reference is replaced, but the caller's
                 // DefaultView.Sort stays changed.
@@ -41,7 +41,7 @@ namespace dematInstructions
                 lcQuery = StringResources.StringLookup.Get(83605);
                 loDataTable = new System.Data.DataTable();
                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcQuery, loLdcommon.gcConn);
-                int lnCResult = loLdcommon.moDataadapter.Fill(loDataTable);
+                loLdcommon.moDataadapter.Fill(loDataTable);
                 // The slip number comes from the first row of the query result. An empty result
                 // throws and ends in the catch block. PadLeft only widens the value: 42 becomes
                 // "00042", while a value of six or more digits is kept whole.
@@ -50,7 +50,7 @@ namespace dematInstructions
                 lcFilepath = string.Empty;
                 // Createdirectory is given the untrimmed argument, even when it is blank and the
                 // temp folder is used instead.
-                bool lcCreatedir = loLdcommon.Createdirectory(tcFilepath);
+                loLdcommon.Createdirectory(tcFilepath);
                 if (tcFilepath.Trim() == string.Empty)
                 {
                     lcFilepath = System.IO.Path.GetTempPath();
@@ -100,8 +100,6 @@ namespace dematInstructions
                 {
                     loStreamwriter.Write(tcDpcode.Substring(2, 6) + StringResources.StringLookup.Get(83787) + lcValue + lcSlipnumber + tdExecutiondate.ToString(StringResources.StringLookup.Get(83770)) + StringResources.StringLookup.Get(83800));
                 }
-                int lnCount;
-                lnCount = 1;
                 for (int i = 0; i <= (tblPoatonbfcben.Rows.Count - 1); i++)
                 {
                     string lcTxnpref;
@@ -233,7 +231,7 @@ namespace dematInstructions
                     string lcBalqty = string.Empty;
                     // The quantity text is built with a looked-up format string, so its width and
                     // decimals depend on that string.
-                    lcBalqty = string.Format(StringResources.StringLookup.Get(84069), Convert.ToDouble(Convert.ToDouble(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(83217)])));
+                    lcBalqty = string.Format(StringResources.StringLookup.Get(84069), Convert.ToDouble(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(83217)]));
 
                     string lcControltype;
                     lcControltype = string.Empty;
@@ -271,7 +269,6 @@ namespace dematInstructions
                         // user id is cut to at most 12 characters.
                         loStreamwriter.Write(StringResources.StringLookup.Get(85314) + Convert.ToString(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(84138)]).Trim() + StringResources.StringLookup.Get(84155) + tdExecutiondate.ToString(StringResources.StringLookup.Get(83770)) + StringResources.StringLookup.Get(84176) + Convert.ToString(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(68699)]).Trim() + Convert.ToString(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(68676)]).Trim() + StringResources.StringLookup.Get(85345) + Convert.ToString(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(38063)]) + StringResources.StringLookup.Get(84288) + lcBalqty + StringResources.StringLookup.Get(85376) + Convert.ToString(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(83300)]).Trim() + StringResources.StringLookup.Get(85449) + Convert.ToString(tblPoatonbfcben.Rows[i][StringResources.StringLookup.Get(83319)]).Trim() + StringResources.StringLookup.Get(85476) + lcTxnpref + lcFolioNumber + StringResources.StringLookup.Get(85505) + lcControltype.Trim() + StringResources.StringLookup.Get(85532) + lcTotalfolio.Trim() + StringResources.StringLookup.Get(85663) + tcTransferreasoncode + StringResources.StringLookup.Get(85698) + (tnPhysicaltransfer == 1 ? StringResources.StringLookup.Get(83265) : StringResources.StringLookup.Get(29126)) + StringResources.StringLookup.Get(84784) + lcControltype.Trim() + StringResources.StringLookup.Get(84839) + (loLdcommon.gcUserid.Trim().Length >= 12 ? loLdcommon.gcUserid.Trim().Substring(0, 12) : loLdcommon.gcUserid.Trim()) + StringResources.StringLookup.Get(84870));
                     }
-                    lnCount = lnCount + 1;
                 }
 
                 // Closing flushes the buffered text to disk. Without it, the file could be left

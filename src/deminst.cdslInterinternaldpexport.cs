@@ -23,7 +23,6 @@ namespace dematInstructions
 
             try {
                 String lcExportfilename = string.Empty;
-                String lcExportfilebackup = string.Empty;
 
                 String lcSqlstatement = "Select SEG_CD, D_DEPOSITORY, DPM_TO, DPM_FROM, DPM_NAME, DPM_FOLDER, DPM_SEGMENT, DPM_USERCODE, DPM_PASSWORD, DPM_KERBEROSTICKET, DPM_PROXYTICKET,DPM_SSS_USERCODE, DPM_SSS_PASSWORD, DPM_USE_PROXY, DPM_CDSLCO, DPM_DP_TYPE, DPM_DP_ID from dpmast order by SEG_CD";
 
@@ -44,7 +43,7 @@ namespace dematInstructions
 
                 String lcLoc = string.Empty;
 
-                var ret = loLdcommon.Createdirectory(tcFilepath);
+                loLdcommon.Createdirectory(tcFilepath);
 
                 if ((tcFilepath.Trim() == "")) {
                     lcLoc = Path.GetTempPath();
@@ -239,7 +238,7 @@ namespace dematInstructions
 
                     // BENDPID must convert to Int64, and it is left-aligned in a 16-character
                     // space-padded field.
-                    String lcClqty = System.Convert.ToString(System.Convert.ToInt64(tblPoatonbfcben.Rows[lnCounter]["BENDPID"])).PadRight(16, ' ');
+                    String lcBendpid = System.Convert.ToString(System.Convert.ToInt64(tblPoatonbfcben.Rows[lnCounter]["BENDPID"])).PadRight(16, ' ');
                     // The serial is zero-padded on the left to 7 characters. For example, 42
                     // becomes "0000042".
                     String lcClientserial = System.Convert.ToString(System.Convert.ToInt32(tblPoatonbfcben.Rows[lnCounter]["POSEC_NO"])).PadLeft(7, '0');
@@ -249,10 +248,10 @@ namespace dematInstructions
                         // reference, execution type, quantity, the literal "1", ID type, ID
                         // prefix, record code, order units, BENDPID, and serial. The trimmed
                         // fields have no fixed width, so line length follows their contents.
-                        lotextstream.WriteLine(Convert.ToString(tdExecutiondate.ToString("ddMMyyyy")) + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["BEN_ACCT_NO"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["CLIENT_REF"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["POEXECTYPE"]) + lotempexecuteunits.PadLeft(15, '0') + "1" + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["POBD_IDTYPE"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["BD_IDPREFIX"]).Trim() + lcRecordc2 + lcExecordunitsc2 + lcClqty + lcClientserial);
+                        lotextstream.WriteLine(tdExecutiondate.ToString("ddMMyyyy") + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["BEN_ACCT_NO"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["CLIENT_REF"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["POEXECTYPE"]) + lotempexecuteunits.PadLeft(15, '0') + "1" + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["POBD_IDTYPE"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["BD_IDPREFIX"]).Trim() + lcRecordc2 + lcExecordunitsc2 + lcBendpid + lcClientserial);
                     }
                     else {
-                        lotextstream.Write(Convert.ToString(tdExecutiondate.ToString("ddMMyyyy")) + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["BEN_ACCT_NO"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["CLIENT_REF"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["POEXECTYPE"]) + lotempexecuteunits.PadLeft(15, '0') + "1" + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["POBD_IDTYPE"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["BD_IDPREFIX"]).Trim() + lcRecordc2 + lcExecordunitsc2 + lcClqty + lcClientserial + Environment.NewLine);
+                        lotextstream.Write(tdExecutiondate.ToString("ddMMyyyy") + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["BEN_ACCT_NO"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["CLIENT_REF"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["POEXECTYPE"]) + lotempexecuteunits.PadLeft(15, '0') + "1" + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["POBD_IDTYPE"]).Trim() + System.Convert.ToString(tblPoatonbfcben.Rows[lnCounter]["BD_IDPREFIX"]).Trim() + lcRecordc2 + lcExecordunitsc2 + lcBendpid + lcClientserial + Environment.NewLine);
                     }
                 }
 
