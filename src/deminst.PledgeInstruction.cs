@@ -285,22 +285,22 @@ namespace dematInstructions
             }
             catch (Exception exc)
             {
-                // loErrorline stays 0 when the stack trace has no "line" text, for example when no
+                // lnErrorline stays 0 when the stack trace has no "line" text, for example when no
                 // debug symbols are deployed.
-                Int32 loErrorline = 0;
+                Int32 lnErrorline = 0;
                 if (System.Text.RegularExpressions.Regex.IsMatch(exc.StackTrace, "line"))
                 {
-                    if (Microsoft.VisualBasic.Conversion.Val(Regex.Match(exc.StackTrace, "line").Index) > 0)
+                    if (Regex.Match(exc.StackTrace, "line").Index > 0)
                     {
                         // Reads the digits that start 5 characters after the first "line", the
                         // number that follows "line " in the stack trace.
-                        Int32.TryParse(new string(exc.StackTrace.Substring(exc.StackTrace.IndexOf("line", 0) + 5).TakeWhile(char.IsDigit).ToArray()), out loErrorline);
+                        Int32.TryParse(new string(exc.StackTrace.Substring(exc.StackTrace.IndexOf("line", 0) + 5).TakeWhile(char.IsDigit).ToArray()), out lnErrorline);
                     }
                 }
 
                 loLdcommon.gcErrormessage =
                     "Error: " + exc.Message + System.Environment.NewLine + "Method name:" +
-                    MethodBase.GetCurrentMethod().Name + " Error Line No:" + loErrorline.ToString();
+                    MethodBase.GetCurrentMethod().Name + " Error Line No:" + lnErrorline.ToString();
 
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                 {

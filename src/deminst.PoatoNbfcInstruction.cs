@@ -3,7 +3,6 @@ using System;
 using System.Data;
 using System.Reflection;
 using Oracle.ManagedDataAccess.Client;
-using Microsoft.VisualBasic;
 using Ldcommon;
 using BLL;
 
@@ -213,10 +212,10 @@ namespace dematInstructions
                 // whose bomitrtype, treated as 0 when null, differs from this value.
                 lnItrtype = (tcTransfertype.Trim() == "off_market") ? 0 : 1;
 
-                string lctcInstructiontype;
+                string lcDebitcredit;
                 // Both branches give an empty string, so the debit/credit LIKE filter below
                 // matches any non-null value.
-                lctcInstructiontype = (tcInstructiontype.Trim() == "Debit") ? "" : "";
+                lcDebitcredit = (tcInstructiontype.Trim() == "Debit") ? "" : "";
 
                 lcInstructionSql = "Select cast(status.bomsegid as number) as serial_number," +
                        "    rpad(' ', 16, ' ') as Filler1," +
@@ -307,7 +306,7 @@ namespace dematInstructions
         + "     and acc.boacarddispatchcode = ' '" 
         + "	    and boid.boicategorycode = ' ' " 
         + "     and slipbook.depository = :depository"
-        + "     and nvl(status.bomstampdebitcredit, 'B') like '" + lctcInstructiontype + "%'" + lcCriteria
+        + "     and nvl(status.bomstampdebitcredit, 'B') like '" + lcDebitcredit + "%'" + lcCriteria
         + "     and nvl(status.bomitrtype, 0) <> " + lnItrtype.ToString() + ""
         + (lcSubranchcodes == string.Empty ? "" : "     and acc.boabranchcode " + lcSubranchcodes)
         + "	    and acc.boaadrchangeflag = 'N'" +
@@ -319,7 +318,7 @@ namespace dematInstructions
                 loDataadapter = new OracleDataAdapter(lcInstructionSql, loLdcommon.gcConn);
                 // Firm number and depository are bound as parameters. The date, the serial range
                 // and the branch filter are built into the SQL text, which is why those text
-                // pieces pass through QuoteLiteral.
+                // pieces pass through EscapeSqlLiteral.
                 loDataadapter.SelectCommand.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
                 loDataadapter.SelectCommand.Parameters.Add("depository", tcDepository);
                 loLdcommon.moDataadapter = loDataadapter;
@@ -385,7 +384,7 @@ namespace dematInstructions
                                 return null;
                             }
 
-                            bool llfalse = false;
+                            bool llSlipfound = false;
                             for (int ix = 0; ix <= gldr.Length - 1; ix += 1)
                             {
                                 // A book has room while SLIPSERIALNO plus Serialtaken is within
@@ -410,16 +409,16 @@ namespace dematInstructions
                                     cmdDataprocess.CommandText += " and prefix=:p3 and Depository=:p4";
                                     cmdDataprocess.CommandText += " and slipbookprefix=:p5 and branchcode=:p6";
                                     cmdDataprocess.Parameters.Clear();
-                                    OracleParameter p1 = cmdDataprocess.Parameters.Add("p1", gldr[ix]["Serialtaken"]);
-                                    OracleParameter p2 = cmdDataprocess.Parameters.Add("p2", loLdcommon.gcFirmnumber);
-                                    OracleParameter p3 = cmdDataprocess.Parameters.Add("p3", gldr[ix]["PREFIX"]);
-                                    OracleParameter p4 = cmdDataprocess.Parameters.Add("p4", gldr[ix]["DEPOSITORY"]);
+                                    cmdDataprocess.Parameters.Add("p1", gldr[ix]["Serialtaken"]);
+                                    cmdDataprocess.Parameters.Add("p2", loLdcommon.gcFirmnumber);
+                                    cmdDataprocess.Parameters.Add("p3", gldr[ix]["PREFIX"]);
+                                    cmdDataprocess.Parameters.Add("p4", gldr[ix]["DEPOSITORY"]);
                                     cmdDataprocess.Parameters.Add("p5", gldr[ix]["SLIPBOOKPREFIX"]);
-                                    OracleParameter p6 = cmdDataprocess.Parameters.Add("p6", gldr[ix]["BRANCHCODE"]);
-                                    int j = cmdDataprocess.ExecuteNonQuery();
+                                    cmdDataprocess.Parameters.Add("p6", gldr[ix]["BRANCHCODE"]);
+                                    cmdDataprocess.ExecuteNonQuery();
                                     loTra.Commit();
                                     loTra.Dispose();
-                                    llfalse = true;
+                                    llSlipfound = true;
                                     // lnSlipIndex remembers which book supplied the serial. The
                                     // rows that follow on the same slip reuse gldr and this index
                                     // without drawing again.
@@ -429,7 +428,7 @@ namespace dematInstructions
                             }
                             // When every matching book is full, the run stops. Rows already
                             // numbered keep their committed slip serials.
-                            if (llfalse == false)
+                            if (llSlipfound == false)
                             {
                                 loLdcommon.gcErrormessage = "2007437: Depository Slip Numbers Finished for '" + Convert.ToString(loDttable.Rows[liRow]["depository"]) + "' so instructions cannot be generated";
                                 if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -446,7 +445,7 @@ namespace dematInstructions
                         }
                         // The serial stored on the holding is the book's start serial plus the
                         // count taken before this drawing. For example, 1000 + 5 gives 1005.
-                        long tlSlipserialsno = (Convert.ToInt64(gldr[lnSlipIndex]["SLIPSERIALNO"])) + lnTakenSrNo;
+                        long lnSlipserialno = (Convert.ToInt64(gldr[lnSlipIndex]["SLIPSERIALNO"])) + lnTakenSrNo;
                         string lcFilterremarks = String.IsNullOrWhiteSpace(Convert.ToString(gldr[lnSlipIndex]["FILTERREMARKS"])) ? "" : Convert.ToString(gldr[lnSlipIndex]["FILTERREMARKS"]);
                         
                         cmdDataprocess.CommandType = CommandType.Text;
@@ -461,11 +460,11 @@ namespace dematInstructions
                         cmdDataprocess.CommandText += " WHERE firmnumber=:p3 and segid=:p4 and refno=:p5 ";
 
                         cmdDataprocess.Parameters.Clear();
-                        OracleParameter p51 = cmdDataprocess.Parameters.Add("p1", tlSlipserialsno);
+                        cmdDataprocess.Parameters.Add("p1", lnSlipserialno);
                         cmdDataprocess.Parameters.Add("p2", lcFilterremarks);
-                        OracleParameter p53 = cmdDataprocess.Parameters.Add("p3", loLdcommon.gcFirmnumber);
-                        OracleParameter p54 = cmdDataprocess.Parameters.Add("p4", Convert.ToDouble(loDttable.Rows[liRow]["Serial_number"]));
-                        OracleParameter p55 = cmdDataprocess.Parameters.Add("p5", Convert.ToDouble(loDttable.Rows[liRow]["Internal_reference_number"]));
+                        cmdDataprocess.Parameters.Add("p3", loLdcommon.gcFirmnumber);
+                        cmdDataprocess.Parameters.Add("p4", Convert.ToDouble(loDttable.Rows[liRow]["Serial_number"]));
+                        cmdDataprocess.Parameters.Add("p5", Convert.ToDouble(loDttable.Rows[liRow]["Internal_reference_number"]));
 
                         cmdDataprocess.ExecuteNonQuery();
                         loTra.Commit();
@@ -473,7 +472,7 @@ namespace dematInstructions
 
                         // The returned table is changed to match what was written, so the caller
                         // sees the assigned slip serial and remarks without querying again.
-                        loDttable.Rows[liRow]["Processed_flag"] = tlSlipserialsno;
+                        loDttable.Rows[liRow]["Processed_flag"] = lnSlipserialno;
                         loDttable.Rows[liRow]["FILTERREMARKS"] = lcFilterremarks;
                     }
                 }
@@ -494,7 +493,7 @@ namespace dematInstructions
                 int liErrLineNo = 0;
                 if (System.Text.RegularExpressions.Regex.IsMatch(lo_err.StackTrace, "At Line:"))
                 {
-                    if (Conversion.Val(System.Text.RegularExpressions.Regex.Match(lo_err.StackTrace, "At Line:").Index.ToString()) > 0)
+                    if (System.Text.RegularExpressions.Regex.Match(lo_err.StackTrace, "At Line:").Index > 0)
                     {
                         liErrLineNo = Convert.ToInt32(lo_err.StackTrace.Substring(lo_err.StackTrace.IndexOf("At Line:", 0) + 6));
                     }

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.Linq;
-using Microsoft.VisualBasic;
 using Oracle.ManagedDataAccess.Client;
 
 
@@ -12,7 +11,7 @@ namespace dematInstructions
         public DataTable UnPledgeInstruction(Ldcommon.ldclasslibrary loLdcommon, int tnEntireserial, int tnStartserialno, int tnEndserialno,DateTime tdExecutiondate)
         {
             string lcSql = string.Empty;
-            DataTable oDetelement = new DataTable();
+            DataTable loDatatable = new DataTable();
             try
             {
 
@@ -204,11 +203,11 @@ namespace dematInstructions
                 // The adapter is stored on loLdcommon rather than a local so that the finally
                 // block can dispose it whether Fill succeeds or throws.
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
-                loLdcommon.moDataadapter.Fill(oDetelement);
+                loLdcommon.moDataadapter.Fill(loDatatable);
                 // An empty result returns null with "No data found" rather than an empty table.
                 // Callers therefore see null for no rows, a closed connection, a 32-bit process
                 // and any exception, and must read gcErrormessage to tell these apart.
-                if (oDetelement.Rows.Count == 0)
+                if (loDatatable.Rows.Count == 0)
                 {
                     loLdcommon.gcErrormessage = "No data found";
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -216,8 +215,8 @@ namespace dematInstructions
                         loLdcommon.gcConn.Close();
 
                     }
-                    oDetelement?.Dispose();
-                    oDetelement = null;
+                    loDatatable?.Dispose();
+                    loDatatable = null;
                     lcSql = null;
 
                     return null;
@@ -227,7 +226,7 @@ namespace dematInstructions
                     loLdcommon.gcConn.Close();
                 }
                 lcSql = null;
-                return oDetelement;
+                return loDatatable;
 
 
             }
@@ -238,7 +237,7 @@ namespace dematInstructions
                 // Otherwise the logged line number stays 0.
                 if (System.Text.RegularExpressions.Regex.IsMatch(ex.StackTrace, @":line\s\d+$"))
                 {
-                    if (Conversion.Val(System.Text.RegularExpressions.Regex.Match(ex.StackTrace, @":line\s\d+$").Index) > 0)
+                    if (System.Text.RegularExpressions.Regex.Match(ex.StackTrace, @":line\s\d+$").Index > 0)
                     {
                         Int32.TryParse(new string(ex.StackTrace.Substring(ex.StackTrace.IndexOf(":line", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnlinenumber);
 

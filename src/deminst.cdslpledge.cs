@@ -24,11 +24,11 @@ namespace dematInstructions
 
             DataTable dtInstltrpath = new DataTable();
             StreamWriter loSw = null;
-            DataTable gltable1;
+            DataTable ltblExchangeparam;
             String lcSQLComm, lcNsdlrefno;
             string lcPath;
             Int32 lnCount;
-            String lcSeqno, lcPathctl;
+            String lcSeqnoSql, lcPathctl;
             DataRow loTr;
             String lcWcidno;
             Int32 lnInstcount, lnInstsno;
@@ -44,10 +44,10 @@ namespace dematInstructions
                     }
                     return null;
                     }
-                gltable1 = new DataTable();
+                ltblExchangeparam = new DataTable();
 
                 lcSQLComm = " From gencamaster Where companyname='" + Convert.ToString(tblPoatonbfcben.Rows[0]["Companyname"]).Replace("'", "''") + StringLookup.Getmessage(86116) + loLdcommon.gcFinancialyear + "' ";
-                gltable1 = loLdAddon.getExchangeparameter(1, 1, lcSQLComm, "", tcBackend, StringLookup.Getmessage(7803), Convert.ToString(tblPoatonbfcben.Rows[0]["Companyname"]), "", loLdcommon);
+                ltblExchangeparam = loLdAddon.getExchangeparameter(1, 1, lcSQLComm, "", tcBackend, StringLookup.Getmessage(7803), Convert.ToString(tblPoatonbfcben.Rows[0]["Companyname"]), "", loLdcommon);
 
                 // The lookup reports its status through gcErrormessage, and only a status starting
                 // with "00" lets the export go on.
@@ -63,7 +63,7 @@ namespace dematInstructions
                 // Oracle error that lands in the outer catch.
                 lcSQLComm = "Select irno  from Dolastno where modno='02'  for update wait 10";
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSQLComm, loLdcommon.gcConn);
-                Int32 retval = loLdcommon.moDataadapter.Fill(dtInstltrpath);
+                loLdcommon.moDataadapter.Fill(dtInstltrpath);
 
                 // Records go out ordered by dpcodecltcode. Only the local reference is rebound,
                 // but the caller's DefaultView keeps the sort.
@@ -85,7 +85,7 @@ namespace dematInstructions
                 try
                 {
                     // CreateDirectory does nothing if the folder already exists.
-                    DirectoryInfo df = Directory.CreateDirectory(lcPath);       //Creates directory before saving a file
+                    Directory.CreateDirectory(lcPath);       //Creates directory before saving a file
                 }
                 catch (Exception ex)
                 {
@@ -106,11 +106,11 @@ namespace dematInstructions
                     ctr++;
                 }
 
-                lcSeqno = string.Empty;
+                lcSeqnoSql = string.Empty;
                 DataTable loDataTable = new DataTable();
 
-                lcSeqno = "select irno from dolastno where modno='02' for update wait 10";
-                loLdcommon.moDataadapter = new OracleDataAdapter(lcSeqno, loLdcommon.gcConn);
+                lcSeqnoSql = "select irno from dolastno where modno='02' for update wait 10";
+                loLdcommon.moDataadapter = new OracleDataAdapter(lcSeqnoSql, loLdcommon.gcConn);
                 loLdcommon.moDataadapter.Fill(loDataTable);
                 lnInstcount = lnCount;
                 // No row or a null irno throws into the outer catch.
@@ -164,7 +164,7 @@ namespace dematInstructions
                 int lnPoatonbftblrow = 0;
                 while (lnPoatonbftblrow <= tblPoatonbfcben.Rows.Count - 1)   //Poatonbfcben
                 {
-                    Convert.ToString(gltable1.Rows[0]["ltpath"]).PadRight(8, ' ');
+                    Convert.ToString(ltblExchangeparam.Rows[0]["ltpath"]).PadRight(8, ' ');
                     // Three decimals in the current culture, e.g. 1500 gives "1500.000".
                     string lctransqty = String.Format("{0:0.000}", Convert.ToDouble(tblPoatonbfcben.Rows[lnPoatonbftblrow]["Transqty"])).Trim();
 
@@ -185,7 +185,7 @@ namespace dematInstructions
                 // statistics.
                 if (loSw != null) { loSw.Close(); }
 
-                String lcStr = loLdcommon.setUserImportFilesstat(tdExecutiondate, "04CSVGEN", lcPathctl, "", StringLookup.Getmessage(7803), 0, lnTotalcount1, lnBackendcount1, (new FileInfo(lcPathctl).Length), File.GetLastWriteTime(lcPathctl), 0, 0);
+                loLdcommon.setUserImportFilesstat(tdExecutiondate, "04CSVGEN", lcPathctl, "", StringLookup.Getmessage(7803), 0, lnTotalcount1, lnBackendcount1, (new FileInfo(lcPathctl).Length), File.GetLastWriteTime(lcPathctl), 0, 0);
                 loLdcommon.gcErrormessage = StringLookup.Getmessage(83373);
 
                 return dtInstltrpath;
