@@ -147,7 +147,6 @@ namespace dematInstructions
 
                 //Check for setup date
                 DataTable loParam;
-                loParam = new DataTable();
                 loParam = loLdcommon.getsetupparameters(1, 1);
                 // Success is signalled by gcErrormessage starting with "OK". Any other prefix ends
                 // the run with the message left as set by getsetupparameters.
@@ -306,8 +305,7 @@ namespace dematInstructions
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlStatement, loLdcommon.gcConn);
                 var loExecdata = new DataTable();
-                // Fill returns the number of rows added to loExecdata.
-                int lnLastserialnumber = loLdcommon.moDataadapter.Fill(loExecdata);
+                loLdcommon.moDataadapter.Fill(loExecdata);
 
                 var loSlipbook = new DataTable();
                 lcSqlStatement = string.Empty;
@@ -325,7 +323,7 @@ namespace dematInstructions
                 lcSqlStatement = lcSqlStatement + Lookuptext(68381, 68446, 68507, 68550, 68593, 38432, 38453);
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlStatement, loLdcommon.gcConn);
                 var loLdExecslipmap = new DataTable();
-                int lnSlipmaprows = loLdcommon.moDataadapter.Fill(loLdExecslipmap);
+                loLdcommon.moDataadapter.Fill(loLdExecslipmap);
                 // Sets the key used by the Find call in the loop. It has to be in place before any
                 // rows are added.
                 loLdExecslipmap.PrimaryKey = new DataColumn[] { loLdExecslipmap.Columns[Lookuptext(68638)], loLdExecslipmap.Columns[Lookuptext(68659)] };
@@ -335,7 +333,7 @@ namespace dematInstructions
                 lcSqlStatement = Lookuptext(38105);
                 lcSqlStatement = lcSqlStatement + Lookuptext(38178, 38249, 38308, 38371, 38432, 38453);
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlStatement, loLdcommon.gcConn);
-                int lnExceptionrows = loLdcommon.moDataadapter.Fill(loExceptions);
+                loLdcommon.moDataadapter.Fill(loExceptions);
 
                 for (int lnRow = 0; lnRow <= loExecdata.Rows.Count - 1; lnRow++)
                 {
@@ -380,14 +378,14 @@ namespace dematInstructions
                             // keeps one row per key.
                             if (loLdExecslipmap.Rows.Find(new object[] { loExecrow[Lookuptext(68676)], loExecrow[Lookuptext(68699)] }) == null)
                             {
-                                DataRow dr_f = loLdExecslipmap.NewRow();
-                                dr_f[Lookuptext(68638)] = loExecrow[Lookuptext(68676)];
-                                dr_f[Lookuptext(68659)] = loExecrow[Lookuptext(68699)];
-                                dr_f[Lookuptext(7837)] = Lookuptext(7803);
-                                dr_f["magicnumber"] = 0;
-                                dr_f[Lookuptext(68735)] = 20;
-                                dr_f[Lookuptext(68752)] = 0;
-                                loLdExecslipmap.Rows.Add(dr_f);
+                                DataRow loSlipmaprow = loLdExecslipmap.NewRow();
+                                loSlipmaprow[Lookuptext(68638)] = loExecrow[Lookuptext(68676)];
+                                loSlipmaprow[Lookuptext(68659)] = loExecrow[Lookuptext(68699)];
+                                loSlipmaprow[Lookuptext(7837)] = Lookuptext(7803);
+                                loSlipmaprow["magicnumber"] = 0;
+                                loSlipmaprow[Lookuptext(68735)] = 20;
+                                loSlipmaprow[Lookuptext(68752)] = 0;
+                                loLdExecslipmap.Rows.Add(loSlipmaprow);
                             }
                         }
                     }
@@ -396,9 +394,9 @@ namespace dematInstructions
                 OracleCommand loCmd;
                 OracleTransaction loTrans = null;
 
-                loCmd = (OracleCommand)loLdcommon.gcConn.CreateCommand();
+                loCmd = loLdcommon.gcConn.CreateCommand();
 
-                long lnInitial;
+                long lnMagicnumber;
 
                 DataRow[] drlist;
                 var loSlipcodelist = new DataTable();
@@ -462,7 +460,7 @@ namespace dematInstructions
 
                 }
 
-                lnInitial = 0;
+                lnMagicnumber = 0;
                 // The exchange code is padded to four characters, so the Select filter compares
                 // against the padded form. For example, "NSE" becomes "NSE ". The padded value is
                 // also what the reservation update binds through drlist.
@@ -473,7 +471,7 @@ namespace dematInstructions
                 {
                     // Takes the first matching series whose next number (execution series plus
                     // last slip number plus one) does not exceed upslipnumber. Only one series is
-                    // advanced, because of the break below. If none has room, lnInitial stays 0.
+                    // advanced, because of the break below. If none has room, lnMagicnumber stays 0.
                     if (Convert.ToInt32(drlist[kk]["lastslipnumber"]) + Convert.ToInt64(drlist[kk]["executionseries"]) < Convert.ToInt64(drlist[kk]["upslipnumber"]))
                     {
                         loCmd.CommandType = CommandType.Text;
@@ -486,12 +484,12 @@ namespace dematInstructions
                         loCmd.CommandText = "update upservice set lastslipnumber =:lastslipnumber";
                         loCmd.CommandText = loCmd.CommandText + " where firmnumber =:firmnumber and downloadtype ='SLIPRANGE'";
                         loCmd.CommandText = loCmd.CommandText + " and client1 =:client1 and exchangecode =:exchangecode";
-                        OracleParameter loLastslipnumber = loCmd.Parameters.Add("lastslipnumber", Convert.ToInt32((drlist[kk]["lastslipnumber"])) + 1);
+                        loCmd.Parameters.Add("lastslipnumber", Convert.ToInt32((drlist[kk]["lastslipnumber"])) + 1);
                         loCmd.Parameters.Add("firmnumber", (object)loLdcommon.gcFirmnumber);
-                        OracleParameter loClient1 = loCmd.Parameters.Add("client1", drlist[kk]["client1"]);
-                        OracleParameter loExchangecode = loCmd.Parameters.Add("exchangecode", drlist[kk]["exchangecode"]);
-                        OracleParameter loCompcode2 = loCmd.Parameters.Add("compcode2", drlist[kk]["compcode2"]);
-                        OracleParameter loLastparameter = loCmd.Parameters.Add(Lookuptext(2539), drlist[kk][Lookuptext(2558)]);
+                        loCmd.Parameters.Add("client1", drlist[kk]["client1"]);
+                        loCmd.Parameters.Add("exchangecode", drlist[kk]["exchangecode"]);
+                        loCmd.Parameters.Add("compcode2", drlist[kk]["compcode2"]);
+                        loCmd.Parameters.Add(Lookuptext(2539), drlist[kk][Lookuptext(2558)]);
                         loCmd.ExecuteNonQuery();
                         loTrans.Commit();
 
@@ -502,7 +500,7 @@ namespace dematInstructions
                         // The magic number is the series base plus the newly reserved slip number.
                         // For example, executionseries 1000 with lastslipnumber going from 41 to
                         // 42 gives 1042.
-                        lnInitial = Convert.ToInt64(drlist[kk]["executionseries"]) + Convert.ToInt32(drlist[kk]["lastslipnumber"]);
+                        lnMagicnumber = Convert.ToInt64(drlist[kk]["executionseries"]) + Convert.ToInt32(drlist[kk]["lastslipnumber"]);
                         break;
 
                     }
@@ -513,7 +511,7 @@ namespace dematInstructions
                 {
                     // Every slip map row gets the same value, including rows loaded from the table
                     // and rows added in the loop above. When no series had room, that value is 0.
-                    loLdExecslipmap.Rows[kk]["magicnumber"] = lnInitial;
+                    loLdExecslipmap.Rows[kk]["magicnumber"] = lnMagicnumber;
                 }
 
                 string lcSetupDate = string.Empty;
@@ -614,7 +612,7 @@ namespace dematInstructions
                 // lnLineno stays 0 when the stack trace carries no "LINE " marker.
                 if (System.Text.RegularExpressions.Regex.IsMatch(ex.StackTrace, "LINE "))
                 {
-                    if (Microsoft.VisualBasic.Conversion.Val(System.Text.RegularExpressions.Regex.Match(ex.StackTrace, "LINE ").Index) > 0)
+                    if (System.Text.RegularExpressions.Regex.Match(ex.StackTrace, "LINE ").Index > 0)
                     {
 
                         lnLineno = Convert.ToInt32(ex.StackTrace.Substring((ex.StackTrace.IndexOf("LINE ", 0) + 6)));

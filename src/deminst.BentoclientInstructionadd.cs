@@ -287,17 +287,17 @@ namespace dematInstructions
 
                     // The slip book is looked up by the row's P_00400 and F_00400, in the order
                     // of its primary key.
-                    DataRow SlipNo = loSlipbooktable.Rows.Find(new object[] { loInstructionxmltable.Rows[lnRows]["P_00400"], loInstructionxmltable.Rows[lnRows]["F_00400"] });
-                    if (SlipNo != null)
+                    DataRow loSlipbookrow = loSlipbooktable.Rows.Find(new object[] { loInstructionxmltable.Rows[lnRows]["P_00400"], loInstructionxmltable.Rows[lnRows]["F_00400"] });
+                    if (loSlipbookrow != null)
                     {
-                        laFolio_no.Add(Convert.ToInt64(SlipNo["F_00425"]));
+                        laFolio_no.Add(Convert.ToInt64(loSlipbookrow["F_00425"]));
                         // An empty slip number is sent as "-", so no element of the slip array is
                         // empty.
-                        laSlip_no.Add(Convert.ToString(SlipNo["F_00390"]) == string.Empty ? "-" : Convert.ToString(SlipNo["F_00390"]));
+                        laSlip_no.Add(Convert.ToString(loSlipbookrow["F_00390"]) == string.Empty ? "-" : Convert.ToString(loSlipbookrow["F_00390"]));
                         // The assigned folio and slip are written back into the instruction row as
                         // well. They stay in the returned table when no re-query replaces it.
-                        loInstructionxmltable.Rows[lnRows]["F_07598"] = SlipNo["F_00425"];
-                        loInstructionxmltable.Rows[lnRows]["F_00390"] = SlipNo["F_00390"];
+                        loInstructionxmltable.Rows[lnRows]["F_07598"] = loSlipbookrow["F_00425"];
+                        loInstructionxmltable.Rows[lnRows]["F_00390"] = loSlipbookrow["F_00390"];
 
 
                         // The baseline moves only when clubbing. The count of instructions on a
@@ -318,7 +318,7 @@ namespace dematInstructions
                                 lccommBen = Convert.ToString(loInstructionxmltable.Rows[lnRows]["F_52950"]);
                             }
                         }
-                        laNoofinstructions.TryGetValue(SlipNo, out lnNoofinstructions);
+                        laNoofinstructions.TryGetValue(loSlipbookrow, out lnNoofinstructions);
                         lnNoofinstructions = lnNoofinstructions + 1;
 
                         // The folio advances once F_00460 instructions of its own slip book have
@@ -326,12 +326,12 @@ namespace dematInstructions
                         // and row 4 folio 11.
                         // A value of 0 or 1 advances the folio after every row. The change is made
                         // in loSlipbooktable, which is returned to the caller.
-                        if (lnNoofinstructions >= Convert.ToInt32(SlipNo["F_00460"]))
+                        if (lnNoofinstructions >= Convert.ToInt32(loSlipbookrow["F_00460"]))
                         {
-                            SlipNo["F_00425"] = Convert.ToInt64(SlipNo["F_00425"]) + 1;
+                            loSlipbookrow["F_00425"] = Convert.ToInt64(loSlipbookrow["F_00425"]) + 1;
                             lnNoofinstructions = 0;
                         }
-                        laNoofinstructions[SlipNo] = lnNoofinstructions;
+                        laNoofinstructions[loSlipbookrow] = lnNoofinstructions;
                     }
                     else
                     {
@@ -384,7 +384,7 @@ namespace dematInstructions
                     // Array binding runs the statement once per element, with the count taken from
                     // the list length. Example: 5 numbered rows give 5 executions in one round
                     // trip.
-                    loCommand.ArrayBindCount = Convert.ToInt32(laSlip_no.Count());
+                    loCommand.ArrayBindCount = laSlip_no.Count();
                     loCommand.ExecuteNonQuery();
                     loTrans.Commit();
                 }
@@ -601,7 +601,7 @@ namespace dematInstructions
                     // The adapter is stored on loLdcommon, not in a local variable, so it outlives
                     // this call.
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSQlstring, loLdcommon.gcConn);
-                    int lnfill = loLdcommon.moDataadapter.Fill(loInstructionxmltable);
+                    loLdcommon.moDataadapter.Fill(loInstructionxmltable);
                     // The caller can find the re-queried table by this name.
                     loInstructionxmltable.TableName = "Instrtables";
                 }
@@ -622,19 +622,19 @@ namespace dematInstructions
 
             catch (Exception ex)
             {
-                int line = 0;
+                int lnLineno = 0;
                 // Tries to recover a line number from the stack trace. It is set only when a "p"
                 // followed by five digits occurs past the start of the trace, and is then taken
                 // from the digits after ":line ". Otherwise 0 is reported.
                 if (System.Text.RegularExpressions.Regex.IsMatch(ex.StackTrace, "p[0-9]{5}"))
                 {
-                    if (Microsoft.VisualBasic.Conversion.Val(System.Text.RegularExpressions.Regex.Match(ex.StackTrace, "p[0-9]{5}").Index) > 0)
+                    if (System.Text.RegularExpressions.Regex.Match(ex.StackTrace, "p[0-9]{5}").Index > 0)
                     {
                         // The +6 skips ":line " and only the digits after it are parsed.
-                        Int32.TryParse(new string(ex.StackTrace.Substring(ex.StackTrace.IndexOf(":line ", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out line);
+                        Int32.TryParse(new string(ex.StackTrace.Substring(ex.StackTrace.IndexOf(":line ", 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnLineno);
                     }
                 }
-                loLdcommon.gcErrormessage = StringLookup.GetString(48896) + ex.Message + Environment.NewLine + "Module -->" + System.Reflection.MethodBase.GetCurrentMethod().Name + "Line -->" + line;
+                loLdcommon.gcErrormessage = StringLookup.GetString(48896) + ex.Message + Environment.NewLine + "Module -->" + System.Reflection.MethodBase.GetCurrentMethod().Name + "Line -->" + lnLineno;
                 // Rollback is attempted only when a transaction was started and is still attached
                 // to its connection. A transaction that has already been committed has no
                 // connection, so it is skipped.
