@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Linq;
 
 using Oracle.ManagedDataAccess.Client;
-using Microsoft.VisualBasic;
 
 
 namespace dematInstructions
@@ -34,14 +33,13 @@ namespace dematInstructions
             DataRow[] loDatarow;
             int lnHolsno = default(int);
             DataTable loPayindetail;
-            DataTable loTempholisslipbook;
-            string lcPdsno;
+            DataTable loSetuptable;
+            string lcEngdpid;
             string lcCdsldpid;
-            int lnDummy;
             int lnInstrno;
             int lnRemainingqty;
             int lnQty;
-            int lnSomeval;
+            int lnSliprows;
             long lnSlipno;
             string lcPage;
             DataSet loDs;
@@ -178,10 +176,9 @@ namespace dematInstructions
 
                 lcPath = string.Empty;
 
-                loTempholisslipbook = new DataTable();
                 // getsetupparameters signals success through gcErrormessage starting with "OK".
                 // Any other prefix is treated as failure, and its message is passed on unchanged.
-                loTempholisslipbook = loLdcommon.getsetupparameters(1, 1);
+                loSetuptable = loLdcommon.getsetupparameters(1, 1);
                 if (!(loLdcommon.gcErrormessage.Substring(0, 2) == "OK"))
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -193,13 +190,13 @@ namespace dematInstructions
 
                 // The execution date must fall within the QUARTERSTART..QUARTEREND range from the
                 // first setup row, with both ends inclusive.
-                if ((!(tdExecutiondate >= Convert.ToDateTime(loTempholisslipbook.Rows[0]["QUARTERSTART"]) && tdExecutiondate <= Convert.ToDateTime(loTempholisslipbook.Rows[0]["QUARTEREND"]))))
+                if ((!(tdExecutiondate >= Convert.ToDateTime(loSetuptable.Rows[0]["QUARTERSTART"]) && tdExecutiondate <= Convert.ToDateTime(loSetuptable.Rows[0]["QUARTEREND"]))))
                 {
                     loLdcommon.gcErrormessage = "M0000 Please Change The Execution Date . At Present It Should Be Between Financial Start Date And Quarter End Date";
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                         loLdcommon.gcConn.Close();
-                    loTempholisslipbook?.Dispose();
-                    loTempholisslipbook = null;
+                    loSetuptable?.Dispose();
+                    loSetuptable = null;
                     lcCommandText = null;
                     loDs = null;
                     return null;
@@ -336,7 +333,7 @@ namespace dematInstructions
                 loLdcommon.moDataadapter.SelectCommand.BindByName = true;
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add("depository", tcDepository.Trim());
                 loPayindetail = new DataTable();
-                lnDummy = loLdcommon.moDataadapter.Fill(loPayindetail);
+                loLdcommon.moDataadapter.Fill(loPayindetail);
                 if (loPayindetail.Rows.Count == 0)
                 {
                     loLdcommon.gcErrormessage = "M0353 No Data Found For Viewing/Printing";
@@ -344,8 +341,8 @@ namespace dematInstructions
                         loLdcommon.gcConn.Close();
                     loHolisslipbook?.Dispose();
                     loHolisslipbook = null;
-                    loTempholisslipbook?.Dispose();
-                    loTempholisslipbook = null;
+                    loSetuptable?.Dispose();
+                    loSetuptable = null;
                     loPayindetail?.Dispose();
                     loPayindetail = null;
                     lcCommandText = null;
@@ -355,13 +352,13 @@ namespace dematInstructions
 
                 #region Check For Accuracy
 
-                lcPdsno = string.Empty;
+                lcEngdpid = string.Empty;
                 lcCdsldpid = Convert.ToString(loPayindetail.Rows[0]["cdsldpid"]);
                 lnInstrno = Convert.ToInt32(loPayindetail.Rows[0]["instrno"]);
 
                 if (tnProductbreakup == 0)
                     loPayindetail.Columns.Add("ledger");
-                lnSomeval = 0;
+                lnSliprows = 0;
                 lnRemainingqty = 0;
                 lnQty = 0;
                 for (int lnCntr2 = 0; (lnCntr2 <= (loPayindetail.Rows.Count - 1)); lnCntr2++)
@@ -371,14 +368,14 @@ namespace dematInstructions
                     // counters.
                     if (Convert.ToInt32(loPayindetail.Rows[lnCntr2]["qty"]) == 0)
                     {
-                        // lnSomeval counts rows placed on the current slip. Once it equals
+                        // lnSliprows counts rows placed on the current slip. Once it equals
                         // qtyperpage, the counters reset so that the next row forces a new booklet
                         // pick. With qtyperpage 0, this reset never fires, and a new pick happens
                         // only when lnRemainingqty is 0, which is every time.
-                        lnSomeval = lnSomeval + 1;
-                        if (lnSomeval == lnRemainingqty)
+                        lnSliprows = lnSliprows + 1;
+                        if (lnSliprows == lnRemainingqty)
                         {
-                            lnSomeval = 0;
+                            lnSliprows = 0;
                             lnQty = 0;
                             lnRemainingqty = 0;
                         }
@@ -386,18 +383,18 @@ namespace dematInstructions
                         // when instrno, cdsldpid or engdpid changes from the previous row. This
                         // relies on the query's order by cdsldpid, engdpid, instrno to keep each
                         // group's rows adjacent.
-                        if ((lnRemainingqty == 0) || ((Convert.ToInt32(loPayindetail.Rows[lnCntr2]["instrno"]) != lnInstrno) || (lcCdsldpid != Convert.ToString(loPayindetail.Rows[lnCntr2]["cdsldpid"])) || (lcPdsno != Convert.ToString(loPayindetail.Rows[lnCntr2]["engdpid"]))))
+                        if ((lnRemainingqty == 0) || ((Convert.ToInt32(loPayindetail.Rows[lnCntr2]["instrno"]) != lnInstrno) || (lcCdsldpid != Convert.ToString(loPayindetail.Rows[lnCntr2]["cdsldpid"])) || (lcEngdpid != Convert.ToString(loPayindetail.Rows[lnCntr2]["engdpid"]))))
                         {
-                            lcPdsno = Convert.ToString(loPayindetail.Rows[lnCntr2]["engdpid"]);
+                            lcEngdpid = Convert.ToString(loPayindetail.Rows[lnCntr2]["engdpid"]);
                             lcCdsldpid = Convert.ToString(loPayindetail.Rows[lnCntr2]["cdsldpid"]);
                             lnInstrno = Convert.ToInt32(loPayindetail.Rows[lnCntr2]["instrno"]);
                             // The booklet is the slip-book row of the row's firm, engdpid and cdsldpid.
-                            loDatarow = loHolisslipbook.Select("FIRMNUMBER='" + Convert.ToString(loPayindetail.Rows[lnCntr2]["firmnumber"]) + "' AND ENGDPID='" + lcPdsno + "' and cdsldpid='" + lcCdsldpid + "' ");
+                            loDatarow = loHolisslipbook.Select("FIRMNUMBER='" + Convert.ToString(loPayindetail.Rows[lnCntr2]["firmnumber"]) + "' AND ENGDPID='" + lcEngdpid + "' and cdsldpid='" + lcCdsldpid + "' ");
                             // An empty match aborts the whole run. Booklet updates committed for
                             // earlier groups are not rolled back.
                             if (loDatarow != null && loDatarow.Length == 0)
                             {
-                                loLdcommon.gcErrormessage = "M0000 Slip-Book Not Present For Combination Of DPID : " + Convert.ToString(loPayindetail.Rows[lnCntr2]["cdsldpid"]) + " Pdsno :" + lcPath + " Settlementno : " + lcPdsno + "";
+                                loLdcommon.gcErrormessage = "M0000 Slip-Book Not Present For Combination Of DPID : " + Convert.ToString(loPayindetail.Rows[lnCntr2]["cdsldpid"]) + " Pdsno :" + lcPath + " Settlementno : " + lcEngdpid + "";
                                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                                     loLdcommon.gcConn.Close();
                                 return null;
@@ -430,11 +427,11 @@ namespace dematInstructions
 
                                     loCommand.Parameters.Clear();
                                     loCommand.Parameters.Add(":noofbooklet", loDatarow[lnCntr1]["noofbooklet"]);
-                                    OracleParameter loFirmnumber = loCommand.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
-                                    OracleParameter loEngdpid = loCommand.Parameters.Add(":engdpid", loDatarow[lnCntr1]["engdpid"]);
-                                    OracleParameter loInstrtype = loCommand.Parameters.Add(":instrtype", loDatarow[lnCntr1]["instrtype"]);
+                                    loCommand.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
+                                    loCommand.Parameters.Add(":engdpid", loDatarow[lnCntr1]["engdpid"]);
+                                    loCommand.Parameters.Add(":instrtype", loDatarow[lnCntr1]["instrtype"]);
                                     loCommand.Parameters.Add(":startno", loDatarow[lnCntr1]["startno"]);
-                                    OracleParameter loStartno = loCommand.Parameters.Add(":startno", loDatarow[lnCntr1]["startno"]);
+                                    loCommand.Parameters.Add(":startno", loDatarow[lnCntr1]["startno"]);
                                     loCommand.ExecuteNonQuery();
                                     loSaveTransaction.Commit();
                                     llClear = true;
@@ -445,20 +442,20 @@ namespace dematInstructions
 
                             if (!(llClear))
                             {
-                                loLdcommon.gcErrormessage = "M0000 Slip-Book Not Present For Combination Of DPID : " + Convert.ToString(loPayindetail.Rows[lnCntr2]["cdsldpid"]) + " Pdsno :" + lcPath + " Settlementno : " + lcPdsno + "";
+                                loLdcommon.gcErrormessage = "M0000 Slip-Book Not Present For Combination Of DPID : " + Convert.ToString(loPayindetail.Rows[lnCntr2]["cdsldpid"]) + " Pdsno :" + lcPath + " Settlementno : " + lcEngdpid + "";
                                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                                     loLdcommon.gcConn.Close();
                                 loHolisslipbook?.Dispose();
                                 loHolisslipbook = null;
-                                loTempholisslipbook?.Dispose();
-                                loTempholisslipbook = null;
+                                loSetuptable?.Dispose();
+                                loSetuptable = null;
                                 loPayindetail?.Dispose();
                                 loPayindetail = null;
                                 lcCommandText = null;
                                 loDs = null;
                                 return null;
                             }
-                            lnSomeval = 0;
+                            lnSliprows = 0;
 
                         }
                         // The slip number is the booklet's curreserve plus the noofbooklet value
@@ -489,8 +486,8 @@ namespace dematInstructions
 
                 loHolisslipbook?.Dispose();
                 loHolisslipbook = null;
-                loTempholisslipbook?.Dispose();
-                loTempholisslipbook = null;
+                loSetuptable?.Dispose();
+                loSetuptable = null;
                 lcCommandText = null;
                 loSaveTransaction?.Dispose();
                 loSaveTransaction = null;
@@ -508,7 +505,7 @@ namespace dematInstructions
                 // the trace has no line information.
                 if (Regex.IsMatch(loError.StackTrace, @":line (\d+)$"))
                 {
-                    if (Conversion.Val(Convert.ToString(Regex.Match(loError.StackTrace, @":line (\d+)$").Index)) > 0)
+                    if (Regex.Match(loError.StackTrace, @":line (\d+)$").Index > 0)
                     {
                         Int32.TryParse(new string(loError.StackTrace.Substring(loError.StackTrace.IndexOf(":line") + 6).TakeWhile(char.IsDigit).ToArray()), out lnlineNumber);
                     }

@@ -34,26 +34,26 @@ namespace dematInstructions
                     }
                 }
 
-                System.String tcBranchfilter = String.Empty;
+                System.String lcBranchfilter = String.Empty;
                 if (loLdcommon.gcBranchid.Substring(0, 1) == "j")
                 {
                     if (loLdcommon.gcBranchid != "jg")
                     {
                         if (loLdcommon.gnSubho == 1)
                         {
-                            tcBranchfilter = " and entry_head4 in ( ";
+                            lcBranchfilter = " and entry_head4 in ( ";
                             for (int i = 0; i <= (loLdcommon.gaSubbranchho.Length - 1); i++)
                             {
-                                tcBranchfilter = tcBranchfilter + " '" + EscapeSqlLiteral(loLdcommon.gaSubbranchho[i]) + "' ";
+                                lcBranchfilter = lcBranchfilter + " '" + EscapeSqlLiteral(loLdcommon.gaSubbranchho[i]) + "' ";
                                 if ((i + 1) <= (loLdcommon.gaSubbranchho.Length - 1))
                                 {
                                     if (loLdcommon.gaSubbranchho[i + 1].Trim() != String.Empty)
                                     {
-                                        tcBranchfilter = tcBranchfilter + ",";
+                                        lcBranchfilter = lcBranchfilter + ",";
                                     }
                                     else
                                     {
-                                        tcBranchfilter = tcBranchfilter + StringLookup.Get(433);
+                                        lcBranchfilter = lcBranchfilter + StringLookup.Get(433);
                                         break;
                                     }
                                 }
@@ -61,48 +61,48 @@ namespace dematInstructions
 
                             if (loLdcommon.gnFamilyfilter == 1 || loLdcommon.gnSubFamilyfilter == 1 || loLdcommon.gnDealerfilter == 1 || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1)
                             {
-                                tcBranchfilter = tcBranchfilter + StringLookup.Get(436);
+                                lcBranchfilter = lcBranchfilter + StringLookup.Get(436);
                                 int i;
                                 for (i = 0; i <= (loLdcommon.gaSubbranchcode.Length - 1); i++)
                                 {
 
                                     if (loLdcommon.gnFamilyfilter == 1)
                                     {
-                                        tcBranchfilter = tcBranchfilter + StringLookup.Get(449) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
+                                        lcBranchfilter = lcBranchfilter + StringLookup.Get(449) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
                                     }
                                     else if (loLdcommon.gnSubFamilyfilter == 1)
                                     {
-                                        tcBranchfilter = tcBranchfilter + StringLookup.Get(482) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
+                                        lcBranchfilter = lcBranchfilter + StringLookup.Get(482) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
                                     }
                                     else if (loLdcommon.gnDealerfilter == 1)
                                     {
-                                        tcBranchfilter = tcBranchfilter + StringLookup.Get(521) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
+                                        lcBranchfilter = lcBranchfilter + StringLookup.Get(521) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
                                     }
                                     else if (loLdcommon.gnCurDealerfilter == 1)
                                     {
-                                        tcBranchfilter = tcBranchfilter + StringLookup.Get(562) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
+                                        lcBranchfilter = lcBranchfilter + StringLookup.Get(562) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
                                     }
                                     else if (loLdcommon.gnTeamleaderfilter == 1)
                                     {
-                                        tcBranchfilter = tcBranchfilter + StringLookup.Get(611) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
+                                        lcBranchfilter = lcBranchfilter + StringLookup.Get(611) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
                                     }
                                     else if (loLdcommon.gnIntroducerfilter == 1)
                                     {
-                                        tcBranchfilter = tcBranchfilter + StringLookup.Get(654) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
+                                        lcBranchfilter = lcBranchfilter + StringLookup.Get(654) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
                                     }
                                     else
                                     {
-                                        tcBranchfilter = tcBranchfilter + StringLookup.Get(705) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
+                                        lcBranchfilter = lcBranchfilter + StringLookup.Get(705) + EscapeSqlLiteral(loLdcommon.gaSubbranchcode[i]) + "' ";
                                     }
                                     if ((i + 1) <= (loLdcommon.gaSubbranchcode.Length - 1))
                                     {
                                         if (loLdcommon.gaSubbranchcode[i + 1].Trim() != String.Empty)
                                         {
-                                            tcBranchfilter = tcBranchfilter + ",";
+                                            lcBranchfilter = lcBranchfilter + ",";
                                         }
                                         else
                                         {
-                                            tcBranchfilter = tcBranchfilter + StringLookup.Get(433);
+                                            lcBranchfilter = lcBranchfilter + StringLookup.Get(433);
                                             break;
                                         }
                                     }
@@ -111,7 +111,7 @@ namespace dematInstructions
                         }
                         else
                         {
-                            tcBranchfilter = " and entry_head4 = '" + EscapeSqlLiteral(loLdcommon.gcBranchcode) + "' ";
+                            lcBranchfilter = " and entry_head4 = '" + EscapeSqlLiteral(loLdcommon.gcBranchcode) + "' ";
                         }
                     }
                 }
@@ -704,7 +704,7 @@ namespace dematInstructions
                 oledbSelectCommand += StringLookup.Get(123546);
                 oledbSelectCommand += StringLookup.Get(80349);
                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(oledbSelectCommand, loLdcommon.gcConn);
-                System.Int32 rowsAffected = loLdcommon.moDataadapter.Fill(dataTable);
+                loLdcommon.moDataadapter.Fill(dataTable);
 
                 if (dataTable.Rows.Count == 0)
                 {
