@@ -4,7 +4,6 @@ using Oracle.ManagedDataAccess.Client;
 using System.Text.RegularExpressions;
 using System.Reflection;
 using System.IO;
-using Microsoft.VisualBasic;
 using System.Linq;
 using App.Support;
 
@@ -151,8 +150,7 @@ namespace dematInstructions
                     return null;
                 }
 
-                var loDatatable = new DataTable();
-                loDatatable = loLdcommon.getsetupparameters(1, 1);
+                var loDatatable = loLdcommon.getsetupparameters(1, 1);
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -192,7 +190,7 @@ namespace dematInstructions
                 loOracleCommand.BindByName = true;
                 OracleTransaction loOracleTransaction = null;
                 DataRow[] lr_slipbook = null;
-                var lnResidenceflag = 0;
+                var lnSlipbookrow = 0;
                 var loReadbos = new DataTable();
                 loReadbos.ReadXml(tcSlipbookxmlfile);
 
@@ -245,23 +243,22 @@ namespace dematInstructions
                             }
 
                             loOracleCommand.CommandType = CommandType.Text;
-                            loOracleTransaction = null;
                             loOracleTransaction = loLdcommon.gcConn.BeginTransaction();
                             loOracleCommand.Transaction = loOracleTransaction;
                             loOracleCommand.CommandText = "update ldslipbook set currser = :tnuse,editby=:tcUserid,editdate=to_char(getdate(),'YYYYMMDD')||' '||substr(to_char(getdate(),'YYYY-MM-DD HH24:MI:SS'),12,8),editingterminal=:tcLoginipaddress";
                             loOracleCommand.CommandText = loOracleCommand.CommandText + StringLookup.Get(2087);
                             loOracleCommand.CommandText = loOracleCommand.CommandText + " and upper(slipbookname) = :tcSlipbookname and upper(bostatus) = :lcDpid and finalser = :lnFinalser ";
 
-                            OracleParameter loOracleParameter = loOracleCommand.Parameters.Add(StringLookup.Get(2389), tnLastserialno - Convert.ToInt64(lr_slipbook[lnR][StringLookup.Get(1679)]));
-                            OracleParameter loOracleParameter1 = loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcUserid);
-                            OracleParameter loOracleParameter2 = loOracleCommand.Parameters.Add(StringLookup.Get(2421), lr_slipbook[lnR]["slipbookname"]);
-                            OracleParameter loOracleParameter3 = loOracleCommand.Parameters.Add(StringLookup.Get(2459), lr_slipbook[lnR][StringLookup.Get(2478)]);
-                            OracleParameter loOracleParameter4 = loOracleCommand.Parameters.Add("lnFinalser", lr_slipbook[lnR][StringLookup.Get(2520)]);
-                            OracleParameter loOracleParameter5 = loOracleCommand.Parameters.Add("tcLoginipaddress", lr_slipbook[lnR][StringLookup.Get(2558)]);
-                            int rowAffected = loOracleCommand.ExecuteNonQuery();
+                            loOracleCommand.Parameters.Add(StringLookup.Get(2389), tnLastserialno - Convert.ToInt64(lr_slipbook[lnR][StringLookup.Get(1679)]));
+                            loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcUserid);
+                            loOracleCommand.Parameters.Add(StringLookup.Get(2421), lr_slipbook[lnR]["slipbookname"]);
+                            loOracleCommand.Parameters.Add(StringLookup.Get(2459), lr_slipbook[lnR][StringLookup.Get(2478)]);
+                            loOracleCommand.Parameters.Add("lnFinalser", lr_slipbook[lnR][StringLookup.Get(2520)]);
+                            loOracleCommand.Parameters.Add("tcLoginipaddress", lr_slipbook[lnR][StringLookup.Get(2558)]);
+                            loOracleCommand.ExecuteNonQuery();
 
                             loOracleTransaction.Commit();
-                            lnResidenceflag = lnR;
+                            lnSlipbookrow = lnR;
                             lr_slipbook[lnR]["currser"] = tnLastserialno - Convert.ToInt64(lr_slipbook[lnR][StringLookup.Get(1679)]);
                             break;
                         }
@@ -492,7 +489,7 @@ namespace dematInstructions
                     lcSqlstatement = lcSqlstatement + StringLookup.Get(141966);
 
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlstatement, loLdcommon.gcConn);
-                    var lnRecordcount = loLdcommon.moDataadapter.Fill(loDatatable1);
+                    loLdcommon.moDataadapter.Fill(loDatatable1);
                     if (loDatatable1.Rows.Count == 0)
                     {
                         loLdcommon.gcErrormessage = "Instructionwise No Record Found";
@@ -555,7 +552,7 @@ namespace dematInstructions
                                     return null;
                                 }
 
-                                var lnFlag = false;
+                                var llSlipbookfound = false;
                                 for (var lnI1 = 0; lnI1 <= lr_slipbook.Length - 1; lnI1++)
                                 {
                                     if (Convert.ToInt32(lr_slipbook[lnI1]["currser"]) + Convert.ToInt64(lr_slipbook[lnI1][StringLookup.Get(1679)]) <= Convert.ToInt64(lr_slipbook[lnI1][StringLookup.Get(1712)]))
@@ -565,7 +562,6 @@ namespace dematInstructions
 
                                         lr_slipbook[lnI1]["currser"] = Convert.ToInt32(lr_slipbook[lnI1]["currser"]) + 1;
                                         loOracleCommand.CommandType = CommandType.Text;
-                                        loOracleTransaction = null;
                                         loOracleTransaction = loLdcommon.gcConn.BeginTransaction();
                                         loOracleCommand.Transaction = loOracleTransaction;
                                         loOracleCommand.CommandText = "update ldslipbook set currser = :tnuse,editby=:tcUserid,editdate=to_char(getdate(),'YYYYMMDD')||' '||substr(to_char(getdate(),'YYYY-MM-DD HH24:MI:SS'),12,8),editingterminal=:tcLoginipaddress";
@@ -583,13 +579,13 @@ namespace dematInstructions
                                         loOracleCommand.ExecuteNonQuery();
 
                                         loOracleTransaction.Commit();
-                                        lnFlag = true;
-                                        lnResidenceflag = lnI1;
+                                        llSlipbookfound = true;
+                                        lnSlipbookrow = lnI1;
                                         break;
                                     }
                                 }
 
-                                if (lnFlag == false)
+                                if (llSlipbookfound == false)
                                 {
                                     loLdcommon.gcErrormessage = "No Instruction Count using the branch given in " + Convert.ToString(loDatatable1.Rows[lnI][StringLookup.Get(81066)]) + " after " + lcDpid + StringLookup.Get(47679) + lcSpinscrid + StringLookup.Get(7803);
 
@@ -612,8 +608,8 @@ namespace dematInstructions
                                 lnRsno = 0;
                             }
 
-                            var lnRpstser = Convert.ToInt64(lr_slipbook[lnResidenceflag][StringLookup.Get(1679)]) + lnRententionperiod;
-                            var lcRpstslpno = Convert.ToString(lr_slipbook[lnResidenceflag][StringLookup.Get(7837)]);
+                            var lnRpstser = Convert.ToInt64(lr_slipbook[lnSlipbookrow][StringLookup.Get(1679)]) + lnRententionperiod;
+                            var lcRpstslpno = Convert.ToString(lr_slipbook[lnSlipbookrow][StringLookup.Get(7837)]);
                             loDatatable1.Rows[lnI][StringLookup.Get(80870)] = lnRpstser;
                             loDatatable1.Rows[lnI][StringLookup.Get(7837)] = lcRpstslpno;
                         }
@@ -777,7 +773,7 @@ namespace dematInstructions
                     lcSqlstatement = lcSqlstatement + StringLookup.Get(11040);
 
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlstatement, loLdcommon.gcConn);
-                    var lnRecordcount = loLdcommon.moDataadapter.Fill(loDatatable1);
+                    loLdcommon.moDataadapter.Fill(loDatatable1);
                     if (loDatatable1.Rows.Count != 0)
                     {
                         var lcSpinscrid = string.Empty;
@@ -847,7 +843,7 @@ namespace dematInstructions
                                         return null;
                                     }
 
-                                    var lnFlag = false;
+                                    var llSlipbookfound = false;
                                     for (var lnI1 = 0; lnI1 <= lr_slipbook.Length - 1; lnI1++)
                                     {
                                         if (Convert.ToInt32(lr_slipbook[lnI1]["currser"]) + Convert.ToInt64(lr_slipbook[lnI1][StringLookup.Get(1679)]) <= Convert.ToInt64(lr_slipbook[lnI1][StringLookup.Get(1712)]))
@@ -857,7 +853,6 @@ namespace dematInstructions
 
                                             lr_slipbook[lnI1]["currser"] = Convert.ToInt32(lr_slipbook[lnI1]["currser"]) + 1;
                                             loOracleCommand.CommandType = CommandType.Text;
-                                            loOracleTransaction = null;
                                             loOracleTransaction = loLdcommon.gcConn.BeginTransaction();
                                             loOracleCommand.Transaction = loOracleTransaction;
                                             loOracleCommand.CommandText = "update ldslipbook set currser = :tnuse,editby=:tcUserid,editdate=to_char(getdate(),'YYYYMMDD')||' '||substr(to_char(getdate(),'YYYY-MM-DD HH24:MI:SS'),12,8),editingterminal=:tcLoginipaddress";
@@ -876,13 +871,13 @@ namespace dematInstructions
                                             loOracleCommand.ExecuteNonQuery();
 
                                             loOracleTransaction.Commit();
-                                            lnFlag = true;
-                                            lnResidenceflag = lnI1;
+                                            llSlipbookfound = true;
+                                            lnSlipbookrow = lnI1;
                                             break;
                                         }
                                     }
 
-                                    if (lnFlag == false)
+                                    if (llSlipbookfound == false)
                                     {
                                         loLdcommon.gcErrormessage = "No Instruction Count using the branch given in " + Convert.ToString(loDatatable1.Rows[lnI][StringLookup.Get(7621)]) + " after " + lcDpid + " and " + "<<" + tcExchangecode + StringLookup.Get(7803);
 
@@ -905,22 +900,21 @@ namespace dematInstructions
                                     lnRsno = 0;
                                 }
 
-                                var lnRpstser = Convert.ToInt64(lr_slipbook[lnResidenceflag][StringLookup.Get(1679)]) + lnRententionperiod;
-                                var lcRpstslpno = Convert.ToString(lr_slipbook[lnResidenceflag][StringLookup.Get(7837)]);
+                                var lnRpstser = Convert.ToInt64(lr_slipbook[lnSlipbookrow][StringLookup.Get(1679)]) + lnRententionperiod;
+                                var lcRpstslpno = Convert.ToString(lr_slipbook[lnSlipbookrow][StringLookup.Get(7837)]);
                                 loOracleCommand.CommandType = CommandType.Text;
-                                loOracleTransaction = null;
                                 loOracleTransaction = loLdcommon.gcConn.BeginTransaction();
                                 loOracleCommand.Transaction = loOracleTransaction;
                                 loOracleCommand.CommandText = "update ldbosh set dpm_instr_slp_ser = :lnRpstser,mkr_branch_code=:lnBranchname,scheme_code=:lnDesignation,editby=:tcUserid,editdate=to_char(getdate(),'YYYYMMDD')||' '||substr(to_char(getdate(),'YYYY-MM-DD HH24:MI:SS'),12,8),editingterminal=:tcLoginipaddress ";
                                 loOracleCommand.CommandText = loOracleCommand.CommandText + StringLookup.Get(8018);
                                 loOracleCommand.Parameters.Clear();
-                                var loOracleParameter = loOracleCommand.Parameters.Add(StringLookup.Get(2389), lnRpstser);
-                                var loOracleParameter1 = loOracleCommand.Parameters.Add(StringLookup.Get(8145), lcRpstslpno);
-                                var loOracleParameter2 = loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcUserid);
-                                var loOracleParameter3 = loOracleCommand.Parameters.Add(StringLookup.Get(2421), Convert.ToDouble(loDatatable1.Rows[lnI]["brmkrname"]));
-                                var loOracleParameter4 = loOracleCommand.Parameters.Add(StringLookup.Get(2459), Convert.ToDouble(loDatatable1.Rows[lnI]["dplevel1"]));
+                                loOracleCommand.Parameters.Add(StringLookup.Get(2389), lnRpstser);
+                                loOracleCommand.Parameters.Add(StringLookup.Get(8145), lcRpstslpno);
+                                loOracleCommand.Parameters.Add("tcUserid", loLdcommon.gcUserid);
+                                loOracleCommand.Parameters.Add(StringLookup.Get(2421), Convert.ToDouble(loDatatable1.Rows[lnI]["brmkrname"]));
+                                loOracleCommand.Parameters.Add(StringLookup.Get(2459), Convert.ToDouble(loDatatable1.Rows[lnI]["dplevel1"]));
                                 loOracleCommand.Parameters.Add("tcLoginipaddress", loLdcommon.gcLoginipaddress);
-                                var rowAffected = loOracleCommand.ExecuteNonQuery();
+                                loOracleCommand.ExecuteNonQuery();
                                 loOracleTransaction.Commit();
                                 loDatatable1.Rows[lnI]["hldr1"] = lnRpstser;
                                 loDatatable1.Rows[lnI][StringLookup.Get(7837)] = lcRpstslpno;
@@ -1101,7 +1095,7 @@ namespace dematInstructions
                         lcSqlstatement = lcSqlstatement + StringLookup.Get(7305);
 
                         loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlstatement, loLdcommon.gcConn);
-                        var lnRecordcount1 = loLdcommon.moDataadapter.Fill(loDatatable1);
+                        loLdcommon.moDataadapter.Fill(loDatatable1);
                     }
                 }
 
@@ -1126,14 +1120,14 @@ namespace dematInstructions
 
             catch (Exception exc)
             {
-                var FileNullReferenceException = 0;
+                var lnLineno = 0;
                 if (Regex.IsMatch(exc.StackTrace, StringLookup.Get(48872)))
                 {
-                    if (Conversion.Val(Regex.Match(exc.StackTrace, StringLookup.Get(48872)).Index) > 0)
-                        Int32.TryParse(new string(exc.StackTrace.Substring(exc.StackTrace.IndexOf(StringLookup.Get(48883), 0) + 6).TakeWhile(char.IsDigit).ToArray()), out FileNullReferenceException);
+                    if (Regex.Match(exc.StackTrace, StringLookup.Get(48872)).Index > 0)
+                        Int32.TryParse(new string(exc.StackTrace.Substring(exc.StackTrace.IndexOf(StringLookup.Get(48883), 0) + 6).TakeWhile(char.IsDigit).ToArray()), out lnLineno);
                 }
 
-                loLdcommon.gcErrormessage = "Error Details: " + exc.Message + Environment.NewLine + "Method Name - " + MethodBase.GetCurrentMethod().Name + "  " + "Line Number - " + FileNullReferenceException;
+                loLdcommon.gcErrormessage = "Error Details: " + exc.Message + Environment.NewLine + "Method Name - " + MethodBase.GetCurrentMethod().Name + "  " + "Line Number - " + lnLineno;
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                     loLdcommon.gcConn.Close();
 
