@@ -29,7 +29,7 @@ namespace dematInstructions
 
             string lcFirmnumber, lcTransactiontype, lcTransactioncode;
             int lnBatchcount;
-            string lcMsg;
+            string lcSql;
             DataTable ddt, ldtXmlTable;
             double lnCountTotDelivery;
             string lcFilePath;
@@ -59,9 +59,8 @@ namespace dematInstructions
                 lcTransactiontype = string.Empty;
                 lcTransactioncode = string.Empty;
                 lnBatchcount = 0;
-                lcMsg = string.Empty;
-                lcMsg = StringLookup.Get(154609);
-                loLdcommon.moDataadapter = new OracleDataAdapter(lcMsg, loLdcommon.gcConn);
+                lcSql = StringLookup.Get(154609);
+                loLdcommon.moDataadapter = new OracleDataAdapter(lcSql, loLdcommon.gcConn);
                 ddt = new DataTable();
                 // ddt starts from the query result and collects every file name written below, in
                 // creation order; this is the table returned to the caller.
@@ -76,7 +75,6 @@ namespace dematInstructions
                 // This count is only a starting value. Every branch below overwrites
                 // lnCountTotDelivery with its own per-group or per-file count before using it.
                 lnCountTotDelivery = ldtXmlTable.Rows.Count;
-                lcFilePath = string.Empty;
                 // An empty or blank path falls back to the user's temp folder, so files are always
                 // written somewhere the process can create.
                 if (string.IsNullOrWhiteSpace(tcFilepath))
@@ -222,11 +220,11 @@ namespace dematInstructions
                             swstreamwriter = new StreamWriter(lcFilename);
                         }
 
-                        DataRow[] ldt = null;
+                        DataRow[] ldrExch = null;
                         // Looks up the exchange parameter row for the login firm, the group's firm
                         // and the financial year. When nothing matches, the DP id and holder
                         // fields below fall back to blanks.
-                        ldt = ldtExchparm.Select("ccontrol_code='" + loLdcommon.gcFirmnumber + "' and FIRM_NUMBER='" + lcFirmnumber + "' and CFINYEAR='" + loLdcommon.gcFinancialyear + "'");
+                        ldrExch = ldtExchparm.Select("ccontrol_code='" + loLdcommon.gcFirmnumber + "' and FIRM_NUMBER='" + lcFirmnumber + "' and CFINYEAR='" + loLdcommon.gcFinancialyear + "'");
 
                         // For code "C", the delivery id is the year digits of gcFinancialyear plus
                         // a three-digit batch number. Take a year string such as "2023-2024":
@@ -281,8 +279,8 @@ namespace dematInstructions
                                 lcTempDelivIdBenfOrg = StringLookup.Get(183756);
                         }
 
-                        lcPadDpIdFrom = ldt != null && ldt.Length > 0 ? Convert.ToString(ldt[0][StringLookup.Get(183759)]).PadRight(8, ' ') : "".PadRight(8, ' ');
-                        lcHolder = ldt != null && ldt.Length > 0 ? Convert.ToString(ldt[0][StringLookup.Get(183782)]) : "";
+                        lcPadDpIdFrom = ldrExch != null && ldrExch.Length > 0 ? Convert.ToString(ldrExch[0][StringLookup.Get(183759)]).PadRight(8, ' ') : "".PadRight(8, ' ');
+                        lcHolder = ldrExch != null && ldrExch.Length > 0 ? Convert.ToString(ldrExch[0][StringLookup.Get(183782)]) : "";
                         lcQty = Convert.ToString(ldtXmlTable.Rows[k]["filler_12"]);
                         // PadLeft never truncates. A quantity longer than 13 characters widens the
                         // line and shifts every field after it.
@@ -481,14 +479,13 @@ namespace dematInstructions
                                     ldrSlip[bs][StringLookup.Get(1668)] = Convert.ToInt32(ldrSlip[bs][StringLookup.Get(1668)]) + 1;
                                     loCommand.CommandType = CommandType.Text;
                                     loCommand.Parameters.Clear();
-                                    loTransaction = null;
                                     loTransaction = loLdcommon.gcConn.BeginTransaction();
                                     loCommand.Transaction = loTransaction;
                                     loCommand.CommandText = StringLookup.Get(1929);
                                     loCommand.CommandText += StringLookup.Get(2087);
                                     loCommand.CommandText += StringLookup.Get(2241);
                                     loCommand.Parameters.Add(StringLookup.Get(2389), ldrSlip[bs][StringLookup.Get(1668)]);
-                                    loCommand.Parameters.Add(StringLookup.Get(2402), (object)loLdcommon.gcFirmnumber);
+                                    loCommand.Parameters.Add(StringLookup.Get(2402), loLdcommon.gcFirmnumber);
                                     loCommand.Parameters.Add(StringLookup.Get(2421), ldrSlip[bs][StringLookup.Get(2440)]);
                                     loCommand.Parameters.Add(StringLookup.Get(2459), ldrSlip[bs][StringLookup.Get(2478)]);
                                     loCommand.Parameters.Add(StringLookup.Get(2501), ldrSlip[bs][StringLookup.Get(2520)]);
@@ -694,14 +691,13 @@ namespace dematInstructions
                                     OracleTransaction loTransaction = null;
                                     ldrSlip[ca][StringLookup.Get(1668)] = Convert.ToInt32(ldrSlip[ca][StringLookup.Get(1668)]) + 1;
                                     loCommand.CommandType = CommandType.Text;
-                                    loTransaction = null;
                                     loTransaction = loLdcommon.gcConn.BeginTransaction();
                                     loCommand.Transaction = loTransaction;
                                     loCommand.CommandText = StringLookup.Get(1929);
                                     loCommand.CommandText = loCommand.CommandText + StringLookup.Get(2087);
                                     loCommand.CommandText = loCommand.CommandText + StringLookup.Get(2241);
                                     loCommand.Parameters.Add(StringLookup.Get(2389), ldrSlip[ca][StringLookup.Get(1668)]);
-                                    loCommand.Parameters.Add(StringLookup.Get(2402), (object)loLdcommon.gcFirmnumber);
+                                    loCommand.Parameters.Add(StringLookup.Get(2402), loLdcommon.gcFirmnumber);
                                     loCommand.Parameters.Add(StringLookup.Get(2421), ldrSlip[ca][StringLookup.Get(2440)]);
                                     loCommand.Parameters.Add(StringLookup.Get(2459), ldrSlip[ca][StringLookup.Get(2478)]);
                                     loCommand.Parameters.Add(StringLookup.Get(2501), ldrSlip[ca][StringLookup.Get(2520)]);
@@ -949,7 +945,7 @@ namespace dematInstructions
                             lcLineForOneDelivery = Convert.ToString(ldrExch[0]["firm_number"]).Trim().PadLeft(8, '0') +
                                     Convert.ToString(ldtXmlTable.Rows[ce]["filler_0"]).Trim().PadRight(12, ' ') +
                                     Convert.ToString(ldtXmlTable.Rows[ce]["filler_12"]).Trim().PadLeft(12, ' ') + StringLookup.Get(155490) +
-                                    Convert.ToString(lnTransactioncode).Trim() + Convert.ToString(lcTempDelivId).Trim() +
+                                    Convert.ToString(lnTransactioncode).Trim() + lcTempDelivId.Trim() +
                                     tdExecutiondate.ToString(StringLookup.Get(185404)) + lcSlipReference + "";
                             lstDel.Add(lcLineForOneDelivery);
                             // Writes back the advanced counter, one committed transaction per
@@ -960,14 +956,13 @@ namespace dematInstructions
                                 using OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
                                 OracleTransaction loTransaction = null;
                                 loCommand.CommandType = CommandType.Text;
-                                loTransaction = null;
                                 loTransaction = loLdcommon.gcConn.BeginTransaction();
                                 loCommand.Transaction = loTransaction;
                                 loCommand.CommandText = StringLookup.Get(1929);
                                 loCommand.CommandText = loCommand.CommandText + StringLookup.Get(2087);
                                 loCommand.CommandText = loCommand.CommandText + StringLookup.Get(2241);
                                 loCommand.Parameters.Add(StringLookup.Get(2389), ldrSlip[ck][StringLookup.Get(1668)]);
-                                loCommand.Parameters.Add(StringLookup.Get(2402), (object)loLdcommon.gcFirmnumber);
+                                loCommand.Parameters.Add(StringLookup.Get(2402), loLdcommon.gcFirmnumber);
                                 loCommand.Parameters.Add(StringLookup.Get(2421), ldrSlip[ck][StringLookup.Get(2440)]);
                                 loCommand.Parameters.Add(StringLookup.Get(2459), ldrSlip[ck][StringLookup.Get(2478)]);
                                 loCommand.Parameters.Add(StringLookup.Get(2501), ldrSlip[ck][StringLookup.Get(2520)]);
@@ -1201,8 +1196,8 @@ namespace dematInstructions
                         }
                         else
                         {
-                            double dCredit;
-                            dCredit = 0;
+                            double lnChunkLines;
+                            lnChunkLines = 0;
                             int lnFileCount = 0;
                             lnSerial = 0;
                             lnCountTotDelivery = 0;
@@ -1354,15 +1349,15 @@ namespace dematInstructions
                                                 lnBatchcountlines = lnCountTotDelivery - lncheckinc1;
                                             }
                                             swstreamwriter.WriteLine(StringLookup.Get(179849) + Convert.ToString(ldrExch[0]["firm_number"]).Trim().PadLeft(8, '0') + lnBatchcountlines.ToString().PadLeft(8, '0') + lnBatchcountlines.ToString().PadLeft(8, '0') + StringLookup.Get(179854) + lcCurrentDate);
-                                            dCredit = 0;
+                                            lnChunkLines = 0;
                                             for (int j = lncheckinc1; j <= lstDel.Count - 1; j++)
                                             {
-                                                dCredit++;
+                                                lnChunkLines++;
                                                 lncheckinc1++;
                                                 swstreamwriter.WriteLine(lstDel[j]);
-                                                if (dCredit == 400)
+                                                if (lnChunkLines == 400)
                                                 {
-                                                    dCredit = 0;
+                                                    lnChunkLines = 0;
                                                     break;
                                                 }
                                             }
@@ -1395,7 +1390,7 @@ namespace dematInstructions
                                     swstreamwriter = new StreamWriter(lcFilename);
                                 }
 
-                                // Serial numbers restart at 1 after 99 (line 1236) so they fit the
+                                // Serial numbers restart at 1 after 99 (below) so they fit the
                                 // 2-digit field. The 400 check is never reached once that wrap is
                                 // in place.
                                 if (lnSerialNumber == 400)
@@ -1469,15 +1464,15 @@ namespace dematInstructions
                                         lnBatchcountlines = lnCountTotDelivery - lncheckinc1;
                                     }
                                     swstreamwriter.WriteLine(StringLookup.Get(179849) + Convert.ToString(ldrExch[0]["firm_number"]).Trim().PadLeft(8, '0') + lnBatchcountlines.ToString().PadLeft(8, '0') + lnBatchcountlines.ToString().PadLeft(8, '0') + StringLookup.Get(179854) + lcCurrentDate);
-                                    dCredit = 0;
+                                    lnChunkLines = 0;
                                     for (int j = lncheckinc1; j <= lstDel.Count - 1; j++)
                                     {
-                                        dCredit++;
+                                        lnChunkLines++;
                                         lncheckinc1++;
                                         swstreamwriter.WriteLine(lstDel[j]);
-                                        if (dCredit == 400)
+                                        if (lnChunkLines == 400)
                                         {
-                                            dCredit = 0;
+                                            lnChunkLines = 0;
                                             break;
                                         }
                                     }
@@ -1508,7 +1503,6 @@ namespace dematInstructions
                 ldtExchparm = null;
                 ldtSlipbook?.Dispose();
                 ldtSlipbook = null;
-                lcMsg = null;
 
                 return ddt;
             }
