@@ -518,7 +518,7 @@ namespace dematInstructions
                     var lcUcccode = Convert.ToString(loDatatable1.Rows[0][StringLookup.Get(38063)]);
                     var lnRsno = 0;
                     var lnRetentionrecord = 0;
-                    var lnRententionperiod = 0;
+                    var lnCurrentserial = 0;
 
                     for (var lnI = 0; lnI <= loDatatable1.Rows.Count - 1; lnI++)
                     {
@@ -529,7 +529,7 @@ namespace dematInstructions
                             if (lnRsno == lnRetentionrecord)
                             {
                                 lnRsno = 0;
-                                lnRententionperiod = 0;
+                                lnCurrentserial = 0;
                                 lnRetentionrecord = 0;
                             }
 
@@ -558,7 +558,7 @@ namespace dematInstructions
                                     if (Convert.ToInt32(lr_slipbook[lnI1]["currser"]) + Convert.ToInt64(lr_slipbook[lnI1][StringLookup.Get(1679)]) <= Convert.ToInt64(lr_slipbook[lnI1][StringLookup.Get(1712)]))
                                     {
                                         lnRetentionrecord = Convert.ToInt32(lr_slipbook[lnI1]["trrentention"]);
-                                        lnRententionperiod = Convert.ToInt32(lr_slipbook[lnI1]["currser"]);
+                                        lnCurrentserial = Convert.ToInt32(lr_slipbook[lnI1]["currser"]);
 
                                         lr_slipbook[lnI1]["currser"] = Convert.ToInt32(lr_slipbook[lnI1]["currser"]) + 1;
                                         loOracleCommand.CommandType = CommandType.Text;
@@ -608,7 +608,7 @@ namespace dematInstructions
                                 lnRsno = 0;
                             }
 
-                            var lnRpstser = Convert.ToInt64(lr_slipbook[lnSlipbookrow][StringLookup.Get(1679)]) + lnRententionperiod;
+                            var lnRpstser = Convert.ToInt64(lr_slipbook[lnSlipbookrow][StringLookup.Get(1679)]) + lnCurrentserial;
                             var lcRpstslpno = Convert.ToString(lr_slipbook[lnSlipbookrow][StringLookup.Get(7837)]);
                             loDatatable1.Rows[lnI][StringLookup.Get(80870)] = lnRpstser;
                             loDatatable1.Rows[lnI][StringLookup.Get(7837)] = lcRpstslpno;
@@ -782,7 +782,7 @@ namespace dematInstructions
                         var lcSegment = Convert.ToString(loDatatable1.Rows[0]["dpm_acpt_clsgbal"]);
                         var lcUcccode = Convert.ToString(loDatatable1.Rows[0]["COMMENTNO"]);
                         var lnRsno = 0;
-                        var lnRententionperiod = 0;
+                        var lnCurrentserial = 0;
                         var lnRetentionrecord = 0;
 
                         for (var lnI = 0; lnI <= loDatatable1.Rows.Count - 1; lnI++)
@@ -807,7 +807,7 @@ namespace dematInstructions
                                 if (lnRsno == lnRetentionrecord)
                                 {
                                     lnRsno = 0;
-                                    lnRententionperiod = 0;
+                                    lnCurrentserial = 0;
                                     lnRetentionrecord = 0;
                                 }
 
@@ -849,7 +849,7 @@ namespace dematInstructions
                                         if (Convert.ToInt32(lr_slipbook[lnI1]["currser"]) + Convert.ToInt64(lr_slipbook[lnI1][StringLookup.Get(1679)]) <= Convert.ToInt64(lr_slipbook[lnI1][StringLookup.Get(1712)]))
                                         {
                                             lnRetentionrecord = Convert.ToInt32(lr_slipbook[lnI1]["trrentention"]);
-                                            lnRententionperiod = Convert.ToInt32(lr_slipbook[lnI1]["currser"]);
+                                            lnCurrentserial = Convert.ToInt32(lr_slipbook[lnI1]["currser"]);
 
                                             lr_slipbook[lnI1]["currser"] = Convert.ToInt32(lr_slipbook[lnI1]["currser"]) + 1;
                                             loOracleCommand.CommandType = CommandType.Text;
@@ -900,7 +900,7 @@ namespace dematInstructions
                                     lnRsno = 0;
                                 }
 
-                                var lnRpstser = Convert.ToInt64(lr_slipbook[lnSlipbookrow][StringLookup.Get(1679)]) + lnRententionperiod;
+                                var lnRpstser = Convert.ToInt64(lr_slipbook[lnSlipbookrow][StringLookup.Get(1679)]) + lnCurrentserial;
                                 var lcRpstslpno = Convert.ToString(lr_slipbook[lnSlipbookrow][StringLookup.Get(7837)]);
                                 loOracleCommand.CommandType = CommandType.Text;
                                 loOracleTransaction = loLdcommon.gcConn.BeginTransaction();

@@ -28,7 +28,7 @@ namespace dematInstructions
             int tnPhysicaltransfer, string tcDepository, string tcTransfercriteria, string tcInstructiontype, int tnFreezerecords)
         {
             DataTable loDt = new DataTable();   // Holds XML data from Bentopool
-            using var loOraCon = loLdcommon.gcConn.CreateCommand();
+            using var loCommand = loLdcommon.gcConn.CreateCommand();
             OracleTransaction loOratra = null;
 
             try
@@ -180,12 +180,12 @@ namespace dematInstructions
                 // Lock records to prevent duplicate processing
                 if (tnFreezerecords == 1)
                 {
-                    loOraCon.CommandType = CommandType.Text;
+                    loCommand.CommandType = CommandType.Text;
                     // The transaction is begun only when freezing is requested, so loOratra stays
                     // null otherwise. That keeps the rollback in the catch block limited to this
                     // update.
                     loOratra = loLdcommon.gcConn.BeginTransaction();
-                    loOraCon.Transaction = loOratra;
+                    loCommand.Transaction = loOratra;
 
                     List<Int64> laColumn = new List<Int64>();
                     List<Int64> laColumn2 = new List<Int64>();
@@ -199,29 +199,29 @@ namespace dematInstructions
 
                     if (laColumn.Count != 0)
                     {
-                        loOraCon.CommandText = StringLookup.GetString(82009);
+                        loCommand.CommandText = StringLookup.GetString(82009);
                         // The firm number is concatenated into the SQL text rather than bound. The
                         // two record identifiers are passed as bound array parameters.
-                        loOraCon.CommandText += StringLookup.GetString(82092) + loLdcommon.gcFirmnumber + StringLookup.GetString(388);
-                        loOraCon.CommandText += StringLookup.GetString(82163);
-                        loOraCon.CommandText += StringLookup.GetString(82254);
+                        loCommand.CommandText += StringLookup.GetString(82092) + loLdcommon.gcFirmnumber + StringLookup.GetString(388);
+                        loCommand.CommandText += StringLookup.GetString(82163);
+                        loCommand.CommandText += StringLookup.GetString(82254);
 
-                        loOraCon.CommandType = CommandType.Text;
-                        loOraCon.BindByName = true;
+                        loCommand.CommandType = CommandType.Text;
+                        loCommand.BindByName = true;
                         // Array binding runs the one statement once per element. The count must
                         // equal the length of both bound arrays, and the two lists are filled
                         // together, one entry per XML row.
-                        loOraCon.ArrayBindCount = Enumerable.Count(laColumn);
+                        loCommand.ArrayBindCount = Enumerable.Count(laColumn);
 
                         // Bind array parameters
                         OracleParameter loOracleParameter = new OracleParameter(StringLookup.GetString(82343), OracleDbType.Int64);
                         OracleParameter loOracleParameter2 = new OracleParameter(StringLookup.GetString(29469), OracleDbType.Int64);
                         loOracleParameter.Value = laColumn.ToArray();
                         loOracleParameter2.Value = laColumn2.ToArray();
-                        loOraCon.Parameters.Add(loOracleParameter);
-                        loOraCon.Parameters.Add(loOracleParameter2);
+                        loCommand.Parameters.Add(loOracleParameter);
+                        loCommand.Parameters.Add(loOracleParameter2);
 
-                        loOraCon.ExecuteNonQuery();
+                        loCommand.ExecuteNonQuery();
                         // Commit happens only when at least one identifier was collected. Because
                         // the earlier empty check returns first, loDt always has rows here, so the
                         // commit is reached whenever freezing is requested.

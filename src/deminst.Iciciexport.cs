@@ -65,22 +65,22 @@ namespace dematInstructions
                lcnextfilenumber = (tnEdpmversion == 1 ? lcnextfilenumber.PadLeft(8, '0') : lcnextfilenumber.PadLeft(7, '0'));
 
      
-               OracleCommand objOleDbCommand = loLdcommon.gcConn.CreateCommand();
-               objOleDbCommand.CommandType = CommandType.Text;
+               OracleCommand loCommand = loLdcommon.gcConn.CreateCommand();
+               loCommand.CommandType = CommandType.Text;
                OracleTransaction objTransaction = null;
                objTransaction = loLdcommon.gcConn.BeginTransaction();
-               objOleDbCommand.Transaction = objTransaction;
-               objOleDbCommand.BindByName = true;
-               objOleDbCommand.CommandText = @"update slipbook set iseriesno=:iseriesno ";
-               objOleDbCommand.CommandText = objOleDbCommand.CommandText + @"where iStacur=1";
-               objOleDbCommand.CommandText = objOleDbCommand.CommandText + @"and bcnty2+bdesc2=:bcnty2";
-               objOleDbCommand.Parameters.Add(":iseriesno", Convert.ToInt32(tblSlipbook.Rows[0]["iseriesno"]));
-               objOleDbCommand.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
-               objOleDbCommand.Parameters.Add(":bcnty2", tblSlipbook.Rows[0]["bcnty2"]);
-               objOleDbCommand.Parameters.Add(StringLookup.Get(2459), tblSlipbook.Rows[0][StringLookup.Get(2478)]);
-               objOleDbCommand.Parameters.Add(StringLookup.Get(2501), tblSlipbook.Rows[0][StringLookup.Get(2520)]);
-               objOleDbCommand.Parameters.Add(StringLookup.Get(2539), tblSlipbook.Rows[0][StringLookup.Get(2558)]);
-               objOleDbCommand.ExecuteNonQuery();
+               loCommand.Transaction = objTransaction;
+               loCommand.BindByName = true;
+               loCommand.CommandText = @"update slipbook set iseriesno=:iseriesno ";
+               loCommand.CommandText = loCommand.CommandText + @"where iStacur=1";
+               loCommand.CommandText = loCommand.CommandText + @"and bcnty2+bdesc2=:bcnty2";
+               loCommand.Parameters.Add(":iseriesno", Convert.ToInt32(tblSlipbook.Rows[0]["iseriesno"]));
+               loCommand.Parameters.Add(":firmnumber", loLdcommon.gcFirmnumber);
+               loCommand.Parameters.Add(":bcnty2", tblSlipbook.Rows[0]["bcnty2"]);
+               loCommand.Parameters.Add(StringLookup.Get(2459), tblSlipbook.Rows[0][StringLookup.Get(2478)]);
+               loCommand.Parameters.Add(StringLookup.Get(2501), tblSlipbook.Rows[0][StringLookup.Get(2520)]);
+               loCommand.Parameters.Add(StringLookup.Get(2539), tblSlipbook.Rows[0][StringLookup.Get(2558)]);
+               loCommand.ExecuteNonQuery();
                // The new serial is committed before any file is written. A later failure still
                // uses up that number, so the next run takes the one after it.
                objTransaction.Commit();
